@@ -1,0 +1,19 @@
+using System.Text.Json;
+using DocumentFormat.OpenXml;
+using DocumentFormat.OpenXml.Packaging;
+using DocumentFormat.OpenXml.Wordprocessing;
+
+namespace Dorroza.NorraTo.Edit;
+
+public static partial class EditApply
+{
+    /// <summary>
+    /// Record equality compares Paras by list reference, not by contents.
+    /// </summary>
+    private sealed record CellSpec(
+        List<CellPara> Paras,
+        int Cs, int Rs,
+        string? Shading,
+        string? Align,
+        string? VAlign);
+}
