@@ -1,5 +1,5 @@
 using System.Text.Json;
-using Dorroza.NorraTo.Ooxml;
+using DocumentFormat.OpenXml;
 using Dorroza.NorraTo.Read;
 using Dorroza.NorraTo.Rpc;
 using Dorroza.NorraTo.StyleTemplate;

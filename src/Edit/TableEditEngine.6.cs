@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Collections.Generic;
 using System.Text.Json;
-using Dorroza.NorraTo.IO;
 using Dorroza.NorraTo.Rpc;
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Wordprocessing;

@@ -4,7 +4,6 @@ using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Wordprocessing;
 using Dorroza.NorraTo.Read;
-using Dorroza.NorraTo.Xml;
 using Table = DocumentFormat.OpenXml.Wordprocessing.Table;
 
 namespace Dorroza.NorraTo.Edit;

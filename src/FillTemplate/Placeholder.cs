@@ -4,14 +4,6 @@ using System.Text.RegularExpressions;
 
 namespace Dorroza.NorraTo.FillTemplate;
 
-public enum TokenKind {
-    Variable,
-    IfOpen,   // {{#if X}}
-    IfClose,  // {{/if}}
-    EachOpen, // {{#each X}}
-    EachClose // {{/each}}
-}
-
 /// <summary>
 /// 镜像 CLI 的 ptx/template.ts tokenize()：先把整段纯文本切成 token(位置 + 类型)，
 /// 再按位置和 run 对齐。保证一个占位符哪怕被切成好几段仍然整体匹配(次序 #if > {{/if}} > {{#each}} > {{/each}} > {{名}})。

@@ -3,6 +3,7 @@ using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Wordprocessing;
 using Dorroza.NorraTo.Rpc;
+using Dorroza.NorraTo.Read;
 
 namespace Dorroza.NorraTo.FillTemplate;
 
@@ -106,16 +107,8 @@ public static class TemplateScan
     }
 
     /// <summary>需要扫的 OOXML 根：正文、页眉、页脚、脚注、尾注。</summary>
-    private static IEnumerable<OpenXmlElement> Roots(MainDocumentPart main)
-    {
-        if (main.Document?.Body is { } body) yield return body;
-        foreach (var part in main.HeaderParts)
-            if (part.Header is { } h) yield return h;
-        foreach (var part in main.FooterParts)
-            if (part.Footer is { } f) yield return f;
-        if (main.FootnotesPart?.Footnotes is { } fn) yield return fn;
-        if (main.EndnotesPart?.Endnotes is { } en) yield return en;
-    }
+    private static IEnumerable<OpenXmlElement> Roots(MainDocumentPart main) =>
+        DocRoots.AllRoots(main).Where(root => root is not Comments);
 
     /// <summary>
     /// 扫一棵 OOXML 树：每个段落一个条目（跨 run 拆开的占位符也能抓到）；

@@ -13,13 +13,13 @@ public static class DocxCreateHandler
 {
     public static Task<object?> HandleAsync(JsonElement? @params, CancellationToken ct)
     {
-        if (@params is not { } p) throw new RpcException(RpcError.InvalidParams, "missing params");
-        var outPath = GetString(p, "out") ?? throw new RpcException(RpcError.InvalidParams, "missing out");
+        if (@params is not { } p) throw new RpcException(RpcErrorCodes.InvalidParams, "missing params");
+        var outPath = GetString(p, "out") ?? throw new RpcException(RpcErrorCodes.InvalidParams, "missing out");
         if (!p.TryGetProperty("content", out var contentEl) || contentEl.ValueKind != JsonValueKind.Array)
-            throw new RpcException(RpcError.InvalidParams, "missing content array");
+            throw new RpcException(RpcErrorCodes.InvalidParams, "missing content array");
         // A top-level cover is rejected outright instead of being ignored.
         if (p.TryGetProperty("cover", out _))
-            throw new RpcException(RpcError.InvalidParams,
+            throw new RpcException(RpcErrorCodes.InvalidParams,
                 "docx.create 不支持顶层 cover。下一步：题目用 Title，签署页、落款用普通段落或表格。");
         var dir = Path.GetDirectoryName(outPath);
         // An out path with no directory part, such as a bare file name, gives a null or empty

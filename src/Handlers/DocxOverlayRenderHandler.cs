@@ -16,15 +16,15 @@ public static class DocxOverlayRenderHandler
 {
     public static Task<object?> HandleAsync(JsonElement? @params, CancellationToken ct)
     {
-        if (@params is null) throw new RpcException(RpcErrors.InvalidParams, "missing params");
+        if (@params is null) throw new RpcException(RpcErrorCodes.InvalidParams, "missing params");
         var p = @params.Value;
-        var templatePath = GetString(p, "templatePath") ?? throw new RpcException(RpcErrors.InvalidParams, "missing templatePath");
-        var outPath      = GetString(p, "out") ?? throw new RpcException(RpcErrors.InvalidParams, "missing out");
+        var templatePath = GetString(p, "templatePath") ?? throw new RpcException(RpcErrorCodes.InvalidParams, "missing templatePath");
+        var outPath      = GetString(p, "out") ?? throw new RpcException(RpcErrorCodes.InvalidParams, "missing out");
         if (!p.TryGetProperty("overlay", out var overlayEl) || overlayEl.ValueKind != JsonValueKind.Object)
-            throw new RpcException(RpcErrors.InvalidParams, "缺少 overlay：overlayRender 需要叠层清单对象。");
+            throw new RpcException(RpcErrorCodes.InvalidParams, "缺少 overlay：overlayRender 需要叠层清单对象。");
         if (!p.TryGetProperty("data", out var dataEl) || dataEl.ValueKind != JsonValueKind.Object)
-            throw new RpcException(RpcErrors.InvalidParams, "缺少 data：overlayRender 需要一个 data 对象，键是清单里的字段名。");
-        if (!File.Exists(templatePath)) throw new RpcException(RpcErrors.InvalidParams, "文件不存在：" + templatePath);
+            throw new RpcException(RpcErrorCodes.InvalidParams, "缺少 data：overlayRender 需要一个 data 对象，键是清单里的字段名。");
+        if (!File.Exists(templatePath)) throw new RpcException(RpcErrorCodes.InvalidParams, "文件不存在：" + templatePath);
 
         var dir = Path.GetDirectoryName(outPath);
         if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);

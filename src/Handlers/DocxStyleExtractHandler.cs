@@ -24,7 +24,7 @@ public static class DocxStyleExtractHandler
 
         if (!File.Exists(path))
         {
-            throw new RpcException(RpcCodes.InvalidParams, "文件不存在：" + path);
+            throw new RpcException(RpcErrorCodes.InvalidParams, "文件不存在：" + path);
         }
 
         // Opened read-only; the document is disposed before the extracted result is returned.

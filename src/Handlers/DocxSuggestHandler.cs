@@ -6,6 +6,7 @@ using System.Linq;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
+using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Wordprocessing;
 using Dorroza.NorraTo.Edit;
@@ -51,10 +52,10 @@ public static class DocxSuggestHandler
     public static Task<object?> HandleAsync(JsonElement? @params, CancellationToken ct)
     {
         _ = ct;
-        if (@params is not { } p) throw new RpcException(RpcErrors.InvalidParams, "missing params");
+        if (@params is not { } p) throw new RpcException(RpcErrorCodes.InvalidParams, "missing params");
 
-        var path = GetString(p, "path") ?? throw new RpcException(RpcErrors.InvalidParams, "missing path");
-        var paraId = GetString(p, "paraId") ?? throw new RpcException(RpcErrors.InvalidParams, "missing paraId");
+        var path = GetString(p, "path") ?? throw new RpcException(RpcErrorCodes.InvalidParams, "missing path");
+        var paraId = GetString(p, "paraId") ?? throw new RpcException(RpcErrorCodes.InvalidParams, "missing paraId");
         var kind = GetString(p, "kind") ?? "edit";
         var body = GetString(p, "body") ?? "";
         JsonElement? diff = p.ValueKind == JsonValueKind.Object && p.TryGetProperty("diff", out var diffEl) && diffEl.ValueKind == JsonValueKind.Array
@@ -63,15 +64,15 @@ public static class DocxSuggestHandler
         var author = GetString(p, "author") ?? "Dorroza";
         var date = GetString(p, "date") ?? "2026-01-01T00:00:00Z";
 
-        if (!File.Exists(path)) throw new RpcException(RpcErrors.InvalidParams, $"file not found: {path}");
+        if (!File.Exists(path)) throw new RpcException(RpcErrorCodes.InvalidParams, $"file not found: {path}");
         if (kind != "delete" && string.IsNullOrEmpty(body))
-            throw new RpcException(RpcErrors.InvalidParams, $"kind={kind} 需要 body（改后/新增文字）");
+            throw new RpcException(RpcErrorCodes.InvalidParams, $"kind={kind} 需要 body（改后/新增文字）");
 
         DocxIo.SweepStaleTemp(path);
         using var writable = DocxIo.OpenWritable(path);
         var doc = writable.Doc;
         if (doc.MainDocumentPart?.Document?.Body is not { } body2)
-            throw new RpcException(RpcErrors.InvalidParams, "文档缺少正文");
+            throw new RpcException(RpcErrorCodes.InvalidParams, "文档缺少正文");
 
         Body bodyEl = body2;
         var para = bodyEl.Descendants<Paragraph>()
@@ -89,7 +90,7 @@ public static class DocxSuggestHandler
             {
                 var lead = NumberingGuard.LeadingManualNumber(body, false);
                 if (lead is not null)
-                    throw new RpcException(RpcErrors.InvalidParams,
+                    throw new RpcException(RpcErrorCodes.InvalidParams,
                         $"该段是自动编号，修订内容却以 '{lead}' 开头会双重。去掉开头编号，只留文字。");
             }
         }
@@ -144,7 +145,7 @@ public static class DocxSuggestHandler
                     break;
                 }
             default:
-                throw new RpcException(RpcErrors.InvalidParams, $"未知 kind：{kind}（edit/delete/append/prepend）");
+                throw new RpcException(RpcErrorCodes.InvalidParams, $"未知 kind：{kind}（edit/delete/append/prepend）");
         }
 
         var newErrors = DocxValidate.NewErrors(oldErrors, doc);

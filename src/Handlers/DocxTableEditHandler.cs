@@ -1,6 +1,5 @@
 using System.Text.Json;
 using Dorroza.NorraTo.Edit;
-using Dorroza.NorraTo.Io;
 using Dorroza.NorraTo.Rpc;
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;

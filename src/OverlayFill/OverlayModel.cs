@@ -43,7 +43,10 @@ public sealed record OverlayLocation
     public string FileId { get; init; } = "";
     public string Dp { get; init; } = "";
     public string Find { get; init; } = "";
-    public int Nth { get; init; } = 1;
+    /// <summary>
+    /// Nth starts at 1, so 1 means the first occurrence of Find.
+    /// </summary>
+    public int Nth { get; init; } = 1; // 第几个（1 起）
     public string? Part { get; init; }
     public string? Place { get; init; }
 }
@@ -60,7 +63,10 @@ public sealed record OverlayTest
 public sealed record OverlayRange
 {
     public string FileId { get; init; } = "";
-    public string Scope { get; init; } = "";
+    /// <summary>
+    /// Any value other than "inline" or "rows" is handled as a block range.
+    /// </summary>
+    public string Scope { get; init; } = ""; // inline/blocks/rows
     public OverlayRef Begin { get; init; } = new();
     public OverlayRef End { get; init; } = new();
 }
@@ -68,13 +74,36 @@ public sealed record OverlayRange
 /// <summary>圈住范围的一个端点：kind 缺省为 para。</summary>
 public sealed record OverlayRef
 {
-    public string Kind { get; init; } = "para";
+    /// <summary>
+    /// Only "table" changes behaviour; any other kind is handled as a paragraph ref.
+    /// </summary>
+    public string Kind { get; init; } = "para"; // paragraph/table
     public string? Dp { get; init; }
+    /// <summary>
+    /// For a table ref, Dps goes from the outermost table inward. Its count sets the nesting
+    /// depth, and its last entry is the witness paragraph.
+    /// </summary>
     public List<string>? Dps { get; init; }
+
+    /// <summary>
+    /// 本定位的见证 dp：段=dp，表=dps 最后一个（dps 为空时退回 dp）。
+    /// </summary>
+    public string WitnessDp()
+    {
+        // The last dp is the innermost one, so it is the paragraph that places the ref.
+        if (Kind == "table" && Dps is { Count: >0 } dps) return dps[^1];
+        // A table ref with no dps falls back to Dp. A missing or empty dp is an error and is
+        // never treated as "no location".
+        return string.IsNullOrEmpty(Dp) ? throw new Rpc.RpcException(-32602, "清单里的段/表定位缺 dp。", null) : Dp;
+    }
 }
 
+// 叠层清单：域名+定位（+效果+测试），不含值。
 public sealed record OverlayBook
 {
+    /// <summary>
+    /// The book holds only names and locations, with no values.
+    /// </summary>
     public List<OverlayNode> Nodes { get; init; } = new();
 }
 
@@ -86,7 +115,7 @@ public static class OverlayModel
         // InvalidParams before any node is read.
         if (overlay.ValueKind != JsonValueKind.Object || !overlay.TryGetProperty("nodes", out var nodesEl)
             || nodesEl.ValueKind != JsonValueKind.Array)
-            throw new RpcException(RPC.InvalidParams, "缺少 overlay.nodes：叠层清单要对成 {version, nodes}。");
+            throw new RpcException(RpcErrorCodes.InvalidParams, "缺少 overlay.nodes：叠层清单要对成 {version, nodes}。");
         return new OverlayBook { Nodes = ParseNodes(nodesEl) };
     }
 
@@ -347,5 +376,5 @@ public static class OverlayModel
     /// Every structural error in the book uses the same invalid-parameters code, only the message
     /// differs.
     /// </summary>
-    private static RpcException Bad(string msg) => new(RPC.InvalidParams, msg);
+    private static RpcException Bad(string msg) => new(RpcErrorCodes.InvalidParams, msg);
 }

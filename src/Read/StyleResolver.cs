@@ -79,7 +79,7 @@ public sealed class StyleResolver
             MergeParaProps(acc, spp, $"/styles/{sid}");
         if (style.StyleTableProperties is { } tps)
         {
-            if (NodeBuilders.BordersRead(tps.TableBorders, showDefault: false) is { } borders)
+            if (NodeBuilders.BordersRead(tps.TableBorders, isCell: false) is { } borders)
                 Set(acc, "borders", borders, $"/styles/{sid}");
             if (tps.Shading?.Fill?.Value is { } fill
                 && !string.Equals(fill, "auto", StringComparison.OrdinalIgnoreCase))

@@ -20,9 +20,9 @@ public static class XlsxStructure
     private static void RowOp(WorkbookPart wb, JsonElement op, bool insert)
     {
         var (name, ws) = ResolveSheet(wb, op);
-        var at = IntProp(op, "at") ?? throw new RpcException(ErrCodes.InvalidParams, "缺 at（行号，1-based）");
+        var at = IntProp(op, "at") ?? throw new RpcException(RpcErrorCodes.InvalidParams, "缺 at（行号，1-based）");
         var count = IntProp(op, "count") ?? 1;
-        if (at < 1 || count < 1) throw new RpcException(ErrCodes.InvalidParams, "at / count 非法");
+        if (at < 1 || count < 1) throw new RpcException(RpcErrorCodes.InvalidParams, "at / count 非法");
         var delta = insert ? count : -count;
 
         // Formulas are rewritten in every sheet before any cell moves. References from other
@@ -61,9 +61,9 @@ public static class XlsxStructure
     private static void ColOp(WorkbookPart wb, JsonElement op, bool insert)
     {
         var (name, ws) = ResolveSheet(wb, op);
-        int at = ColAt(op) ?? throw new RpcException(ErrCodes.InvalidParams, "缺 at（列号或列字母，如 3 / C）");
+        int at = ColAt(op) ?? throw new RpcException(RpcErrorCodes.InvalidParams, "缺 at（列号或列字母，如 3 / C）");
         int count = IntProp(op, "count") ?? 1;
-        if (at < 1 || count < 1) throw new RpcException(ErrCodes.InvalidParams, "at / count 非法");
+        if (at < 1 || count < 1) throw new RpcException(RpcErrorCodes.InvalidParams, "at / count 非法");
         int delta = insert ? count : -count;
 
         RewriteFormulas(wb, name, "col", at, delta);
@@ -91,11 +91,11 @@ public static class XlsxStructure
     public static void ColWidth(WorkbookPart wb, JsonElement op)
     {
         var ws = ResolveSheet(wb, op).Item2;
-        int at = ColAt(op) ?? throw new RpcException(ErrCodes.InvalidParams, "缺 at（列）");
+        int at = ColAt(op) ?? throw new RpcException(RpcErrorCodes.InvalidParams, "缺 at（列）");
         // "to" is read only as a number, never as a column letter. If it is absent, only the
         // single column at is set.
         int to = IntProp(op, "to") ?? at;
-        double width = DblProp(op, "width") ?? throw new RpcException(ErrCodes.InvalidParams, "缺 width");
+        double width = DblProp(op, "width") ?? throw new RpcException(RpcErrorCodes.InvalidParams, "缺 width");
         var cols = ws.GetFirstChild<Columns>();
         if (cols is null) { cols = new Columns(); InsertWsChild(ws, cols); }
         // A new range is appended every time. Existing definitions covering the same columns are
@@ -108,8 +108,8 @@ public static class XlsxStructure
     public static void RowHeight(WorkbookPart wb, JsonElement op)
     {
         var ws = ResolveSheet(wb, op).Item2;
-        int at = IntProp(op, "at") ?? throw new RpcException(ErrCodes.InvalidParams, "缺 at（行）");
-        double height = DblProp(op, "height") ?? throw new RpcException(ErrCodes.InvalidParams, "缺 height");
+        int at = IntProp(op, "at") ?? throw new RpcException(RpcErrorCodes.InvalidParams, "缺 at（行）");
+        double height = DblProp(op, "height") ?? throw new RpcException(RpcErrorCodes.InvalidParams, "缺 height");
         var sd = ws.GetFirstChild<SheetData>() ?? ws.AppendChild(new SheetData());
         var row = sd.Elements<Row>().FirstOrDefault(r => r.RowIndex?.Value == (uint)at);
         if (row is null)
@@ -157,10 +157,10 @@ public static class XlsxStructure
     /// <summary>查找替换（遍历全部 sheet；含公式的单元格不替换）。返回替换处数。</summary>
     public static int FindReplace(WorkbookPart wb, JsonElement op)
     {
-        string find = Str(op, "find") ?? throw new RpcException(ErrCodes.InvalidParams, "缺 find");
+        string find = Str(op, "find") ?? throw new RpcException(RpcErrorCodes.InvalidParams, "缺 find");
         string rep = Str(op, "replace") ?? "";
         // An empty find would match everywhere, so it is rejected.
-        if (find.Length == 0) throw new RpcException(ErrCodes.InvalidParams, "find 不能为空");
+        if (find.Length == 0) throw new RpcException(RpcErrorCodes.InvalidParams, "find 不能为空");
         var sst = XlsxSst.Load(wb);
         int count = 0;
         foreach (var sheet in wb.Workbook.Sheets?.Elements<Sheet>() ?? Enumerable.Empty<Sheet>())
@@ -288,7 +288,7 @@ public static class XlsxStructure
 
     private static (string Name, Worksheet) ResolveSheet(WorkbookPart wb, JsonElement op)
     {
-        string name = Str(op, "sheet") ?? throw new RpcException(ErrCodes.InvalidParams, "缺 sheet");
+        string name = Str(op, "sheet") ?? throw new RpcException(RpcErrorCodes.InvalidParams, "缺 sheet");
         var sheet = wb.Workbook.Sheets?.Elements<Sheet>()
             .FirstOrDefault(s => string.Equals(s.Name?.Value, name, StringComparison.OrdinalIgnoreCase))
             ?? throw new RpcException(-32000, "没找到 sheet：" + name);

@@ -69,7 +69,7 @@ public static class XlsxStyleWrite
             // Custom number format ids start at 164, because ids up to 163 are reserved for
             // built-in formats. Each call takes one more than the current highest id, e.g.
             // existing 164 and 170 give 171, and no existing formats give 164.
-            uint id = System.Math.Max(163, nfs.Elements<NumberingFormat>().Select(n => n.NumberFormatId?.Value ?? 0).DefaultIfEmpty(163)
+            uint id = System.Math.Max(163u, nfs.Elements<NumberingFormat>().Select(n => n.NumberFormatId?.Value ?? 0u).DefaultIfEmpty(163u)
                 .Max()) + 1;
             nfs.Append(new NumberingFormat { NumberFormatId = id, FormatCode = nf });
             nfs.Count = (uint)nfs.Elements<NumberingFormat>().Count();
