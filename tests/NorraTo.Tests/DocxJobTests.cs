@@ -1,0 +1,115 @@
+using DocumentFormat.OpenXml.Wordprocessing;
+using static Dorroza.NorraTo.Tests.TestDocs;
+
+namespace Dorroza.NorraTo.Tests;
+
+/// <summary>The docx jobs that need no class beyond the first commit's own.</summary>
+public class DocxJobTests
+{
+    [Fact]
+    public void LocateFindsParagraphByIdWithItsNumber()
+    {
+        string path = Docx(Path.Combine(Service.TempDir(), "a.docx"), P("1000000A", "first"), P("1000000B", "sec", "ond"));
+        using var service = new Service();
+        var found = service.Result("docx.locate", new { path, paraId = "1000000b", mode = "append", body = "3. more" });
+        Assert.True(found.GetProperty("found").GetBoolean());
+        Assert.Equal(2, found.GetProperty("n").GetInt32());
+        Assert.Equal("second", found.GetProperty("text").GetString());
+        Assert.False(found.GetProperty("autoNum").GetBoolean());
+        Assert.Equal("3.", found.GetProperty("manualNum").GetString());
+        Assert.False(service.Result("docx.locate", new { path, paraId = "FFFFFFFF" }).GetProperty("found").GetBoolean());
+        Assert.Equal(-32602, service.ErrorCode("docx.locate", new { path }));
+    }
+
+    [Fact]
+    public void SuggestApplyMarksEditDeleteAndAppendAsRevisions()
+    {
+        string path = Docx(Path.Combine(Service.TempDir(), "a.docx"), P("1000000A", "old text"), P("1000000B", "gone"), P("1000000C", "anchor"));
+        using (var service = new Service())
+        {
+            var r = service.Result("docx.suggestApply", new { path, paraId = "1000000A", kind = "edit", body = "new text", author = "Li" });
+            Assert.True(r.GetProperty("ok").GetBoolean());
+            service.Result("docx.suggestApply", new { path, paraId = "1000000B", kind = "delete" });
+            service.Result("docx.suggestApply", new { path, paraId = "1000000C", kind = "append", body = "added" });
+            Assert.Equal(-32602, service.ErrorCode("docx.suggestApply", new { path, paraId = "1000000C", kind = "edit" }));
+            Assert.Equal(-32602, service.ErrorCode("docx.suggestApply", new { path, paraId = "1000000C", kind = "shout", body = "x" }));
+        }
+        using var doc = Open(path);
+        var paras = doc.MainDocumentPart!.Document!.Body!.Elements<Paragraph>().ToList();
+        Assert.Equal(4, paras.Count);
+        Assert.Equal("old text", string.Concat(paras[0].Descendants<DeletedRun>().SelectMany(d => d.Descendants<DeletedText>()).Select(t => t.Text)));
+        Assert.Equal("new text", string.Concat(paras[0].Descendants<InsertedRun>().Select(i => i.InnerText)));
+        Assert.Equal("Li", paras[0].Descendants<InsertedRun>().First().Author!.Value);
+        Assert.Equal("gone", string.Concat(paras[1].Descendants<DeletedText>().Select(t => t.Text)));
+        Assert.Equal("added", string.Concat(paras[3].Descendants<InsertedRun>().Select(i => i.InnerText)));
+        // Each revision takes its own id.
+        var ids = doc.MainDocumentPart.Document.Body.Descendants().Select(e => e.GetAttributes().FirstOrDefault(a => a.LocalName == "id").Value).Where(v => v != null).ToList();
+        Assert.Equal(ids.Count, ids.Distinct().Count());
+    }
+
+    [Fact]
+    public void StyleExtractReadsFileStylesAndBuiltins()
+    {
+        string dir = Service.TempDir();
+        using var service = new Service();
+        var builtin = service.Result("docx.styleExtract", new { });
+        Assert.Contains(builtin.GetProperty("styles").EnumerateArray(), s => s.ToString().Contains("Normal"));
+        Assert.True(builtin.TryGetProperty("docDefaults", out _));
+        Assert.True(builtin.TryGetProperty("page", out var page));
+        Assert.Equal("595.3pt", page.GetProperty("width").GetString());
+
+        string path = Docx(Path.Combine(dir, "a.docx"), P("1000000A", "x"));
+        using (var doc = DocumentFormat.OpenXml.Packaging.WordprocessingDocument.Open(path, true))
+        {
+            var part = doc.MainDocumentPart!.AddNewPart<DocumentFormat.OpenXml.Packaging.StyleDefinitionsPart>();
+            part.Styles = new Styles(new Style(new StyleName { Val = "Quote Box" }, new StyleRunProperties(new Bold())) { Type = StyleValues.Paragraph, StyleId = "QuoteBox" });
+        }
+        var extracted = service.Result("docx.styleExtract", new { path });
+        Assert.Contains(extracted.GetProperty("styles").EnumerateArray(), s => s.ToString().Contains("QuoteBox"));
+        Assert.Equal(-32602, service.ErrorCode("docx.styleExtract", new { path = Path.Combine(dir, "none.docx") }));
+    }
+
+    [Fact]
+    public void TemplateScanFindsPlaceholdersSplitAcrossRuns()
+    {
+        string path = Docx(Path.Combine(Service.TempDir(), "t.docx"),
+            P("1000000A", "Dear {{na", "me}},"),
+            P("1000000B", "{{#if vip}}"), P("1000000C", "Welcome back"), P("1000000D", "{{/if}}"),
+            P("1000000E", "{{#each items}}"), P("1000000F", "- {{title}}"), P("10000010", "{{/each}}"));
+        using var service = new Service();
+        var scan = service.Result("docx.templateScan", new { path });
+        string text = scan.ToString();
+        Assert.Contains("\"name\"", text);
+        Assert.Contains("vip", text);
+        Assert.Contains("items", text);
+        Assert.Contains("title", text);
+        Assert.True(scan.TryGetProperty("need", out _));
+        var bytes = service.Result("docx.templateScan", new { docxBase64 = Convert.ToBase64String(File.ReadAllBytes(path)) });
+        Assert.Equal(text, bytes.ToString());
+
+        string empty = Docx(Path.Combine(Service.TempDir(), "e.docx"), P("1000000A", "no fields"));
+        Assert.Equal(-32602, service.ErrorCode("docx.templateScan", new { path = empty }));
+        service.Result("docx.templateScan", new { path = empty, allowEmpty = true });
+    }
+
+    [Fact]
+    public void TemplateRenderFillsVariablesConditionsAndLoops()
+    {
+        string dir = Service.TempDir();
+        string template = Docx(Path.Combine(dir, "t.docx"),
+            P("1000000A", "Dear {{na", "me}},"),
+            P("1000000B", "{{#if vip}}"), P("1000000C", "Welcome back"), P("1000000D", "{{/if}}"),
+            P("10000011", "{{#if banned}}"), P("10000012", "Go away"), P("10000013", "{{/if}}"),
+            P("1000000E", "{{#each items}}"), P("1000000F", "- {{title}}"), P("10000010", "{{/each}}"));
+        string output = Path.Combine(dir, "out", "o.docx");
+        using var service = new Service();
+        service.Result("docx.templateRender", new { templatePath = template, @out = output,
+            data = new { name = "Ann", vip = true, banned = false, items = new[] { new { title = "one" }, new { title = "two" } } } });
+        Assert.Equal(["Dear Ann,", "Welcome back", "- one", "- two"], BodyTexts(output));
+
+        string missing = Path.Combine(dir, "m.docx");
+        Assert.Equal(-32602, service.ErrorCode("docx.templateRender", new { templatePath = template, @out = missing, data = new { vip = false, banned = false, items = Array.Empty<object>() } }));
+        Assert.False(File.Exists(missing));
+        Assert.Equal(-32602, service.ErrorCode("docx.templateRender", new { templatePath = template, @out = missing }));
+    }
+}
