@@ -20,10 +20,10 @@ internal class Program
         registry.Register("docx.templateScan", DocxTemplateScanHandler.HandleAsync);
         registry.Register("docx.templateRender", DocxTemplateRenderHandler.HandleAsync);
         // registry.Register("docx.overlayRender", DocxOverlayRenderHandler.HandleAsync);
-        // registry.Register("xlsx.read", XlsxReadHandler.HandleAsync);
+        registry.Register("xlsx.read", XlsxReadHandler.HandleAsync);
         registry.Register("xlsx.edit", XlsxEditHandler.HandleAsync);
         registry.Register("xlsx.create", XlsxCreateHandler.HandleAsync);
-        // registry.Register("xlsx.toHtml", XlsxToHtmlHandler.HandleAsync);
+        registry.Register("xlsx.toHtml", XlsxToHtmlHandler.HandleAsync);
         // This method name does not follow the handler's name, so keep the string as is when
         // renaming the handler.
         // registry.Register("pdf.textLayer", PdfReadHandler.HandleAsync);

@@ -49,12 +49,12 @@ namespace Dorroza.NorraTo.Handlers
                 if (hlEl.TryGetProperty("cell", out var hc) && hc.ValueKind == JsonValueKind.String)
                 {
                     var cell = hc.GetString();
-                    if (cell != null) { var rc = XlsxRef.Parse(cell);          hlR = rc.Row;    hlC = rc.Col;    }
+                    if (cell != null) { var rc = XlsxRef.Parse(cell);          hlR = rc.row;    hlC = rc.col;    }
                 }
                 if (hlEl.TryGetProperty("cellEnd", out var he) && he.ValueKind == JsonValueKind.String)
                 {
                     var cellEnd = he.GetString();
-                    if (cellEnd != null) { var rcE = XlsxRef.Parse(cellEnd);   hlREnd = rcE.Row; hlCEnd = rcE.Col; }
+                    if (cellEnd != null) { var rcE = XlsxRef.Parse(cellEnd);   hlREnd = rcE.row; hlCEnd = rcE.col; }
                 }
             }
             // Both default to 0 when absent. GetInt32 throws for a number that doesn't fit an
@@ -68,9 +68,9 @@ namespace Dorroza.NorraTo.Handlers
             {
                 // The CSV branch ignores sheet and highlight; only the row window and fragment
                 // apply.
-                var (html, totalRows, totalCols, totalPages) = Dorroza.NorraTo.Xlsx.CsvHtml.Render(path, rowStart, rowLimit, fragment);
+                var (html, totalRows, rowStart_, rowEnd) = Dorroza.NorraTo.Xlsx.CsvHtml.Render(path, rowStart, rowLimit, fragment);
                 // `sheets`/`sheet` 两个字段保留、值给占位,和 xlsx 分支的返回形状一致。
-                return Task.FromResult<object>(new { html, sheets = new[] { "CSV" }, sheet = "CSV", totalRows, totalCols, totalPages });
+                return Task.FromResult<object>(new { html, sheets = new[] { "CSV" }, sheet = "CSV", totalRows, rowStart = rowStart_, rowEnd });
             }
 
             // --- xlsx 分支 ---
@@ -84,10 +84,10 @@ namespace Dorroza.NorraTo.Handlers
             // hlSheet is passed unresolved, so it can differ from want. With sheet "Data" and
             // highlight sheet "Sheet1", want is "Data" while hlSheet stays "Sheet1". With no
             // sheets at all, want is the empty string.
-            var (markup, totalR, totalC, totalP) = XlsxHtml.Render(path, want, hlSheet, hlC, hlCEnd, hlR, hlREnd, rowStart, rowLimit, fragment);
+            var (markup, totalR, firstR, lastR) = XlsxHtml.Render(path, want, hlSheet, hlR, hlREnd, hlC, hlCEnd, rowStart, rowLimit, fragment);
 
             // `sheets`/`sheet` 两个字段保留、值随实际工作表给。
-            return Task.FromResult<object>(new { html = markup, sheets = names, sheet = want, totalRows = totalR, totalCols = totalC, totalPages = totalP });
+            return Task.FromResult<object>(new { html = markup, sheets = names, sheet = want, totalRows = totalR, rowStart = firstR, rowEnd = lastR });
         }
 
         // 大小写无关匹配(Excel 表的 "Sheet1" 和公式里写的 "sheet1" 是同一张表),找不到就 null —— 上层按优先级兜底
