@@ -26,7 +26,7 @@ internal class Program
         registry.Register("xlsx.toHtml", XlsxToHtmlHandler.HandleAsync);
         // This method name does not follow the handler's name, so keep the string as is when
         // renaming the handler.
-        // registry.Register("pdf.textLayer", PdfReadHandler.HandleAsync);
+        registry.Register("pdf.textLayer", PdfReadHandler.HandleAsync);
 
         // Every method must be registered before this call, because the server receives the
         // registry here and runs until it returns.
