@@ -10,12 +10,12 @@ internal class Program
         var registry = new MethodRegistry();
 
         // registry.Register("docx.read", DocxReadHandler.HandleAsync);
-        // registry.Register("docx.edit", DocxEditHandler.HandleAsync);
-        // registry.Register("docx.tableEdit", DocxTableEditHandler.HandleAsync);
+        registry.Register("docx.edit", DocxEditHandler.HandleAsync);
+        registry.Register("docx.tableEdit", DocxTableEditHandler.HandleAsync);
         registry.Register("docx.locate", DocxLocateHandler.HandleAsync);
-        // registry.Register("docx.create", DocxCreateHandler.HandleAsync);
+        registry.Register("docx.create", DocxCreateHandler.HandleAsync);
         registry.Register("docx.suggestApply", DocxSuggestHandler.HandleAsync);
-        // registry.Register("docx.toHtml", DocxToHtmlHandler.HandleAsync);
+        registry.Register("docx.toHtml", DocxToHtmlHandler.HandleAsync);
         registry.Register("docx.styleExtract", DocxStyleExtractHandler.HandleAsync);
         registry.Register("docx.templateScan", DocxTemplateScanHandler.HandleAsync);
         registry.Register("docx.templateRender", DocxTemplateRenderHandler.HandleAsync);

@@ -153,7 +153,7 @@ public static partial class EditApply
         if (total <= 1) throw new RpcException(-32602, "只剩一列，删它会清空表格结构；要删整表用 delete /body/tbl[N]");
         // The column is fixed by logical position, so rows with different physical cell counts
         // still lose the same grid column.
-        int startCol = LogicalColOf(tbl.Elements<TableRow>().ElementAt(r0), ci).start;
+        int startCol = LogicalColOf(tbl.Elements<TableRow>().ElementAt(r0), ci).startCol;
         foreach (var tr in tbl.Elements<TableRow>())
         {
             int col = 0;

@@ -197,7 +197,7 @@ public static partial class EditApply
         // the id itself.
         string pid = selector.StartsWith("dp_", StringComparison.Ordinal) ? selector[3..]
             : selector.StartsWith('#') ? selector[1..] : selector;
-        OpenXmlElement target = FindByParaId(body, pid)
+        Paragraph target = FindByParaId(body, pid)
             ?? throw new RpcException(-32000,
                 $"段落 {selector} 没找到（可能被删了，重新读一次）");
         FlatPara fp = RunFlatten.Flatten(target);

@@ -16,4 +16,7 @@ public static partial class EditApply
         string? Shading,
         string? Align,
         string? VAlign);
+
+    /// <summary>One paragraph of a cell: plain text, or runs, with an optional alignment.</summary>
+    private sealed record CellPara(string? Text, JsonElement? Runs, string? Align);
 }

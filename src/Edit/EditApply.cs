@@ -345,12 +345,12 @@ public static partial class EditApply
     private static void InsertCol(Body body, string selector, string position, int count)
     {
         var (tbl, ri, ci) = LocateCellPos(body, selector);
-        var (col, _) = LogicalColOf([.. tbl.Elements<TableRow>()][ri], ci);
+        var (col, _) = LogicalColOf(tbl.Elements<TableRow>().ElementAt(ri), ci);
         // The insertion point is a logical column, counted after flattening gridSpan; with
         // "before" the new cells sit at the anchor's start column, otherwise just past its span.
         // Example: cells spanning 1, 2 and 1 with tc[2] selected give a start of 1 and a span of
         // 2, so "after" targets column 3.
-        var target = position == "before" ? col : col + LogicalColOf([.. tbl.Elements<TableRow>()][ri], ci).span;
+        var target = position == "before" ? col : col + LogicalColOf(tbl.Elements<TableRow>().ElementAt(ri), ci).span;
         var used = ParaIdSet(body);
 
         foreach (var row in tbl.Elements<TableRow>())

@@ -44,7 +44,7 @@ public static partial class TableEditEngine
             // Empty values are dropped before joining. With "A", "B" and "" and the default
             // separator, the result is "A B".
             var joined = string.Join(separator, new[] { leftValue }.Concat(contributors.Select(cell => cell.InnerText)).Where(value => !string.IsNullOrEmpty(value)));
-            SetContent(topLeft, JsonDocument.Parse(JsonSerializer.Serialize(new { lines = new[] { joined } })).RootElement, null, document);
+            SetContent(topLeft, JsonDocument.Parse(JsonSerializer.Serialize(new { content = new[] { joined } })).RootElement, null, document);
         }
         else if (policy is not ("keepTopLeft" or "rejectNonEmpty")) throw Invalid("unsupported merge content policy: " + policy);
         // For example, left 2 and right 4 give a horizontal span of 3.
@@ -103,7 +103,7 @@ public static partial class TableEditEngine
             foreach (var child in item.Content) item.Target.Append(child);
             // A cell must hold at least one paragraph or table, so an empty paragraph is added
             // when the copied content had none.
-            if (!item.Target.ChildElements.Any(child => child is Paragraph or Table)) item.Target.Append(new Paragraph());
+            if (!item.Target.ChildElements.Any(child => child is Paragraph || child is Table)) item.Target.Append(new Paragraph());
         }
     }
 

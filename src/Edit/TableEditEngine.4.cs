@@ -111,7 +111,7 @@ public static partial class TableEditEngine
             {
                 // The non-breaking space gives the empty ordered paragraph a run. Paragraphs that
                 // already have text are skipped, so calling this again adds nothing.
-                paragraph.Append(Run("\u00A0", RunFormatting.ReplacementRunProperties(paragraph)));
+                paragraph.Append(Run("\u00A0", RunFormatting.ReplacementRunProperties(paragraph), null));
             }
         }
     }

@@ -164,7 +164,7 @@ public static partial class TableEditEngine
     /// </summary>
     private static JsonElement RunValue(JsonElement input, string name) { if (input.TryGetProperty(name, out var direct)) return direct; return input.TryGetProperty("properties", out var properties) && properties.ValueKind == JsonValueKind.Object && properties.TryGetProperty(name, out var nested) ? nested : default; }
 
-    private static string PointsToHalfPoints(string value)
+    internal static string PointsToHalfPoints(string value)
     {
         var trimmed = value.EndsWith("pt", StringComparison.OrdinalIgnoreCase) ? value[..^2] : value;
         // Parsing uses the current culture, so the decimal separator depends on where the code
@@ -208,7 +208,7 @@ public static partial class TableEditEngine
     }
 
     private static string Text(JsonElement value) => value.ValueKind == JsonValueKind.String ? value.GetString() ?? "" : throw Invalid("property value must be a string");
-    private static string Twips(string value)
+    internal static string Twips(string value)
     {
         var trimmed = value.EndsWith("pt", StringComparison.OrdinalIgnoreCase) ? value[..^2] : value;
         if (!double.TryParse(trimmed, out var points)) throw Invalid("invalid point value '" + value + "'");
@@ -231,7 +231,7 @@ public static partial class TableEditEngine
     /// </summary>
     private static TableRowAlignmentValues TableAlignment(string value) => value switch { "center" => TableRowAlignmentValues.Center, "right" => TableRowAlignmentValues.Right, _ => TableRowAlignmentValues.Left };
 
-    private static JustificationValues ParagraphAlignment(string value) => value switch { "center" => JustificationValues.Center, "right" => JustificationValues.Right, "both" => JustificationValues.Both, _ => JustificationValues.Left };
+    internal static JustificationValues ParagraphAlignment(string value) => value switch { "center" => JustificationValues.Center, "right" => JustificationValues.Right, "both" => JustificationValues.Both, _ => JustificationValues.Left };
 
     /// <summary>
     /// Unknown names fall back to center.

@@ -154,7 +154,7 @@ public static class TocMaterialize
                   ? heading : (int?)null);
     }
 
-    private static Paragraph InstructionParagraph(string instruction)
+    internal static Paragraph InstructionParagraph(string instruction)
     {
         var paragraph = new Paragraph();
         paragraph.AppendChild(new Run(new FieldChar { FieldCharType = FieldCharValues.Begin }));
@@ -286,7 +286,7 @@ public static class TocMaterialize
     }
 
     /// <summary>文档的样式表里是否定义了给定 id 的段落样式。</summary>
-    private static bool HasParagraphStyle(WordprocessingDocument doc, string styleId)
+    internal static bool HasParagraphStyle(WordprocessingDocument doc, string styleId)
         => doc.MainDocumentPart?.StyleDefinitionsPart?.Styles is { } styles
            && styles.Elements<Style>().Any(
                style => style.Type?.Value == StyleValues.Paragraph && string.Equals(style.StyleId?.Value, styleId, StringComparison.Ordinal));

@@ -54,7 +54,7 @@ public static class DocxEditHandler
         using StyleCloneHolder? loaded = OpenStyleClone(p, wd2.Doc, ops);
         (int applied, int totalRep, object[] changes) = ApplyAll(wd2.Doc, ops, loaded);
         // 保证产物带 docId。
-        string docIdOut = DocId.Ensure(wd2.Doc).DocId;
+        string docIdOut = DocId.Ensure(wd2.Doc).Id;
         wd2.Commit();
 
         return Task.FromResult<object?>(new { applied, replacements = totalRep, changes, docId = docIdOut });

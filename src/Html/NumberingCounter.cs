@@ -25,8 +25,8 @@ public sealed class NumberingCounter
     }
 
     /// <summary>Returns numbering metadata for a paragraph if it has numbering, otherwise null.
-    /// Tuple: (isBullet, levelIndex, numId). Does NOT advance counters.</summary>
-    public (bool isBullet, int level, int numId)? Info(Paragraph para)
+    /// Tuple: (ordered, levelIndex, numId). Does NOT advance counters.</summary>
+    public (bool ordered, int level, int numId)? Info(Paragraph para)
     {
         if (_numbering == null) return null;
         var numProps = _resolver.EffectiveNumberingProperties(para);
@@ -42,8 +42,8 @@ public sealed class NumberingCounter
         var fmt = level.NumberingFormat?.Val?.Value;
         // Format None is grouped with Bullet here, matching how Format renders both through
         // VisibleBullet.
-        var isBullet = fmt != NumberFormatValues.Bullet && fmt != NumberFormatValues.None;
-        return (isBullet, ilvl, id);
+        var ordered = fmt != NumberFormatValues.Bullet && fmt != NumberFormatValues.None;
+        return (ordered, ilvl, id);
     }
 
     /// <summary>Advance counter and return the rendered marker text, or null if paragraph has no numbering.</summary>

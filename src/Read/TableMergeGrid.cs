@@ -42,11 +42,14 @@ internal static class TableMergeGrid
         internal bool MergedUp { get; }
     }
 
-    internal static List<List<Cell>> Build(W.Table table)
+    internal static List<List<Cell>> Build(W.Table table) => Build(table, out _, out _);
+
+    /// <summary>Also hands out the owner matrix (row, grid column → owning cell, null for a hole) and its width.</summary>
+    internal static List<List<Cell>> Build(W.Table table, out Cell[][] owners, out int cols)
     {
         List<W.TableRow> rows = [.. table.Elements<W.TableRow>()];
-        int cols = ColCount(table, rows);
-        var owners = new Cell[rows.Count][];
+        cols = ColCount(table, rows);
+        owners = new Cell[rows.Count][];
         for (int i = 0; i < rows.Count; i++)
             owners[i] = new Cell[cols];
 

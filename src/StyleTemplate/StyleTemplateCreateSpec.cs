@@ -18,7 +18,7 @@ public sealed record StyleTemplateCreateSpec(
     IReadOnlyDictionary<string, string> Tables,
     IReadOnlyDictionary<string, StyleTemplateBlockSpec> Blocks)
 {
-    private const string StylePropertyName = "dorroza_style_tpl_id";
+    internal const string StylePropertyName = "dorroza_style_tpl_id";
     private const string UserDefinedFmtId = "{D5CDD505-2E9C-101B-9397-08002B2CF9AE}";
 
     private static readonly string[] RequiredSlots =
@@ -160,8 +160,8 @@ public sealed record StyleTemplateCreateSpec(
             // EditApply.BuildBlocks takes an array element. Building items one at a time lets
             // heading outlines be applied to exactly that item's paragraphs.
             using var single = JsonDocument.Parse(new JsonArray(mapped).ToJsonString());
-            var built = EditApply.BuildBlocks(doc, single.RootElement, null, section, styleTemplate: null,
-                cloneContext: new StyleCloneContext(this, doc));
+            var built = EditApply.BuildBlocks(doc, single.RootElement, null, section,
+                styleClone: new StyleCloneContext(this, doc));
             if (headingSlot is not null)
                 foreach (var paragraph in built.OfType<Paragraph>())
                     ApplyHeadingOutline(paragraph, headingSlot);
