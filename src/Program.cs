@@ -9,7 +9,7 @@ internal class Program
         // clients have to send.
         var registry = new MethodRegistry();
 
-        // registry.Register("docx.read", DocxReadHandler.HandleAsync);
+        registry.Register("docx.read", DocxReadHandler.HandleAsync);
         registry.Register("docx.edit", DocxEditHandler.HandleAsync);
         registry.Register("docx.tableEdit", DocxTableEditHandler.HandleAsync);
         registry.Register("docx.locate", DocxLocateHandler.HandleAsync);
