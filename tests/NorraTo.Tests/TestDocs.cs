@@ -62,4 +62,55 @@ public static class TestDocs
         using var doc = Open(path);
         return doc.MainDocumentPart!.Document!.Body!.Elements<Paragraph>().Select(p => p.InnerText).ToList();
     }
+
+    /// <summary>
+    /// The smallest style template pair that docx.create accepts: a .docx holding one sample paragraph
+    /// per slot (title, subtitle, six headings, body, a bullet and a numbered list item) and one
+    /// table, and its styles.json (version 2) pointing each slot at its sample by paraId.
+    /// </summary>
+    public static (string Docx, string StylesJson) StyleTemplate(string dir)
+    {
+        var list = (string id, string text, int numId) =>
+        {
+            Paragraph p = Styled(id, "ListParagraph", text);
+            p.ParagraphProperties!.AppendChild(new NumberingProperties(new NumberingLevelReference { Val = 0 }, new NumberingId { Val = numId }));
+            return p;
+        };
+        string[] headings = ["Heading1", "Heading2", "Heading3", "Heading4", "Heading5", "Heading6"];
+        var blocks = new List<OpenXmlElement> { Styled("00000001", "Title", "Title sample"), Styled("00000002", "Subtitle", "Subtitle sample") };
+        blocks.AddRange(headings.Select((h, i) => (OpenXmlElement)Styled($"0000000{i + 3}", h, h + " sample")));
+        blocks.Add(Styled("00000009", "BodyText", "Body sample"));
+        blocks.Add(list("0000000A", "Bullet sample", 1));
+        blocks.Add(list("0000000B", "Number sample", 2));
+        blocks.Add(Table("C", [["Head A", "Head B"], ["Cell A", "Cell B"]]));
+        string path = Docx(Path.Combine(dir, "template.docx"), blocks.ToArray());
+        using (var doc = WordprocessingDocument.Open(path, true))
+        {
+            var styles = doc.MainDocumentPart!.AddNewPart<StyleDefinitionsPart>();
+            styles.Styles = new Styles(headings.Select((h, i) => new Style(new StyleName { Val = "heading " + (i + 1) },
+                new StyleParagraphProperties(new OutlineLevel { Val = i })) { Type = StyleValues.Paragraph, StyleId = h }));
+            doc.MainDocumentPart.AddNewPart<NumberingDefinitionsPart>().Numbering = new Numbering(
+                new AbstractNum(new Level(new NumberingFormat { Val = NumberFormatValues.Bullet }, new LevelText { Val = "•" }) { LevelIndex = 0 }) { AbstractNumberId = 0 },
+                new AbstractNum(new Level(new StartNumberingValue { Val = 1 }, new NumberingFormat { Val = NumberFormatValues.Decimal }, new LevelText { Val = "%1." }) { LevelIndex = 0 }) { AbstractNumberId = 1 },
+                new NumberingInstance(new AbstractNumId { Val = 0 }) { NumberID = 1 },
+                new NumberingInstance(new AbstractNumId { Val = 1 }) { NumberID = 2 });
+        }
+        var slots = new Dictionary<string, object>
+        {
+            ["documentTitle"] = new { selector = "dp_00000001" }, ["documentSubtitle"] = new { selector = "dp_00000002" },
+            ["unorderedList"] = new { selector = "[dp_0000000A]~[dp_0000000A]" },
+            ["orderedList"] = new { selector = "[dp_0000000B]~[dp_0000000B]" },
+            ["multilevelOrderedList"] = new { selector = "[dp_0000000B]~[dp_0000000B]" },
+        };
+        for (int i = 0; i < 6; i++) slots["heading" + (i + 1)] = new { selector = $"dp_0000000{i + 3}" };
+        string json = Path.Combine(dir, "styles.json");
+        File.WriteAllText(json, System.Text.Json.JsonSerializer.Serialize(new
+        {
+            version = 2, slots,
+            paragraphs = new[] { new { id = "body", selector = "dp_00000009" } },
+            tables = new[] { new { id = "default", selector = "dp_C0000000" } },
+            blocks = Array.Empty<object>(),
+        }));
+        return (path, json);
+    }
 }
