@@ -18,7 +18,7 @@ public static partial class TableEditEngine
         var widths = Property(grid, "columns").EnumerateArray().Select(column => OptionalString(column, "width")).ToList();
         // The grid always has columnCount columns even when fewer widths are listed; columns
         // without a width get no Width attribute at all.
-        for (var grid_index = 0; grid_index < columnCount; grid_index++) tableGrid.Append(new GridColumn { Width = widths.ElementAtOrDefault(grid_index) is { } value ? Twips(value) : null! });
+        for (var grid_index = 0; grid_index < columnCount; grid_index++) tableGrid.Append(new GridColumn { Width = widths.ElementAtOrDefault(grid_index) is { } value ? (StringValue)Twips(value) : null! });
         table.Append(tableGrid);
         var rows = Property(model, "rows").EnumerateArray().ToList();
         // Each cell is cloned so its JSON stays usable after the enumeration that produced it.
