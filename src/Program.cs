@@ -19,7 +19,7 @@ internal class Program
         registry.Register("docx.styleExtract", DocxStyleExtractHandler.HandleAsync);
         registry.Register("docx.templateScan", DocxTemplateScanHandler.HandleAsync);
         registry.Register("docx.templateRender", DocxTemplateRenderHandler.HandleAsync);
-        // registry.Register("docx.overlayRender", DocxOverlayRenderHandler.HandleAsync);
+        registry.Register("docx.overlayRender", DocxOverlayRenderHandler.HandleAsync);
         registry.Register("xlsx.read", XlsxReadHandler.HandleAsync);
         registry.Register("xlsx.edit", XlsxEditHandler.HandleAsync);
         registry.Register("xlsx.create", XlsxCreateHandler.HandleAsync);
