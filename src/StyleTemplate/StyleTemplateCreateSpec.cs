@@ -419,7 +419,7 @@ public sealed record StyleTemplateCreateSpec(
             $"这份样式的{kind}样例没有 level:{level} 这一层。\n正确形态：{shape}\n下一步：请用户到样式模板详情页把「{kind}」绑到含该层的样例，或不要写 level:{level}。");
     }
 
-    private static void RejectManualNumberOnOrderedList(bool ordered, bool multilevel, string text)
+    internal static void RejectManualNumberOnOrderedList(bool ordered, bool multilevel, string text)
     {
         // Unordered lists are never checked for leading numbers. On ordered lists such a prefix
         // would sit next to the automatic number.
@@ -434,7 +434,7 @@ public sealed record StyleTemplateCreateSpec(
         }
     }
 
-    private static string ListItemText(JsonElement item) =>
+    internal static string ListItemText(JsonElement item) =>
         item.ValueKind == JsonValueKind.Object && item.TryGetProperty("text", out var text)
             ? text.GetString() ?? ""
             : item.GetString() ?? "";
@@ -443,7 +443,7 @@ public sealed record StyleTemplateCreateSpec(
     /// Word list levels run from 0 to 8, so 12 becomes 8 and -1 becomes 0. A missing or non-integer
     /// level reads as 0.
     /// </summary>
-    private static int ListLevel(JsonElement item) =>
+    internal static int ListLevel(JsonElement item) =>
         item.ValueKind == JsonValueKind.Object && item.TryGetProperty("level", out var level) &&
         level.TryGetInt32(out var value)
             ? Math.Clamp(value, 0, 8)
