@@ -57,7 +57,7 @@ public sealed class XlsxStyle
             var baseFont = _fonts[0];
             if (font.Bold != null && font.Bold.Val?.Value != false) fmt["bold"] = true;
             if (font.Italic != null && font.Italic.Val?.Value != false) fmt["italic"] = true;
-            if (font.Underline != null) fmt["underline"] = true;
+            if (font.Underline != null && font.Underline.Val?.Value != UnderlineValues.None) fmt["underline"] = true;
             if (font.FontSize?.Val?.Value is { } size && size != baseFont.FontSize?.Val?.Value) fmt["size"] = size + "pt";
             if (font.FontName?.Val?.Value is { } face && face != baseFont.FontName?.Val?.Value) fmt["font"] = face;
             if (Rgb(font.Color?.Rgb?.Value) is { } color) fmt["color"] = color;

@@ -96,5 +96,10 @@ public class DocxReadTests
         Assert.Equal(docId, read.GetProperty("dorrozaDocId").GetString());
         Assert.False(read.GetProperty("backfillPending").GetBoolean());
         Assert.Equal("cited", read.GetProperty("nodes")[4].GetProperty("text").GetString());
+
+        // With the document id in place, one paragraph without a paraId is still pending.
+        using (var doc = WordprocessingDocument.Open(path, true))
+            doc.MainDocumentPart!.Document!.Body!.Elements<Paragraph>().Last().ParagraphId = null;
+        Assert.True(service.Result("docx.read", new { path }).GetProperty("backfillPending").GetBoolean());
     }
 }
