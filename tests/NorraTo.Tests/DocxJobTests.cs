@@ -48,6 +48,28 @@ public class DocxJobTests
     }
 
     [Fact]
+    public void SuggestDiffMarksOnlyChangedSpansAndFallsBackWhenItDoesNotLineUp()
+    {
+        string path = Docx(Path.Combine(Service.TempDir(), "d.docx"), P("1000000A", "old ", "text"), P("1000000B", "keep me"));
+        using (var service = new Service())
+        {
+            service.Result("docx.suggestApply", new { path, paraId = "1000000A", kind = "edit", body = "old words",
+                diff = new object[] { new { type = "equal", value = "old " }, new { type = "delete", value = "text" }, new { type = "insert", value = "words" } } });
+            // The diff does not add up to the paragraph's text, so the whole paragraph is replaced.
+            service.Result("docx.suggestApply", new { path, paraId = "1000000B", kind = "edit", body = "kept",
+                diff = new object[] { new { type = "equal", value = "nope" } } });
+        }
+        using var doc = Open(path);
+        var paras = doc.MainDocumentPart!.Document!.Body!.Elements<Paragraph>().ToList();
+        Assert.Equal("old ", string.Concat(paras[0].Elements<Run>().Select(r => r.InnerText)));
+        Assert.Equal("text", string.Concat(paras[0].Descendants<DeletedText>().Select(t => t.Text)));
+        Assert.Equal("words", string.Concat(paras[0].Elements<InsertedRun>().Select(r => r.InnerText)));
+        Assert.Equal("keep me", string.Concat(paras[1].Descendants<DeletedText>().Select(t => t.Text)));
+        Assert.Equal("kept", string.Concat(paras[1].Elements<InsertedRun>().Select(r => r.InnerText)));
+        Assert.Empty(paras[1].Elements<Run>());
+    }
+
+    [Fact]
     public void StyleExtractReadsFileStylesAndBuiltins()
     {
         string dir = Service.TempDir();
