@@ -17,8 +17,7 @@ public static class OverlayClone
 
     public static Copy Clone(WordprocessingDocument doc, IReadOnlyList<OpenXmlElement> prototype, IReadOnlyDictionary<string, string> remap)
     {
-        var used = DocRoots.AllRoots(doc.MainDocumentPart!).SelectMany(root => root.Descendants<Paragraph>())
-            .Select(p => p.ParagraphId?.Value).OfType<string>().ToHashSet(StringComparer.OrdinalIgnoreCase);
+        var used = ParaIds.AllParagraphs(doc).Select(p => p.ParagraphId?.Value).OfType<string>().ToHashSet(StringComparer.OrdinalIgnoreCase);
         var docPropertyIds = CloneSafety.DocPropertyIds(doc);
         var copyRemap = new Dictionary<string, string>(remap, StringComparer.OrdinalIgnoreCase);
         var elements = new List<OpenXmlElement>(prototype.Count);

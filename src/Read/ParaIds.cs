@@ -7,7 +7,7 @@ namespace Dorroza.NorraTo.Read;
 public static class ParaIds
 {
     /// <summary>EVERY paragraph in the body AND inside header/footer parts.</summary>
-    static List<Paragraph> AllParagraphs(WordprocessingDocument doc)
+    internal static List<Paragraph> AllParagraphs(WordprocessingDocument doc)
     {
         var mdp = doc.MainDocumentPart;
         if (mdp is null) return new();
