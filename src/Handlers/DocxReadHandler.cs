@@ -119,11 +119,12 @@ public static class DocxReadHandler
             var parts = part.Groups[1].Value == "header" ? NodeBuilders.Headers(doc, resolver) : NodeBuilders.Footers(doc, resolver);
             return parts.ElementAtOrDefault(int.Parse(part.Groups[2].Value) - 1) is { } one ? [one] : null;
         }
-        var all = Flatten(blocks)
-            .Concat(NodeBuilders.Sections(doc))
-            .Concat(NodeBuilders.Headers(doc, resolver).Concat(NodeBuilders.Footers(doc, resolver)).SelectMany(h => Flatten([h])))
-            .Concat(NodeBuilders.Notes(resolver, false)).Concat(NodeBuilders.Notes(resolver, true));
-        return all.FirstOrDefault(n => string.Equals(n.Path, raw, StringComparison.OrdinalIgnoreCase)) is { } node ? [node] : null;
+        // The body is searched first; the other parts are built only when the path is not in it.
+        DocNode? Find(IEnumerable<DocNode> nodes) => nodes.FirstOrDefault(n => string.Equals(n.Path, raw, StringComparison.OrdinalIgnoreCase));
+        DocNode? node = Find(Flatten(blocks)) ?? Find(NodeBuilders.Sections(doc))
+            ?? Find(Flatten(NodeBuilders.Headers(doc, resolver).Concat(NodeBuilders.Footers(doc, resolver))))
+            ?? Find(NodeBuilders.Notes(resolver, false).Concat(NodeBuilders.Notes(resolver, true)));
+        return node is null ? null : [node];
     }
 
     private static IEnumerable<DocNode> Flatten(IEnumerable<DocNode> nodes)
