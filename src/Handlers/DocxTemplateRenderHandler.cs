@@ -45,6 +45,8 @@ public static class DocxTemplateRenderHandler {
             // count as new.
             var preSigs = DocxValidate.Signatures(doc);      // 模板本来就有的问题不算
             warnings = TemplateRender.Render(doc, data);
+            // Loop copies keep the prototype's paragraph ids until they are made unique here.
+            Read.ParaIds.EnsureUnique(doc);
 
             // 有新错就拒绝写盘。
             var errs = DocxValidate.NewErrors(preSigs, doc);

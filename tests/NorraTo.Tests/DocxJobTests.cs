@@ -134,4 +134,23 @@ public class DocxJobTests
         Assert.False(File.Exists(missing));
         Assert.Equal(-32602, service.ErrorCode("docx.templateRender", new { templatePath = template, @out = missing }));
     }
+
+    [Fact]
+    public void TemplateRenderGivesEachLoopCopyItsOwnParagraphId()
+    {
+        string dir = Service.TempDir();
+        string template = Docx(Path.Combine(dir, "t.docx"),
+            P("1000000E", "{{#each items}}"), P("1000000F", "- {{title}}"), P("10000011", "  {{note}}"), P("10000010", "{{/each}}"),
+            Table("2", [["{{#each items}}"], ["{{title}}"], ["{{/each}}"]]));
+        string output = Path.Combine(dir, "o.docx");
+        using var service = new Service();
+        service.Result("docx.templateRender", new { templatePath = template, @out = output,
+            data = new { items = new[] { new { title = "a", note = "n1" }, new { title = "b", note = "n2" }, new { title = "c", note = "n3" } } } });
+        using var doc = Open(output);
+        var paras = doc.MainDocumentPart!.Document!.Body!.Descendants<Paragraph>().ToList();
+        Assert.Equal(9, paras.Count);
+        Assert.Equal(paras.Count, paras.Select(p => p.ParagraphId!.Value).Distinct().Count());
+        foreach (var p in paras)
+            Assert.Equal(p.InnerText, service.Result("docx.read", new { path = output, selector = "dp_" + p.ParagraphId!.Value }).GetProperty("nodes")[0].GetProperty("text").GetString());
+    }
 }
