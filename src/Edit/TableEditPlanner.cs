@@ -27,14 +27,8 @@ public static class TableEditPlanner
             index++;
             var before = state.Size;
             var action = String(operation, "action");
-            try
-            {
-                Apply(state, action, operation);
-            }
-            catch (RpcException exception)
-            {
-                throw new RpcException(exception.Code, $"operation {index} ({action}): {exception.Message}", exception.ErrorData);
-            }
+            // The caller runs one operation at a time and names its number and action itself.
+            Apply(state, action, operation);
 
             trace.Add(new PlannedOperation(index, action, before, state.Size));
         }

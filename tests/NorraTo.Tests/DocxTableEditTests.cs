@@ -135,4 +135,19 @@ public class DocxTableEditTests
         Assert.Throws<ArgumentOutOfRangeException>(() => grid.At(4, 1));
         Assert.Throws<ArgumentOutOfRangeException>(() => grid.At(1, 0));
     }
+
+    [Fact]
+    public void ErrorNamesTheFailingOperationOnce()
+    {
+        string path = TwoTables(Service.TempDir());
+        using var service = new Service();
+        string Message(object operations) => service.Call("docx.tableEdit", new { path, table = "/body/tbl[1]", operations })
+            .GetProperty("error").GetProperty("message").GetString()!;
+        string cells = Message(new object[] {
+            new { action = "setCells", cells = new object[] { new { cell = new { row = 2, column = 1 }, content = new[] { "A" } } } },
+            new { action = "setCells", cells = new object[] { new { cell = new { row = 2, column = 7 }, content = new[] { "B" } } } } });
+        Assert.StartsWith("operation 2 (setCells): ", cells);
+        Assert.DoesNotContain("operation 1", cells);
+        Assert.StartsWith("operation 1 (moveTable): ", Message(new object[] { new { action = "moveTable" } }));
+    }
 }
