@@ -14,6 +14,7 @@ public static class XlsxRef
 
     public static string Shift(string formula, string formulaSheet, string editedSheet, string axis, int at, int delta)
     {
+        string? startSheet = null; int startEnd = -1;
         return RefRe.Replace(formula, m =>
         {
             int idx = m.Index;
@@ -23,9 +24,11 @@ public static class XlsxRef
             int after = m.Index + m.Length;
             if (after < formula.Length && formula[after] == '(') return m.Value;
             string sheetPart = m.Groups["sheet"].Value;
-            // An unqualified reference belongs to the sheet that holds the formula; quotes are
-            // stripped before comparing.
-            string sheetName = sheetPart.Length > 0 ? sheetPart[..^1].Trim('\'') : formulaSheet;
+            // An unqualified reference belongs to the sheet that holds the formula, except the end
+            // of a range, which is on the sheet its start names; quotes are stripped before comparing.
+            string sheetName = sheetPart.Length > 0 ? sheetPart[..^1].Trim('\'')
+                : startSheet is not null && idx == startEnd + 1 && formula[startEnd] == ':' ? startSheet : formulaSheet;
+            startSheet = sheetName; startEnd = after;
             if (!string.Equals(sheetName, editedSheet, StringComparison.OrdinalIgnoreCase))
                 return m.Value;                                       // 跨表引用不动
             string colAbs = m.Groups["col"].Value;

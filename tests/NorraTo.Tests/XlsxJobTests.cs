@@ -109,4 +109,18 @@ public class XlsxJobTests
         Assert.Equal(-32602, service.ErrorCode("xlsx.edit", new { path, ops = new object[] { new { op = "insertRow", sheet = "S", at = 0 } } }));
         Assert.Equal(-32000, service.ErrorCode("xlsx.edit", new { path, ops = new object[] { new { op = "deleteSheet", sheet = "Nope" } } }));
     }
+
+    [Fact]
+    public void RangeEndIsOnTheSheetItsStartNames()
+    {
+        string path = Create(Service.TempDir(), new object[] {
+            new { name = "Sales", rows = new object[] { new object?[] { "x", 1, null, "=SUM(Notes!A1:B1)" }, new object[] { "y", 2 }, new object[] { "z", 3 } } },
+            new { name = "Notes", rows = new object[] { new object?[] { 4, 5, "=SUM(Sales!B2:B3)" } } } });
+        using var service = new Service();
+        service.Result("xlsx.edit", new { path, ops = new object[] { new { op = "insertRow", sheet = "Sales", at = 1, count = 1 } } });
+        using var doc = SpreadsheetDocument.Open(path, false);
+        var formulas = doc.WorkbookPart!.WorksheetParts.SelectMany(w => w.Worksheet.Descendants<CellFormula>()).Select(f => f.Text).ToList();
+        Assert.Contains("SUM(Notes!A1:B1)", formulas);
+        Assert.Contains("SUM(Sales!B3:B4)", formulas);
+    }
 }
