@@ -138,6 +138,9 @@ public static class HtmlRenderer
         // trailing one is not added twice.
         if (para.ParagraphProperties?.PageBreakBefore is { } pbb && pbb.Val?.Value is not false)
             return false;
+        // A paragraph without text whose break starts a new page has that one break placed before
+        // it already.
+        if (string.IsNullOrEmpty(para.InnerText) && ParagraphStartsNewPage(para)) return false;
         var runs = para.Elements<Run>().ToList();
         for (var i = runs.Count - 1; i >= 0; i--)
         {

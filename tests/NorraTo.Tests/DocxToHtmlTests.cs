@@ -61,4 +61,15 @@ public class DocxToHtmlTests
         Assert.DoesNotContain("data-numbering=\"auto\"", html);
         Assert.DoesNotContain("data-list-kind=\"ordered\"", html);
     }
+
+    [Fact]
+    public void BreakOnlyParagraphGivesOnePageBreak()
+    {
+        var breakOnly = new Paragraph(new Run(new Break { Type = BreakValues.Page })) { ParagraphId = "1000000B" };
+        string path = Docx(Path.Combine(Service.TempDir(), "p.docx"), P("1000000A", "before"), breakOnly, P("1000000C", "after"));
+        using var service = new Service();
+        string html = service.Result("docx.toHtml", new { path, embedCjkFonts = false }).GetProperty("html").GetString()!;
+        int before = html.IndexOf(">before<", StringComparison.Ordinal), after = html.IndexOf(">after<", StringComparison.Ordinal);
+        Assert.Single(System.Text.RegularExpressions.Regex.Matches(html[before..after], "class=\"pb\""));
+    }
 }
