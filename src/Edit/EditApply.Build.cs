@@ -15,8 +15,11 @@ public static partial class EditApply
     // 表格靠 like 或样式模板，新段落靠 like、style、继承或样式模板正文槽位。
     public static List<OX.OpenXmlElement> BuildBlocks(WordprocessingDocument doc, JsonElement content,
         ParagraphProperties? inherit = null, SectionProperties? baseSection = null, RunProperties? inheritRun = null, StyleCloneContext? styleClone = null,
-        string? defaultLike = null)
+        string? defaultLike = null, HashSet<uint>? drawingIds = null)
     {
+        // Drawing ids in use; a caller that builds items one call at a time passes one set, so
+        // pictures built earlier in the batch count as well.
+        drawingIds ??= CloneSafety.DocPropertyIds(doc);
         // Collects every paragraph id already in the body, case-insensitively, so each new
         // paragraph gets an id that clashes with none of them or with ids handed out earlier in
         // this batch.
@@ -38,7 +41,7 @@ public static partial class EditApply
                 list.Add(new Paragraph(new Run(new Break { Type = BreakValues.Page })) { ParagraphId = ParaIds.New(used) });
             else if (block.TryGetProperty("list", out var lst) && lst.ValueKind == JsonValueKind.Object) list.AddRange(BuildList(doc, lst, used, styleClone));
             else if (block.TryGetProperty("toc", out _)) list.Add(BuildToc(used));
-            else if (block.TryGetProperty("image", out var img) && img.ValueKind == JsonValueKind.Object) list.Add(BuildImage(doc, img, used));
+            else if (block.TryGetProperty("image", out var img) && img.ValueKind == JsonValueKind.Object) list.Add(BuildImage(doc, img, used, drawingIds));
             else if (block.TryGetProperty("sectionBreak", out var sb) && sb.ValueKind == JsonValueKind.Object) list.Add(BuildSectionBreak(doc, sb, used, baseSection));
             else list.Add(BuildParagraph(doc, block, used, inherit, inheritRun, styleClone, defaultLike));
         }
@@ -182,7 +185,7 @@ public static partial class EditApply
         }
         else if (block.TryGetProperty("text", out var text) && text.ValueKind == JsonValueKind.String)
             if (like_rprs is not null) ReplaceParagraphText(para, text.GetString() ?? "");
-            else para.AppendChild(TextRun(text.GetString() ?? "", hasStyle ? null : inheritRun));
+            else para.AppendChild(TextRun(text.GetString() ?? "", hasStyle ? null : (RunProperties?)inheritRun?.CloneNode(true)));
         return para;
     }
 

@@ -135,19 +135,23 @@ public static class DocxCreateHandler
     {
         var mainPart = doc.MainDocumentPart!;
         var blockList = blocks.ToList();
+        // Note references are removed only where the notes part they point into is one of the
+        // template's parts deleted below; notes that the content built in a new part stay.
+        var stripFootnotes = mainPart.FootnotesPart is { } footnotes && templatePartIds.Contains(mainPart.GetIdOfPart(footnotes));
+        var stripEndnotes = mainPart.EndnotesPart is { } endnotes && templatePartIds.Contains(mainPart.GetIdOfPart(endnotes));
         foreach (var block in blockList)
         {
-            // Comment and note markers are removed because the template's comment and note parts
-            // are deleted along with its other non-styling parts.
+            // Comment markers are removed because the template's comment part is deleted along
+            // with its other non-styling parts.
             block.Descendants<CommentRangeStart>().ToList()
                 .ForEach(x => x.Remove());
             block.Descendants<CommentRangeEnd>().ToList()
                 .ForEach(x => x.Remove());
             block.Descendants<CommentReference>().ToList()
                 .ForEach(x => x.Remove());
-            block.Descendants<FootnoteReference>().ToList()
+            if (stripFootnotes) block.Descendants<FootnoteReference>().ToList()
                 .ForEach(x => x.Remove());
-            block.Descendants<EndnoteReference>().ToList()
+            if (stripEndnotes) block.Descendants<EndnoteReference>().ToList()
                 .ForEach(x => x.Remove());
         }
 

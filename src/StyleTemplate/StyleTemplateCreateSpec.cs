@@ -135,6 +135,7 @@ public sealed record StyleTemplateCreateSpec(
         SectionProperties? section)
     {
         var output = new List<OpenXmlElement>();
+        var drawingIds = CloneSafety.DocPropertyIds(doc);
         var requestBlocks = content.EnumerateArray().ToList();
         for (var index = 0; index < requestBlocks.Count; index++)
         {
@@ -161,7 +162,7 @@ public sealed record StyleTemplateCreateSpec(
             // heading outlines be applied to exactly that item's paragraphs.
             using var single = JsonDocument.Parse(new JsonArray(mapped).ToJsonString());
             var built = EditApply.BuildBlocks(doc, single.RootElement, null, section,
-                styleClone: new StyleCloneContext(this, doc));
+                styleClone: new StyleCloneContext(this, doc), drawingIds: drawingIds);
             if (headingSlot is not null)
                 foreach (var paragraph in built.OfType<Paragraph>())
                     ApplyHeadingOutline(paragraph, headingSlot);

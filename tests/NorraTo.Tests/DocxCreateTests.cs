@@ -72,4 +72,27 @@ public class DocxCreateTests
         Assert.Equal(-32602, service.ErrorCode("docx.create", new { @out = output, common.styleId, common.styleTemplatePath, common.styleTemplateStylesPath, content = new object[] { new { style = "Shouting", text = "x" } } }));
         Assert.False(File.Exists(output));
     }
+
+    [Fact]
+    public void CreateKeepsRunFootnotesAndGivesTwoImagesTwoDrawingIds()
+    {
+        string dir = Service.TempDir();
+        var (template, styles) = TestDocs.StyleTemplate(dir);
+        string png = Path.Combine(dir, "logo.png");
+        File.WriteAllBytes(png, Convert.FromBase64String(DocxEditTests.Png1x1));
+        string output = Path.Combine(dir, "n.docx");
+        using var service = new Service();
+        service.Result("docx.create", new { @out = output, styleId = "t", styleTemplatePath = template, styleTemplateStylesPath = styles,
+            content = new object[] { new { runs = new[] { new { text = "see", footnote = "Source: survey" } } },
+                new { image = new { path = png } }, new { image = new { path = png } } } });
+        using (var doc = Open(output))
+        {
+            var main = doc.MainDocumentPart!;
+            var reference = Assert.Single(main.Document!.Body!.Descendants<FootnoteReference>());
+            Assert.Contains("Source: survey", main.FootnotesPart!.Footnotes!.Elements<Footnote>().Single(f => f.Id!.Value == reference.Id!.Value).InnerText);
+            var ids = main.Document.Descendants<DocumentFormat.OpenXml.Drawing.Wordprocessing.DocProperties>().Select(d => d.Id!.Value).ToList();
+            Assert.Equal(2, ids.Distinct().Count());
+        }
+        Assert.Contains("Source: survey", service.Result("docx.read", new { path = output, selector = "/footnotes" }).ToString());
+    }
 }

@@ -138,4 +138,34 @@ public class DocxEditTests
         Edit.DocSanitize.Normalize(doc);
         Assert.Equal(once, main.Document.OuterXml + numbering.Numbering.OuterXml);
     }
+
+    [Fact]
+    public void ReplaceParaGivesEveryNewParagraphItsOwnCopyOfTheRunFormatting()
+    {
+        Paragraph bold = P("1000000B", "bold text");
+        bold.GetFirstChild<Run>()!.PrependChild(new RunProperties(new Bold()));
+        string path = Docx(Path.Combine(Service.TempDir(), "b.docx"), P("1000000A", "keep"), bold);
+        using var service = new Service();
+        service.Result("docx.edit", new { path, ops = new object[] {
+            new { op = "replacePara", selector = "dp_1000000B", content = new object[] { new { text = "A" }, new { text = "B" } } } } });
+        using var doc = Open(path);
+        var paras = doc.MainDocumentPart!.Document!.Body!.Elements<Paragraph>().ToList();
+        Assert.Equal(["keep", "A", "B"], paras.Select(p => p.InnerText));
+        Assert.All(paras.Skip(1), p => Assert.NotNull(p.GetFirstChild<Run>()!.RunProperties!.Bold));
+    }
+
+    [Fact]
+    public void TwoImagesInOneInsertTakeTwoDrawingIds()
+    {
+        string dir = Service.TempDir();
+        string path = Sample(dir);
+        string png = Path.Combine(dir, "logo.png");
+        File.WriteAllBytes(png, Convert.FromBase64String(Png1x1));
+        using var service = new Service();
+        service.Result("docx.edit", new { path, ops = new object[] { new { op = "insert", selector = "dp_1000000B", content = new object[] {
+            new { image = new { path = png } }, new { image = new { path = png } } } } } });
+        using var doc = Open(path);
+        var ids = doc.MainDocumentPart!.Document!.Descendants<DocumentFormat.OpenXml.Drawing.Wordprocessing.DocProperties>().Select(d => d.Id!.Value).ToList();
+        Assert.Equal(2, ids.Distinct().Count());
+    }
 }
