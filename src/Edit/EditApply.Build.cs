@@ -17,9 +17,9 @@ public static partial class EditApply
         ParagraphProperties? inherit = null, SectionProperties? baseSection = null, RunProperties? inheritRun = null, StyleCloneContext? styleClone = null,
         string? defaultLike = null, HashSet<uint>? drawingIds = null)
     {
-        // Drawing ids in use; a caller that builds items one call at a time passes one set, so
-        // pictures built earlier in the batch count as well.
-        drawingIds ??= CloneSafety.DocPropertyIds(doc);
+        // drawingIds holds the drawing ids in use. It is read from the document at the first
+        // picture, unless a caller that builds items one call at a time passes one set for the
+        // whole batch.
         // Collects every paragraph id already in the body, case-insensitively, so each new
         // paragraph gets an id that clashes with none of them or with ids handed out earlier in
         // this batch.
@@ -41,7 +41,7 @@ public static partial class EditApply
                 list.Add(new Paragraph(new Run(new Break { Type = BreakValues.Page })) { ParagraphId = ParaIds.New(used) });
             else if (block.TryGetProperty("list", out var lst) && lst.ValueKind == JsonValueKind.Object) list.AddRange(BuildList(doc, lst, used, styleClone));
             else if (block.TryGetProperty("toc", out _)) list.Add(BuildToc(used));
-            else if (block.TryGetProperty("image", out var img) && img.ValueKind == JsonValueKind.Object) list.Add(BuildImage(doc, img, used, drawingIds));
+            else if (block.TryGetProperty("image", out var img) && img.ValueKind == JsonValueKind.Object) list.Add(BuildImage(doc, img, used, drawingIds ??= CloneSafety.DocPropertyIds(doc)));
             else if (block.TryGetProperty("sectionBreak", out var sb) && sb.ValueKind == JsonValueKind.Object) list.Add(BuildSectionBreak(doc, sb, used, baseSection));
             else list.Add(BuildParagraph(doc, block, used, inherit, inheritRun, styleClone, defaultLike));
         }
