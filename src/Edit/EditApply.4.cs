@@ -106,8 +106,8 @@ public static partial class EditApply
                 OverlayCell(doc, cells[c], c < vals.Count ? vals[c] : EmptyCellSpec());
         }
 
-        // 模板行比数据多就打掉尾巴，覆写完的才是该保留的前几行
-        for (int r = rows.Count; r < donorRows.Count; r++)
+        // 模板行比数据多就打掉尾巴，覆写完的才是该保留的前几行；没有数据行时模板行原样保留
+        for (int r = rows.Count; rows.Count > 0 && r < donorRows.Count; r++)
             donorRows[r].Remove();
         CloneSafety.Prepare(clone, CloneSafety.DocPropertyIds(doc));
         // 共享同一 num 的直接 numPr 要 fork，免得表内各段互相牵连
@@ -220,9 +220,9 @@ public static partial class EditApply
     private static List<int> NormalizeWidths(List<int> widths, int total)
     {
         // Equal widths are split evenly from the total rather than scaled, e.g. 3 columns of 3000
-        // cut to 2 give 4500 each and keep the original 9000.
+        // cut to 2 give 4500 each and keep the original 9000; the last column takes the remainder.
         if (widths.TrueForAll(width => width == widths[0]))
-            return Enumerable.Repeat(Math.Max(1, total / widths.Count), widths.Count).ToList();
+            return Enumerable.Range(0, widths.Count).Select(i => Math.Max(1, total / widths.Count + (i == widths.Count - 1 ? total % widths.Count : 0))).ToList();
         var current = widths.Sum();
         if (current <= 0) return Enumerable.Repeat(Math.Max(1, total / widths.Count), widths.Count).ToList();
         var scaled = widths.Select(width => Math.Max(1, (int)Math.Round(width * (double)total / current))).ToList();

@@ -342,6 +342,11 @@ public static partial class EditApply
         {
             return new CellPara(e.GetString() ?? "", null, null);
         }
+        // Any other kind that is not an object, such as a number or null, is an empty paragraph.
+        if (e.ValueKind != JsonValueKind.Object)
+        {
+            return new CellPara("", null, null);
+        }
         string? text = e.TryGetProperty("text", out JsonElement t)
             && t.ValueKind == JsonValueKind.String ? t.GetString() : null;
         JsonElement? runs = e.TryGetProperty("runs", out JsonElement rs)
@@ -422,10 +427,10 @@ public static partial class EditApply
             int col = 0;
             int next = 0;
             // The loop keeps going after this row's specs run out while a span from above is open
-            // at the current column, so trailing covered cells still get their "continue" cell.
-            // For example, rows [[A rowspan 2, B], [C]] give row 1 as continue at column 0, then C
-            // at column 1.
-            while (next < specs.Count || open.ContainsKey(col))
+            // at or right of the current column, so trailing covered cells still get their
+            // "continue" cell. For example, rows [[A rowspan 2, B], [C]] give row 1 as continue at
+            // column 0, then C at column 1.
+            while (next < specs.Count || open.Keys.Any(start => start >= col))
             {
                 // Spans are keyed by start column. A spec cell is only placed where no span is
                 // open, so a row's cells flow around the covered columns.
@@ -449,9 +454,11 @@ public static partial class EditApply
                 {
                     if (next >= specs.Count)
                     {
-                        // No specs are left and no span is open here, so the row ends. A span
-                        // opening further right is left for a later row.
-                        break;
+                        // No specs are left but a span is open further right: the columns up to
+                        // it get empty cells.
+                        cells.Add((null, 1, "none"));
+                        col += 1;
+                        continue;
                     }
                     CellSpec spec = specs[next++];
                     cells.Add((spec, spec.Cs, spec.Rs > 1 ? "restart" : "none"));

@@ -172,8 +172,8 @@ public static partial class EditApply
     {
         var s = StrOf(v).Trim();
         if (s.EndsWith("%", StringComparison.Ordinal))
-            return (((int)Math.Round(double.Parse(s[..^1]) * 50)).ToString(), TableWidthUnitValues.Pct);
-        return (((int)Math.Round(double.Parse(s.Replace("pt", "", StringComparison.OrdinalIgnoreCase).Trim()) * 20)).ToString(), TableWidthUnitValues.Dxa);
+            return (((int)Math.Round(double.Parse(s[..^1], System.Globalization.CultureInfo.InvariantCulture) * 50)).ToString(), TableWidthUnitValues.Pct);
+        return (((int)Math.Round(double.Parse(s.Replace("pt", "", StringComparison.OrdinalIgnoreCase).Trim(), System.Globalization.CultureInfo.InvariantCulture) * 20)).ToString(), TableWidthUnitValues.Dxa);
     }
 
     /// 边框线描述（"single 4pt #FF0000" / "none"）
@@ -187,12 +187,12 @@ public static partial class EditApply
         var color = "auto";
         foreach (var tok in s.Split(' ', StringSplitOptions.RemoveEmptyEntries))
         {
-            if (tok.EndsWith("pt", StringComparison.OrdinalIgnoreCase) && double.TryParse(tok[..^2], out var q))
+            if (tok.EndsWith("pt", StringComparison.OrdinalIgnoreCase) && double.TryParse(tok[..^2], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var q))
                 size = (uint)Math.Round(q * 8);
             else if (Regex.IsMatch(tok, "^#?[0-9A-Fa-f]{6}$"))
                 color = tok.TrimStart('#');
             else
-                kind = new BorderValues(tok.ToLowerInvariant());
+                kind = new BorderValues(char.ToLowerInvariant(tok[0]) + tok[1..]);
         }
         return (kind, size ?? 4u, color);
     }

@@ -58,10 +58,10 @@ public static class NumberingGuard
     /// numId 0 is Word's explicit "no numbering" sentinel.</summary>
     public static bool HasAutoNumbering(WordprocessingDocument doc, Paragraph para)
     {
-        // A direct numId of 0 turns numbering off for this paragraph, but the style chain is still
-        // checked below.
+        // A direct numId of 0 turns numbering off for this paragraph; the style chain is not checked.
         var numId = para.ParagraphProperties?.NumberingProperties?.NumberingId?.Val?.Value;
         if (numId is > 0) return true;
+        if (numId == 0) return false;
         return StyleHasAutoNumbering(doc, para.ParagraphProperties?.ParagraphStyleId?.Val?.Value);
     }
 
@@ -80,9 +80,9 @@ public static class NumberingGuard
             // unknown, so no numbering is assumed.
             if (style == null) return false;
             var numId = style.StyleParagraphProperties?.NumberingProperties?.NumberingId?.Val?.Value;
-            // The first style in the chain with a numId above 0 counts as numbered. A 0 does not
-            // stop the walk, so a parent style can still supply numbering.
-            if (numId is > 0) return true;
+            // The first style in the chain with a numId counts: above 0 is numbered, a 0 removes
+            // the numbering a parent style would supply.
+            if (numId != null) return numId > 0;
             id = style.BasedOn?.Val?.Value;
         }
         return false;

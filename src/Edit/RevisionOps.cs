@@ -118,7 +118,8 @@ public static class RevisionOps
     {
         foreach (var child in el.ChildElements)
         {
-            if (child is ParagraphProperties or RunProperties) continue;
+            // Field instructions are not visible text, as in VisibleText.
+            if (child is ParagraphProperties or RunProperties or FieldCode or DeletedFieldCode) continue;
             // The innermost w:ins or w:del sets the kind for everything beneath it. Plain
             // containers pass down the kind they inherited.
             var kind = child is InsertedRun ? RevKind.Ins : child is DeletedRun ? RevKind.Del : inherited;

@@ -126,7 +126,8 @@ public static class TableContentImporter
     {
         // Collect every numId referenced by the copied blocks. If none is present, leave the
         // numbering part untouched so an import without lists costs nothing.
-        var sourceNumIds = roots.SelectMany(root => root.Descendants<NumberingId>()).ToList();
+        // numId 0 switches inherited numbering off and names no instance, so it is left as it is.
+        var sourceNumIds = roots.SelectMany(root => root.Descendants<NumberingId>()).Where(numId => numId.Val?.Value != 0).ToList();
         // With no references, the destination numbering part is neither created nor saved.
         if (sourceNumIds.Count == 0) return;
 
@@ -159,10 +160,12 @@ public static class TableContentImporter
                 var abstractNum = sourceNumbering.Elements<AbstractNum>().FirstOrDefault(item => item.AbstractNumberId?.Value == sourceAbstractId)
                     ?? throw new RpcException(RpcErrorCodes.InvalidParams, $"contentFrom abstract numbering {sourceAbstractId} not found");
 
-                // Append a fresh abstract definition plus an instance pointing at it.
+                // Append a fresh abstract definition, ahead of the instances as the schema orders
+                // them, plus an instance pointing at it.
                 var abstractClone = (AbstractNum)abstractNum.CloneNode(true);
                 abstractClone.AbstractNumberId = nextAbstractId;
-                root.Append(abstractClone);
+                if (root.GetFirstChild<NumberingInstance>() is { } firstInstance) root.InsertBefore(abstractClone, firstInstance);
+                else root.Append(abstractClone);
 
                 var instanceClone = (NumberingInstance)instance.CloneNode(true);
                 instanceClone.NumberID = nextNumId;

@@ -110,7 +110,7 @@ public static partial class TableEditEngine
         else if (underline.ValueKind == JsonValueKind.String && underline.GetString() is { Length: > 0 } value) properties.Underline = new Underline { Val = value is "none" or "None" ? UnderlineValues.None : UnderlineValues.Single };
         if (RunString(input, "size") is { } size) properties.FontSize = new FontSize { Val = PointsToHalfPoints(size) };
         if (RunString(input, "color") is { } color) properties.Color = new DocumentFormat.OpenXml.Wordprocessing.Color { Val = color };
-        if (RunString(input, "highlight") is { } highlight) properties.Highlight = new Highlight { Val = new HighlightColorValues(highlight.ToLowerInvariant()) };
+        if (RunString(input, "highlight") is { } highlight) properties.Highlight = new Highlight { Val = new HighlightColorValues(char.ToLowerInvariant(highlight[0]) + highlight[1..]) };
         ApplyRunFonts(properties, input);
         var superscript = RunValue(input, "superscript");
         // Superscript is applied before subscript and vertAlign, so when several are present the
@@ -167,9 +167,8 @@ public static partial class TableEditEngine
     internal static string PointsToHalfPoints(string value)
     {
         var trimmed = value.EndsWith("pt", StringComparison.OrdinalIgnoreCase) ? value[..^2] : value;
-        // Parsing uses the current culture, so the decimal separator depends on where the code
-        // runs.
-        if (!decimal.TryParse(trimmed, out var points)) throw Invalid("invalid font size: " + value);
+        // Parsing uses the invariant culture, so the decimal separator is always a dot.
+        if (!decimal.TryParse(trimmed, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out var points)) throw Invalid("invalid font size: " + value);
         // Font sizes are stored in half-points: "10.5pt" becomes 21, and 10.25 rounds away from
         // zero to 21.
         return decimal.Round(points * 2, 0, MidpointRounding.AwayFromZero).ToString();
@@ -211,7 +210,7 @@ public static partial class TableEditEngine
     internal static string Twips(string value)
     {
         var trimmed = value.EndsWith("pt", StringComparison.OrdinalIgnoreCase) ? value[..^2] : value;
-        if (!double.TryParse(trimmed, out var points)) throw Invalid("invalid point value '" + value + "'");
+        if (!double.TryParse(trimmed, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var points)) throw Invalid("invalid point value '" + value + "'");
         // One point is 20 twips, so "12pt" gives 240. A bare number is read as points.
         return ((int)Math.Round(points * 20)).ToString();
     }
@@ -222,7 +221,7 @@ public static partial class TableEditEngine
         if (string.Equals(text, "auto", StringComparison.OrdinalIgnoreCase)) return ("0", TableWidthUnitValues.Auto);
         // Percent widths are stored in fiftieths of a percent, so "50%" becomes 2500; a "%" value
         // that fails to parse falls through to the point conversion and fails there.
-        if (text.EndsWith('%') && double.TryParse(text[..^1], out var percent)) return (((int)Math.Round(percent * 50)).ToString(), TableWidthUnitValues.Pct);
+        if (text.EndsWith('%') && double.TryParse(text[..^1], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var percent)) return (((int)Math.Round(percent * 50)).ToString(), TableWidthUnitValues.Pct);
         return (Twips(text), TableWidthUnitValues.Dxa);
     }
 

@@ -44,8 +44,7 @@ public static partial class TableEditEngine
 				default: throw Invalid($"unsupported cell margin '{property.Name}'");
 			}
 		}
-		properties.RemoveAllChildren<TableCellMargin>();
-		properties.Append(margins);
+		properties.TableCellMargin = margins;
 	}
 
 	private static readonly string[] BorderSides = ["top", "left", "bottom", "right", "insideH", "insideV"];
@@ -88,7 +87,7 @@ public static partial class TableEditEngine
 		string? measurement = parts.FirstOrDefault(part =>
 			part.EndsWith("pt", StringComparison.OrdinalIgnoreCase));
 		uint size = measurement is not null &&
-			double.TryParse(measurement[..^2], out double points)
+			double.TryParse(measurement[..^2], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double points)
 			? (uint)Math.Round(points * 8)
 			: 4;
 		OpenXmlElement? Configure<T>(T border) where T : BorderType

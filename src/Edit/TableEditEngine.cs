@@ -367,9 +367,9 @@ public static partial class TableEditEngine {
                 ?? InferredGridWidth(table, column);
             repaired.Append(new GridColumn { Width = width });
         }
-        // A parent of null means there was no grid before. It is prepended because the grid has to
-        // come before the rows.
-        if (existing.Parent is null) table.PrependChild(repaired);
+        // A parent of null means there was no grid before. It goes right after the table
+        // properties (first when there are none), because the grid has to come before the rows.
+        if (existing.Parent is null) table.InsertAfter(repaired, table.GetFirstChild<TableProperties>());
         else table.ReplaceChild(repaired, existing);
     }
 
@@ -381,8 +381,7 @@ public static partial class TableEditEngine {
             // columns this way.
             if (width?.Type?.Value != TableWidthUnitValues.Dxa) continue;
             var value = width.Width?.Value;
-            // double.TryParse uses the current culture here, not the invariant one.
-            if (value != null && double.TryParse(value, out var cellWidth)) {
+            if (value != null && double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out var cellWidth)) {
                 // A merged cell's width is shared evenly across its grid columns. For example,
                 // 3000 dxa spanning 2 columns gives 1500.
                 return ((int)Math.Round(cellWidth / Span(cell))).ToString(CultureInfo.InvariantCulture);

@@ -239,7 +239,7 @@ public static class TableEditPlanner
         var selection = Property(operation, name);
         if (selection.ValueKind == JsonValueKind.Array)
         {
-            return selection.EnumerateArray().Select(item => item.GetInt32()).Distinct().ToArray();
+            return selection.EnumerateArray().Select(item => item.ValueKind == JsonValueKind.Number && item.TryGetInt32(out var index) ? index : throw Invalid(name + " must hold integers")).Distinct().ToArray();
         }
 
         if (selection.ValueKind == JsonValueKind.Object)
@@ -317,7 +317,8 @@ public static class TableEditPlanner
 
     private static int? OptionalInteger(JsonElement value, string name)
     {
-        return value.TryGetProperty(name, out var property) && property.TryGetInt32(out var number) ? number : null;
+        if (!value.TryGetProperty(name, out var property)) return null;
+        return property.ValueKind == JsonValueKind.Number && property.TryGetInt32(out var number) ? number : throw Invalid("'" + name + "' must be an integer");
     }
 
     private static RpcException Invalid(string message) => new(-32602, message);
@@ -455,6 +456,7 @@ public static class TableEditPlanner
             }
 
             EnsureWholeOwners(rows, byRow: true);
+            RejectRowBoundaryInsideMerge(to);
             var copied = CloneRows(rows.Order().Select(index => Cells[index - 1]));
             Cells.InsertRange(to - 1, copied);
             NormalizeOwners();
@@ -477,6 +479,8 @@ public static class TableEditPlanner
                 throw Invalid($"row destination {to} is outside post-removal range 1..{Rows + 1}");
             }
 
+            RejectRowBoundaryInsideMerge(to);
+
             Cells.InsertRange(to - 1, moved);
             NormalizeOwners();
         }
@@ -490,6 +494,7 @@ public static class TableEditPlanner
             }
 
             EnsureUnmergedColumns(columns);
+            RejectColumnBoundaryInsideMerge(to);
             foreach (var row in Cells)
             {
                 var copied = columns.Order().Select(_ => new Owner(1, 1)).ToList();
@@ -516,6 +521,11 @@ public static class TableEditPlanner
                 if (to < 1 || to > row.Count + 1)
                 {
                     throw Invalid($"column destination {to} is outside post-removal range 1..{row.Count + 1}");
+                }
+
+                if (to > 1 && to <= row.Count && row[to - 2] is { } left && ReferenceEquals(left, row[to - 1]))
+                {
+                    throw Invalid($"moveColumns to {to} crosses merged owner ({left.Row},{left.Column})");
                 }
 
                 row.InsertRange(to - 1, moved);

@@ -24,11 +24,15 @@ public static class TocMaterialize
         Body? body = doc.MainDocumentPart?.Document?.Body;
         if (body == null) { return; }
         var resolver = new StyleResolver(doc);
-        foreach (TocField field in FindFields(body)) { ReplaceResult(doc, body, resolver, field); }
+        List<TocField> fields = FindFields(body);
+        // The paragraphs of every TOC field, old and rebuilt, are never headings of another one.
+        var tocParagraphs = fields.SelectMany(field => field.Paragraphs).ToHashSet();
+        foreach (TocField field in fields) { ReplaceResult(doc, body, resolver, field, tocParagraphs); }
     }
 
+    // A TOC with a caption switch (\c or \a) is a table of figures, not built from headings.
     private static readonly Regex TocInstruction =
-        new(@"(^|\s)TOC(\s|$)", RegexOptions.CultureInvariant | RegexOptions.IgnoreCase);
+        new(@"(^|\s)TOC(\s|$)(?!.*\\[ac](\s|$))", RegexOptions.CultureInvariant | RegexOptions.IgnoreCase);
 
     private static readonly Regex OutlineRange =
         new(@"\\o\s+""(\d+)-(\d+)""", RegexOptions.CultureInvariant | RegexOptions.IgnoreCase);
@@ -36,12 +40,11 @@ public static class TocMaterialize
     private sealed record TocField(string Instruction, List<Paragraph> Paragraphs);
 
     /// <summary>改写一个 TOC 域：它的段落范围 + 域指令 + 全部目录结果段落。</summary>
-    private static void ReplaceResult(WordprocessingDocument doc, Body body, StyleResolver resolver, TocField field)
+    private static void ReplaceResult(WordprocessingDocument doc, Body body, StyleResolver resolver, TocField field, HashSet<Paragraph> fieldSet)
     {
         (int minLevel, int maxLevel) = ParseRange(field.Instruction);
-        var fieldSet = field.Paragraphs.ToHashSet();
 
-        // The field's own paragraphs are excluded so that the old entries, which may carry outline
+        // The TOC fields' own paragraphs are excluded so that the old entries, which may carry outline
         // levels, never become headings themselves.
         var entries = BodyFlow.Paragraphs(body)
             .Where(paragraph => !fieldSet.Contains(paragraph))
@@ -68,6 +71,7 @@ public static class TocMaterialize
         // Separate and End together, which leaves an empty but well-formed field.
         final.AppendChild(new Run(new FieldChar { FieldCharType = FieldCharValues.End }));
 
+        fieldSet.UnionWith(replacement);
         Splice(field.Paragraphs, replacement);
     }
 
@@ -277,12 +281,12 @@ public static class TocMaterialize
         { return; }
         // A styled paragraph is left alone, since its style can supply its own tab stops.
         if (properties.GetFirstChild<ParagraphStyleId>() != null) { return; }
-        properties.AppendChild(new Tabs(new TabStop
+        (properties.Tabs ??= new Tabs()).AppendChild(new TabStop
         {
             Val = TabStopValues.Right,
             Leader = TabStopLeaderCharValues.Dot,
             Position = 8306,
-        }));
+        });
     }
 
     /// <summary>文档的样式表里是否定义了给定 id 的段落样式。</summary>

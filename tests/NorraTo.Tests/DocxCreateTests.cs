@@ -95,4 +95,17 @@ public class DocxCreateTests
         }
         Assert.Contains("Source: survey", service.Result("docx.read", new { path = output, selector = "/footnotes" }).ToString());
     }
+
+    [Fact]
+    public void TemplateTableWithoutRowsKeepsTheTemplateRows()
+    {
+        string dir = Service.TempDir();
+        var (template, styles) = TestDocs.StyleTemplate(dir);
+        string output = Path.Combine(dir, "t.docx");
+        using var service = new Service();
+        service.Result("docx.create", new { @out = output, styleId = "tpl-1", styleTemplatePath = template, styleTemplateStylesPath = styles,
+            content = new object[] { "Before", new { table = new { template = "default" } } } });
+        using var doc = Open(output);
+        Assert.Equal(["Head AHead B", "Cell ACell B"], doc.MainDocumentPart!.Document!.Body!.Descendants<TableRow>().Select(r => r.InnerText));
+    }
 }

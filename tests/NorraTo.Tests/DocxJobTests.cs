@@ -22,6 +22,20 @@ public class DocxJobTests
     }
 
     [Fact]
+    public void LocateTakesDirectNumIdZeroAsNumberingOff()
+    {
+        Paragraph off = Styled("1000000A", "ListNumber", "not numbered");
+        off.ParagraphProperties!.AppendChild(new NumberingProperties(new NumberingId { Val = 0 }));
+        string path = Docx(Path.Combine(Service.TempDir(), "a.docx"), off, Styled("1000000B", "ListNumber", "numbered"));
+        using (var doc = DocumentFormat.OpenXml.Packaging.WordprocessingDocument.Open(path, true))
+            doc.MainDocumentPart!.AddNewPart<DocumentFormat.OpenXml.Packaging.StyleDefinitionsPart>().Styles = new Styles(new Style(
+                new StyleParagraphProperties(new NumberingProperties(new NumberingId { Val = 1 }))) { Type = StyleValues.Paragraph, StyleId = "ListNumber" });
+        using var service = new Service();
+        Assert.False(service.Result("docx.locate", new { path, paraId = "1000000A" }).GetProperty("autoNum").GetBoolean());
+        Assert.True(service.Result("docx.locate", new { path, paraId = "1000000B" }).GetProperty("autoNum").GetBoolean());
+    }
+
+    [Fact]
     public void SuggestApplyMarksEditDeleteAndAppendAsRevisions()
     {
         string path = Docx(Path.Combine(Service.TempDir(), "a.docx"), P("1000000A", "old text"), P("1000000B", "gone"), P("1000000C", "anchor"));

@@ -102,4 +102,15 @@ public class DocxReadTests
             doc.MainDocumentPart!.Document!.Body!.Elements<Paragraph>().Last().ParagraphId = null;
         Assert.True(service.Result("docx.read", new { path }).GetProperty("backfillPending").GetBoolean());
     }
+
+    [Fact]
+    public void MarkedTextLeavesFieldInstructionsOut()
+    {
+        var para = new Paragraph(new Run(new Text("page ") { Space = SpaceProcessingModeValues.Preserve }),
+            new InsertedRun(new Run(new Text("no. ") { Space = SpaceProcessingModeValues.Preserve })) { Id = "1", Author = "Li" }) { ParagraphId = "10000001" };
+        para.Append(Field(" PAGE ", "7"));
+        string path = Docx(Path.Combine(Service.TempDir(), "f.docx"), para);
+        using var service = new Service();
+        Assert.Equal("page <ins>no. </ins>7", service.Result("docx.read", new { path, selector = "dp_10000001", withRevision = true }).GetProperty("nodes")[0].GetProperty("text").GetString());
+    }
 }

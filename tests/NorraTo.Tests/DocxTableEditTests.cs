@@ -150,4 +150,47 @@ public class DocxTableEditTests
         Assert.DoesNotContain("operation 1", cells);
         Assert.StartsWith("operation 1 (moveTable): ", Message(new object[] { new { action = "moveTable" } }));
     }
+
+    [Fact]
+    public void DestinationsInsideAMergeAreRefused()
+    {
+        // 4x4: row 1 merges columns 3-4, column 1 merges rows 2-3.
+        Table table = Table("6", [["a", "b", "c", "d"], ["e", "f", "g", "h"], ["i", "j", "k", "l"], ["m", "n", "o", "p"]]);
+        var rows = table.Elements<TableRow>().ToList();
+        rows[0].Elements<TableCell>().ElementAt(2).PrependChild(new TableCellProperties(new GridSpan { Val = 2 }));
+        rows[0].Elements<TableCell>().Last().Remove();
+        rows[1].Elements<TableCell>().First().PrependChild(new TableCellProperties(new VerticalMerge { Val = MergedCellValues.Restart }));
+        rows[2].Elements<TableCell>().First().PrependChild(new TableCellProperties(new VerticalMerge()));
+        string path = Docx(Path.Combine(Service.TempDir(), "m.docx"), table);
+        byte[] before = File.ReadAllBytes(path);
+        using var service = new Service();
+        foreach (object operation in new object[] {
+            new { action = "copyRows", rows = new[] { 1 }, to = 3 },
+            new { action = "moveRows", rows = new[] { 4 }, to = 3 },
+            new { action = "copyColumns", columns = new[] { 2 }, to = 4 },
+            new { action = "moveColumns", columns = new[] { 2 }, to = 3 } })
+            Assert.Equal(-32602, service.ErrorCode("docx.tableEdit", new { path, table = "/body/tbl[1]", operations = new[] { operation } }));
+        Assert.Equal(before, File.ReadAllBytes(path));
+    }
+
+    [Fact]
+    public void RunHighlightPointWidthsAndUnnumberedImportsAreWritten()
+    {
+        string dir = Service.TempDir();
+        string path = TwoTables(dir);
+        // numId 0 switches numbering off; the source has no numbering part at all.
+        Paragraph plain = P("20000001", "plain");
+        plain.PrependChild(new ParagraphProperties(new NumberingProperties(new NumberingLevelReference { Val = 0 }, new NumberingId { Val = 0 })));
+        string source = Docx(Path.Combine(dir, "src.docx"), plain);
+        using var service = new Service("de_DE.UTF-8");
+        service.Result("docx.tableEdit", new { path, table = "/body/tbl[1]", operations = new object[] {
+            new { action = "setCellContent", cell = new { row = 2, column = 1 }, content = new object[] { new { runs = new[] { new { text = "hi", highlight = "darkBlue" } } } } },
+            new { action = "setCellContent", cell = new { row = 3, column = 1 }, contentFrom = new { path = source, selector = "dp_20000001", include = "content" } },
+            new { action = "setTableProperties", properties = new { width = "10.5pt" } } } });
+        using var doc = Open(path);
+        var table = doc.MainDocumentPart!.Document!.Body!.Elements<Table>().First();
+        Assert.Equal(HighlightColorValues.DarkBlue, table.Descendants<Run>().First(r => r.InnerText == "hi").RunProperties!.Highlight!.Val!.Value);
+        Assert.Equal("plain", table.Elements<TableRow>().ElementAt(2).Elements<TableCell>().First().InnerText);
+        Assert.Equal("210", table.GetFirstChild<TableProperties>()!.TableWidth!.Width!.Value);
+    }
 }

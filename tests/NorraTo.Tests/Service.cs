@@ -11,7 +11,8 @@ public sealed class Service : IDisposable
     private readonly Process _process;
     private int _nextId;
 
-    public Service()
+    /// <param name="lang">LANG for the service, e.g. "de_DE.UTF-8" to run it in a comma-decimal culture.</param>
+    public Service(string? lang = null)
     {
         var start = new ProcessStartInfo("dotnet", Path.Combine(AppContext.BaseDirectory, "NorraTo.dll"))
         {
@@ -19,6 +20,7 @@ public sealed class Service : IDisposable
             RedirectStandardOutput = true,
             UseShellExecute = false,
         };
+        if (lang != null) { start.Environment["LANG"] = lang; start.Environment.Remove("LC_ALL"); }
         _process = Process.Start(start)!;
     }
 

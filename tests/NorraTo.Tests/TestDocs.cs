@@ -17,6 +17,16 @@ public static class TestDocs
         return p;
     }
 
+    /// <summary>The runs of a complex field: begin, instruction, separate, the cached result, end.</summary>
+    public static Run[] Field(string instruction, string result) =>
+    [
+        new Run(new FieldChar { FieldCharType = FieldCharValues.Begin }),
+        new Run(new FieldCode(instruction) { Space = SpaceProcessingModeValues.Preserve }),
+        new Run(new FieldChar { FieldCharType = FieldCharValues.Separate }),
+        new Run(new Text(result)),
+        new Run(new FieldChar { FieldCharType = FieldCharValues.End }),
+    ];
+
     /// <summary>A paragraph with a paraId and a paragraph style.</summary>
     public static Paragraph Styled(string paraId, string styleId, string text)
     {
