@@ -153,8 +153,8 @@ public static class XlsxEdit
                 // A formula cell already on the evaluation stack is part of a cycle, so it reads
                 // as 0 instead of recursing forever.
                 if (!computing.Add(key)) return 0.0;
+                // A formula that cannot be evaluated leaves the dependent one not evaluated too.
                 try { return new XlsxFormula(a => EvalCell(a, e.sheet)).Eval(f); }
-                catch (NotEvalException) { return null; }
                 finally { computing.Remove(key); }
             }
             return CellObj(e.c, sst);
@@ -172,7 +172,7 @@ public static class XlsxEdit
         if (t == CellValues.Boolean) return raw == "1";
         // Values with no recognised type parse as numbers when possible, otherwise the raw text is
         // returned; a missing value gives null.
-        return raw != null && double.TryParse(raw, out var d) ? d : raw;
+        return raw != null && double.TryParse(raw, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var d) ? d : raw;
     }
 
     private static void WriteCache(Cell c, object? v)
@@ -182,7 +182,7 @@ public static class XlsxEdit
             case double d:
                 // "R" round-trip format keeps the full double, so a reread value equals the
                 // computed one.
-                c.DataType = null; c.CellValue = new CellValue(d.ToString("R")); break;
+                c.DataType = null; c.CellValue = new CellValue(d.ToString("R", System.Globalization.CultureInfo.InvariantCulture)); break;
             case bool b:
                 c.DataType = CellValues.Boolean; c.CellValue = new CellValue(b ? "1" : "0"); break;
             default:
@@ -302,9 +302,10 @@ public static class XlsxEdit
             if (mcs == null)
             {
                 mcs = new MergeCells();
-                // mergeCells must follow sheetData in the worksheet schema; inserting elsewhere
-                // would fail validation.
-                ws.InsertAfter(mcs, ws.GetFirstChild<SS.SheetData>());
+                // mergeCells must follow sheetData and the elements the worksheet schema puts between
+                // them (protection, autoFilter, ...); inserting elsewhere would fail validation.
+                ws.InsertAfter(mcs, ws.Elements().LastOrDefault(e => e is SS.SheetData or SS.SheetCalculationProperties or SS.SheetProtection
+                    or SS.ProtectedRanges or SS.Scenarios or SS.AutoFilter or SS.SortState or SS.DataConsolidate or SS.CustomSheetViews));
             }
             // Adding the same range twice is a no-op, compared without case.
             if (!mcs.Elements<MergeCell>().Any(m =>

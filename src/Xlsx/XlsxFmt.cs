@@ -14,7 +14,9 @@ public static class XlsxFmt
         // text stored under a numeric format still displays.
         if (!double.TryParse(raw, NumberStyles.Any, CultureInfo.InvariantCulture, out double v))
             return raw;
-        string fc = code.ToLowerInvariant();
+        // Colour and locale sections such as [Red] or [$-409], and quoted text, name no date part;
+        // elapsed-time sections such as [h] stay.
+        string fc = System.Text.RegularExpressions.Regex.Replace(code, @"\[(?![hms]+\])[^\]]*\]|""[^""]*""", "").ToLowerInvariant();
         bool hasY = fc.Contains('y') || fc.Contains('d');
         bool hasH = fc.Contains('h');
         // A '%' anywhere overrides date detection; a bare 'd' or 'y' is treated as a date, and an

@@ -85,8 +85,8 @@ public sealed class XlsxFormula
     private object ParsePow()
     {
         var l = ParseUnary(); SkipWs();
-        // The right side recurses into ParsePow, so '^' binds right to left: 2^3^2 is 2^9 = 512.
-        if (Match("^")) return Math.Pow(Num(l), Num(ParsePow()));
+        // '^' binds left to right, as in Excel: 2^3^2 is 8^2 = 64.
+        while (Match("^")) l = Math.Pow(Num(l), Num(ParseUnary()));
         return l;
     }
 
@@ -215,9 +215,8 @@ public sealed class XlsxFormula
     {
         int s0 = _i;
         while (_i < _s.Length && (char.IsDigit(_s[_i]) || _s[_i] == '.' || _s[_i] == 'E' || _s[_i] == 'e')) _i++;
-        // This uses current-culture parsing, unlike the invariant parsing in XlsxFmt. A sign after
-        // 'E' is not consumed.
-        return double.Parse(_s[s0.._i]);
+        // Invariant parsing, as in XlsxFmt. A sign after 'E' is not consumed.
+        return double.Parse(_s[s0.._i], System.Globalization.CultureInfo.InvariantCulture);
     }
 
     private string ParseString()
@@ -255,23 +254,23 @@ public sealed class XlsxFormula
     /// Bools count as numbers for Num but not for IsNum, so TRUE=1 is compared as the strings
     /// "TRUE" and "1".
     /// </summary>
-    private static bool IsNum(object v) => v is double || v is string s && double.TryParse(s, out _);
+    private static bool IsNum(object v) => v is double || v is string s && double.TryParse(s, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out _);
     private static double Num(object v) => v switch
     {
         double d => d,
         bool b => b ? 1 : 0,
-        string s when double.TryParse(s, out var d) => d,
+        string s when double.TryParse(s, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var d) => d,
         _ => 0
     };
 
     private static bool Bool(object v) => v switch { bool b => b, double d => d != 0, string s => s.Length > 0 && s != "0", _ => false };
-    private static string ToStr(object v) => v switch { double d => d.ToString("0.######"), bool b => b ? "TRUE" : "FALSE", _ => v?.ToString() ?? "" };
+    private static string ToStr(object v) => v switch { double d => d.ToString("0.######", System.Globalization.CultureInfo.InvariantCulture), bool b => b ? "TRUE" : "FALSE", _ => v?.ToString() ?? "" };
 
     private static object Compare(string op, object l, object r)
     {
         int cmp = IsNum(l) && IsNum(r)
             ? Num(l).CompareTo(Num(r))
-            : string.Compare(ToStr(l), ToStr(r), StringComparison.Ordinal);
+            : string.Compare(ToStr(l), ToStr(r), StringComparison.OrdinalIgnoreCase);
         return op switch
         {
             "=" => cmp == 0,

@@ -87,6 +87,8 @@ public static class XlsxRead
             int matches = 0;
             bool truncated = false;
             bool sheetBudgetHit = false;
+            // The row where a budget stopped the read, partly read or not; the next chunk starts there.
+            int resumeRow = 0;
 
             using var reader = OpenXmlReader.Create(worksheetPart);
             while (reader.Read())
@@ -191,7 +193,7 @@ public static class XlsxRead
 
                     // Hitting the cell budget stops this row and, through sheetBudgetHit, all
                     // later rows. So maxRowSeen is the last row that was at least partly emitted.
-                    if (emitted >= cellBudget) { truncated = true; sheetBudgetHit = true; break; }
+                    if (emitted >= cellBudget) { truncated = true; sheetBudgetHit = true; resumeRow = rdx; break; }
 
                     string display = XlsxFmt.Display(text, style?.NumFmtFor(cell), ctype is "text" or "bool" or "error");
                     if (display.Length > MaxCellTextLen) display = display[..MaxCellTextLen] + "…";
@@ -199,7 +201,7 @@ public static class XlsxRead
                     // Example: "abc" at "B2" counts 3+2+4 = 9.
                     int estBytes = Encoding.UTF8.GetByteCount(display) + ref_.Length + 4;
                     // 字节预算：超出即截断；单 cell 兜底只在 emitted==0 时放行
-                    if (emitted > 0 && emittedBytes + estBytes > sizeBudget) { truncated = true; sheetBudgetHit = true; break; }
+                    if (emitted > 0 && emittedBytes + estBytes > sizeBudget) { truncated = true; sheetBudgetHit = true; resumeRow = rdx; break; }
                     maxColSeen = Math.Max(maxColSeen, col);
                     maxRowSeen = Math.Max(maxRowSeen, rdx);
                     if (formula != null) formulaCount++;
@@ -261,13 +263,15 @@ public static class XlsxRead
             else if (truncated)
             {
                 string lastCol = XlsxRef.ColName(Math.Max(maxColSeen, rng2.cols));
-                // The suggested next chunk is 200 rows, capped at the declared last row when that
-                // is known to be further down. Example: maxRowSeen 350, dimension to row 400,
-                // gives A351:…400.
-                int nextRow = rng2.rows > maxRowSeen ? Math.Min(maxRowSeen + 200, rng2.rows) : maxRowSeen + 200;
+                // The suggested next chunk starts at the row the budget stopped in (the one after
+                // maxRowSeen when no row was cut) and is 200 rows, capped at the declared last row
+                // when that is known to be further down. Example: maxRowSeen 350, dimension to row
+                // 400, gives A351:…400.
+                int fromRow = resumeRow > 0 ? resumeRow : maxRowSeen + 1;
+                int nextRow = rng2.rows > maxRowSeen ? Math.Min(fromRow + 199, rng2.rows) : fromRow + 199;
                 sheetFmt["truncated"] = maxRowSeen == 0
                     ? $"本次未读入内容（整表 {dimRef ?? "范围未知"}）。单独读本表用 selector:\"{name}\"，或指定区域如 selector:\"{name}!A1:{XlsxRef.ColName(Math.Max(rng2.cols, 1))}50\""
-                    : $"已截断：本表只读到第 {maxRowSeen} 行（整表 {dimRef ?? sheetRef}）。继续读下一段用 selector:\"{name}!A{maxRowSeen + 1}:{lastCol}{nextRow}\"，或按需指定区域";
+                    : $"已截断：本表只读到第 {maxRowSeen} 行（整表 {dimRef ?? sheetRef}）。继续读下一段用 selector:\"{name}!A{fromRow}:{lastCol}{nextRow}\"，或按需指定区域";
             }
             if (outline)
             {
@@ -287,9 +291,9 @@ public static class XlsxRead
             var wsmeta = new Dictionary<string,object?> { ["sheets"] = sheets.Count, ["cells"] = outTotalCounts, ["formula"] = outFormula, ["error"] = outError, ["text"] = outText, ["number"] = outNumber };
             return new DocReadResult { Total = 1, Nodes = new List<DocNode> { new() { Path = "/", Type = "workbook", Format = wsmeta } } };
         }
-        // An unknown sheet name is an error, but a known sheet that yields no sheet node (find
-        // without hits) also lands here.
-        if (sheetSel != null && outSheets.Count == 0) throw new RpcException(-32000, $"没找到 sheet：{sheetSel}");
+        // An unknown sheet name is an error; a known sheet that yields no sheet node (find without
+        // hits) gives an empty result.
+        if (sheetSel != null && picked.Count == 0) throw new RpcException(-32000, $"没找到 sheet：{sheetSel}");
         return new DocReadResult { Total = outSheets.Count, Nodes = outSheets };
     }
 

@@ -23,6 +23,8 @@ public static class XlsxRef
             if (idx > 0) { var pc = formula[idx - 1]; if (char.IsLetterOrDigit(pc) || pc == '_') return m.Value; }
             int after = m.Index + m.Length;
             if (after < formula.Length && formula[after] == '(') return m.Value;
+            // A match inside a "text" literal (odd count of quotes before it) is text, not a reference.
+            if (formula.Take(idx).Count(ch => ch == '"') % 2 == 1) return m.Value;
             string sheetPart = m.Groups["sheet"].Value;
             // An unqualified reference belongs to the sheet that holds the formula, except the end
             // of a range, which is on the sheet its start names; quotes are stripped before comparing.

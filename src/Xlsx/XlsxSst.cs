@@ -19,9 +19,9 @@ public sealed class XlsxSst
         while (r.Read())
         {
             // Only items are collected, in document order, so the array index equals the index
-            // stored in a shared-string cell.
+            // stored in a shared-string cell. Phonetic guide runs (rPh) are no part of the text.
             if (r.IsStartElement && r.ElementType == typeof(SharedStringItem))
-                list.Add(r.LoadCurrentElement()!.InnerText);
+                list.Add(string.Concat(r.LoadCurrentElement()!.Descendants<Text>().Where(t => t.Parent is not PhoneticRun).Select(t => t.Text)));
         }
         return new XlsxSst(list.ToArray());
     }

@@ -98,9 +98,18 @@ public static class XlsxStructure
         double width = DblProp(op, "width") ?? throw new RpcException(RpcErrorCodes.InvalidParams, "缺 width");
         var cols = ws.GetFirstChild<Columns>();
         if (cols is null) { cols = new Columns(); InsertWsChild(ws, cols); }
-        // A new range is appended every time. Existing definitions covering the same columns are
-        // left as they are.
-        cols.Append(new Column { Min = (uint)at, Max = (uint)to, Width = width, CustomWidth = true });
+        // Existing definitions give up the columns of the new range, keeping their parts left and
+        // right of it, and the new range goes in its place by column order.
+        foreach (var col in cols.Elements<Column>().ToList())
+        {
+            int min = (int)(col.Min?.Value ?? 1), max = (int)(col.Max?.Value ?? 1);
+            if (max < at || min > to) continue;
+            if (max > to) { var right = (Column)col.CloneNode(true); right.Min = (uint)(to + 1); col.InsertAfterSelf(right); }
+            if (min < at) col.Max = (uint)(at - 1); else col.Remove();
+        }
+        var column = new Column { Min = (uint)at, Max = (uint)to, Width = width, CustomWidth = true };
+        var next = cols.Elements<Column>().FirstOrDefault(c => (c.Min?.Value ?? 1) > to);
+        if (next is null) cols.Append(column); else next.InsertBeforeSelf(column);
         ws.Save();
     }
 
@@ -198,9 +207,11 @@ public static class XlsxStructure
             {
                 var f = c.CellFormula?.Text;
                 if (string.IsNullOrEmpty(f)) continue;
+                // A shared or array formula keeps its type and index; its range moves with its cells.
+                if (c.CellFormula!.Reference?.Value is { } range) c.CellFormula.Reference = XlsxRef.Shift(range, hostName, editedSheet, axis, at, delta);
                 var shifted = XlsxRef.Shift(f, hostName, editedSheet, axis, at, delta);
                 if (shifted == f) continue;
-                c.CellFormula = new CellFormula(shifted);
+                c.CellFormula.Text = shifted;
                 // Clearing the cached value and type leaves no stale result behind the moved
                 // formula.
                 c.CellValue = null;                 // 公式挪了，旧缓存无效 → Excel 打开时重算
@@ -261,10 +272,12 @@ public static class XlsxStructure
             // overlaps is kept and shifted.
             if (!insert && min >= at && max < at + count) { col.Remove(); continue; }
             // An insert moves only ends at or right of at, so a definition spanning at widens by
-            // count. A delete moves ends at or past at+count. Example: cols 2..6, delete at=3
-            // count=2 gives 2..4, while a span starting inside the block gets only its Max moved.
+            // count. A delete moves ends at or past at+count, and an end inside the block is cut
+            // to it. Example: cols 2..6, delete at=3 count=2 gives 2..4; cols 4..8 gives 3..6.
             if (min >= (insert ? at : at + count)) col.Min = (uint)(min + delta);
+            else if (!insert && min >= at) col.Min = (uint)at;
             if (max >= (insert ? at : at + count)) col.Max = (uint)(max + delta);
+            else if (!insert && max >= at) col.Max = (uint)(at - 1);
         }
     }
 

@@ -33,9 +33,10 @@ public static class XlsxStyleWrite
             var f = (Font?)ss.Fonts!.Elements<Font>().ElementAtOrDefault((int)fontId)?.CloneNode(true) ?? new Font();
             if (Bool(fmt, "bold")) f.Bold = new Bold();
             else if (Has(fmt, "bold")) f.Bold = null; // false
-            // Unlike bold, a false italic or underline leaves the cloned setting in place.
             if (Bool(fmt, "italic")) f.Italic = new Italic();
+            else if (Has(fmt, "italic")) f.Italic = null; // false
             if (Bool(fmt, "underline")) f.Underline = new Underline();
+            else if (Has(fmt, "underline")) f.Underline = null; // false
             if (Str(fmt, "size") is { } sz) f.FontSize = new FontSize { Val = Pt(sz) };
             if (Str(fmt, "font") is { } faceName) f.FontName = new FontName { Val = faceName };
             if (Str(fmt, "color") is { } col) f.Color = new Color { Rgb = HexRgb(col) };
@@ -81,7 +82,7 @@ public static class XlsxStyleWrite
         if (HasAny(fmt, "align", "valign", "wrap"))
         {
             align = (Alignment?)baseXf.Alignment?.CloneNode(true) ?? new Alignment();
-            if (Str(fmt, "align") is { } h) align.Horizontal = new EnumValue<HorizontalAlignmentValues>(new HorizontalAlignmentValues(h.ToLowerInvariant()));
+            if (Str(fmt, "align") is { } h) align.Horizontal = new EnumValue<HorizontalAlignmentValues>(new HorizontalAlignmentValues(char.ToLowerInvariant(h[0]) + h[1..]));
             if (Str(fmt, "valign") is { } v) align.Vertical = new EnumValue<VerticalAlignmentValues>(new VerticalAlignmentValues(v.ToLowerInvariant()));
             if (Has(fmt, "wrap")) align.WrapText = Bool(fmt, "wrap");
         }
@@ -160,9 +161,9 @@ public static class XlsxStyleWrite
     private static (string, string?) ParseSide(string s)
     {
         var p = (s ?? "").Trim().Split(' ', System.StringSplitOptions.RemoveEmptyEntries);
-        // "medium #FF0000" gives ("medium", "#FF0000"). Input with no words gives ("thin", null).
-        // Any words after the second are ignored.
-        return (p.Length > 0 ? p[0].ToLowerInvariant() : "thin", p.Length > 1 ? p[1] : null);
+        // "medium #FF0000" gives ("medium", "#FF0000"), "MediumDashed" gives "mediumDashed". Input
+        // with no words gives ("thin", null). Any words after the second are ignored.
+        return (p.Length > 0 ? char.ToLowerInvariant(p[0][0]) + p[0][1..] : "thin", p.Length > 1 ? p[1] : null);
     }
 
     private static bool Has(JsonElement o, string k) => o.TryGetProperty(k, out _);
@@ -172,7 +173,7 @@ public static class XlsxStyleWrite
     /// <summary>
     /// Input like "12pt" or "12 PT" gives 12, and unparsable text falls back to 11.
     /// </summary>
-    private static double Pt(string s) => double.TryParse(s.Replace("pt", "", System.StringComparison.OrdinalIgnoreCase).Trim(), out var d) ? d : 11;
+    private static double Pt(string s) => double.TryParse(s.Replace("pt", "", System.StringComparison.OrdinalIgnoreCase).Trim(), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var d) ? d : 11;
     /// <summary>
     /// Six hex digits get an "FF" alpha prefix, e.g. "#336699" becomes "FF336699". Other lengths
     /// are passed through unchanged.

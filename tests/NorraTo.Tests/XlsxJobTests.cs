@@ -123,4 +123,57 @@ public class XlsxJobTests
         Assert.Contains("SUM(Notes!A1:B1)", formulas);
         Assert.Contains("SUM(Sales!B3:B4)", formulas);
     }
+
+    [Fact]
+    public void FormulasEvaluateUnderCommaCultureAndUnsupportedChainsAreMarked()
+    {
+        string path = Path.Combine(Service.TempDir(), "w.xlsx");
+        using (var service = new Service("de_DE.UTF-8"))
+            service.Result("xlsx.create", new { @out = path, sheets = new object[] { new { name = "S", rows = new object[] { new object[] { 1.5, "=A1*2+0.25", "=FOO(1)", "=C1+1" } } } } });
+        using var doc = SpreadsheetDocument.Open(path, false);
+        Assert.Equal("3.25", CellText(doc.WorkbookPart!, "S", "B1"));
+        Assert.Equal("#NOTEVAL", CellText(doc.WorkbookPart!, "S", "D1"));
+    }
+
+    [Fact]
+    public void StructureEditsKeepTextLiteralsSharedFormulasColumnsAndPhoneticText()
+    {
+        string path = Path.Combine(Service.TempDir(), "w.xlsx");
+        using (var doc = SpreadsheetDocument.Create(path, DocumentFormat.OpenXml.SpreadsheetDocumentType.Workbook))
+        {
+            var wb = doc.AddWorkbookPart();
+            wb.Workbook = new Workbook(new Sheets(new Sheet { Name = "S", SheetId = 1, Id = "rId1" }));
+            var sheet = wb.AddNewPart<WorksheetPart>("rId1");
+            sheet.Worksheet = new Worksheet(new SheetData(
+                new Row(new Cell { CellReference = "A1", CellValue = new CellValue("1") },
+                    new Cell { CellReference = "B1", CellFormula = new CellFormula("A1*2") { FormulaType = CellFormulaValues.Shared, SharedIndex = 0, Reference = "B1:B2" } },
+                    new Cell { CellReference = "C1", DataType = CellValues.SharedString, CellValue = new CellValue("0") },
+                    new Cell { CellReference = "D1", CellFormula = new CellFormula("INDIRECT(\"A1\")&A1") }) { RowIndex = 1 },
+                new Row(new Cell { CellReference = "A2", CellValue = new CellValue("2") },
+                    new Cell { CellReference = "B2", CellFormula = new CellFormula { FormulaType = CellFormulaValues.Shared, SharedIndex = 0 } }) { RowIndex = 2 }),
+                new AutoFilter { Reference = "A1:D2" });
+            wb.AddNewPart<SharedStringTablePart>().SharedStringTable = new SharedStringTable(
+                new SharedStringItem(new Text("東京"), new PhoneticRun(new Text("トウキョウ")) { BaseTextStartIndex = 0, EndingBaseIndex = 2 }));
+        }
+        using var service = new Service();
+        service.Result("xlsx.edit", new { path, ops = new object[] {
+            new { op = "insertRow", sheet = "S", at = 1, count = 1 },
+            new { op = "merge", range = "S!E1:F1" },
+            new { op = "setCell", addr = "S!A1", format = new { border = "mediumDashed #FF0000" } },
+            new { op = "colWidth", sheet = "S", at = "A", to = 2, width = 10 },
+            new { op = "colWidth", sheet = "S", at = "C", to = 6, width = 20 },
+            new { op = "colWidth", sheet = "S", at = "D", width = 30 } } });
+        Assert.Equal("東京", service.Result("xlsx.read", new { path, selector = "S!C2" }).GetProperty("nodes")[0].GetProperty("children")[0].GetProperty("text").GetString());
+        using (var doc = SpreadsheetDocument.Open(path, false))
+        {
+            var ws = doc.WorkbookPart!.WorksheetParts.Single().Worksheet;
+            var master = ws.Descendants<Cell>().Single(c => c.CellReference == "B2").CellFormula!;
+            Assert.Equal(("A2*2", CellFormulaValues.Shared, 0u, "B2:B3"), (master.Text, master.FormulaType!.Value, master.SharedIndex!.Value, master.Reference!.Value!));
+            Assert.Equal("INDIRECT(\"A1\")&A2", ws.Descendants<Cell>().Single(c => c.CellReference == "D2").CellFormula!.Text);
+            Assert.Equal([(1u, 2u), (3u, 3u), (4u, 4u), (5u, 6u)], ws.Descendants<Column>().Select(c => (c.Min!.Value, c.Max!.Value)));
+        }
+        service.Result("xlsx.edit", new { path, ops = new object[] { new { op = "deleteCol", sheet = "S", at = "B", count = 3 } } });
+        using (var doc = SpreadsheetDocument.Open(path, false))
+            Assert.Equal([(1u, 1u, 10.0), (2u, 3u, 20.0)], doc.WorkbookPart!.WorksheetParts.Single().Worksheet.Descendants<Column>().Select(c => (c.Min!.Value, c.Max!.Value, c.Width!.Value)));
+    }
 }

@@ -102,4 +102,20 @@ public class XlsxReadTests
         style.Apply(plain, new Cell());
         Assert.Empty(plain);
     }
+
+    [Fact]
+    public void ColourSectionsAreNoDateFindWithoutHitsIsEmptyAndACutRowIsReadAgain()
+    {
+        string dir = Service.TempDir();
+        var rows = Enumerable.Range(1, 1700).Select(r => new object[] { r, r, r }).ToArray();
+        string path = XlsxJobTests.Create(dir, new object[] {
+            new { name = "Data", rows = new object[] { new object[] { 1234.5 } }, styles = new object[] { new { addr = "A1", format = new { numFmt = "#,##0.00;[Red]-#,##0.00" } } } },
+            new { name = "Big", rows } });
+        using var service = new Service();
+        Assert.Equal("1,234.50", Cells(service.Result("xlsx.read", new { path, selector = "Data" }))["Data!A1"].GetProperty("text").GetString());
+        Assert.Equal(0, service.Result("xlsx.read", new { path, selector = "Data", find = "absent" }).GetProperty("nodes").GetArrayLength());
+        // 5000 cells: 1666 whole rows and two cells of row 1667, so the next chunk starts at 1667.
+        var big = service.Result("xlsx.read", new { path, selector = "Big" }).GetProperty("nodes")[0];
+        Assert.Contains("Big!A1667:", big.GetProperty("format").GetProperty("truncated").GetString());
+    }
 }
