@@ -44,6 +44,12 @@ public static class DocId
         var part = doc.CustomFilePropertiesPart ?? doc.AddCustomFilePropertiesPart();
         var properties =
             part.Properties ??= new DocumentFormat.OpenXml.CustomProperties.Properties();
+        // A property of this name with an empty value is replaced, so Read finds the new one.
+        foreach (var empty in properties.Elements<CustomDocumentProperty>()
+                     .Where(p => string.Equals(p.Name?.Value, PropName, StringComparison.Ordinal)).ToList())
+        {
+            empty.Remove();
+        }
 
         // Property ids 0 and 1 are reserved in property sets, so user properties start at 2. The
         // new id is one past the largest seen: ids 2 and 5 give 6.

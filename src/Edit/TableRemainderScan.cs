@@ -33,7 +33,8 @@ public static class TableRemainderScan
     {
         var tables = new List<object>();
         var total = 0;
-        foreach (var table in body.Descendants<Table>())
+        // Tables inside a content control or another non-cell wrapper have no path and are left out.
+        foreach (var table in body.Descendants<Table>().Where(item => item.Ancestors().TakeWhile(a => a is not Body).All(a => a is Table or TableRow or TableCell)))
         {
             var path = pathOf(table);
             var hits = CollectHits(DirectCellTexts(table));

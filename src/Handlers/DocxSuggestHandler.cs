@@ -62,7 +62,7 @@ public static class DocxSuggestHandler
             ? diffEl
             : null;
         var author = GetString(p, "author") ?? "Dorroza";
-        var date = GetString(p, "date") ?? "2026-01-01T00:00:00Z";
+        var date = GetString(p, "date") ?? DateTime.UtcNow.ToString("o");
 
         if (!File.Exists(path)) throw new RpcException(RpcErrorCodes.InvalidParams, $"file not found: {path}");
         if (kind != "delete" && string.IsNullOrEmpty(body))
@@ -208,6 +208,10 @@ public static class DocxSuggestHandler
     /// </summary>
     internal static bool TryApplyDiffRevision(Paragraph para, JsonElement diff, RevMeta meta)
     {
+        // A run holding more than text (a tab, a break, a picture) cannot be rebuilt from
+        // characters, so that paragraph takes the whole-paragraph replace.
+        if (para.Elements<Run>().Any(run => run.ChildElements.Any(child => child is not RunProperties and not Text)))
+            return false;
         // Each character keeps a reference to its run's properties, so formatting can be reapplied
         // per span after the runs are removed. Only direct child runs and w:t are read; text
         // inside hyperlinks or other wrappers is not counted.
@@ -329,18 +333,19 @@ public static class DocxSuggestHandler
     internal static void MarkParagraphDeleted(Paragraph para, RevMeta meta)
     {
         var mark = MarkRunProps(para);
-        mark.AppendChild(new Deleted
+        // The mark's revision comes first, after an insertion mark, ahead of its formatting.
+        mark.InsertAfter(new Deleted
         {
             Author = meta.Author,
             Date = meta.Date,
             Id = meta.NextId(),
-        });
+        }, mark.GetFirstChild<Inserted>());
     }
 
     internal static void MarkParagraphInserted(Paragraph para, RevMeta meta)
     {
         var mark = MarkRunProps(para);
-        mark.AppendChild(new Inserted
+        mark.PrependChild(new Inserted
         {
             Author = meta.Author,
             Date = meta.Date,

@@ -98,7 +98,9 @@ public static class DocxTableEditHandler
         // After copyTable, the copy becomes the receipt scope; a copy later removed with its
         // parent has no Parent and is ignored.
         var targetSelector = copied?.Parent is null ? null : PathOf(body, copied);
-        var allTables = body.Descendants<Table>().Select(item => PathOf(body, item)).ToArray();
+        // Tables inside a content control or another non-cell wrapper have no /body/tbl path.
+        var allTables = body.Descendants<Table>().Where(item => item.Ancestors().TakeWhile(a => a is not Body).All(a => a is Table or TableRow or TableCell))
+            .Select(item => PathOf(body, item)).ToArray();
         var receiptSelector = targetSelector ?? newSelector;
         // A table whose path differs from the caller's selector also means earlier paths are
         // stale.
@@ -185,7 +187,7 @@ public static class DocxTableEditHandler
                 var destinationElement = ResolveElement(body, String(operation, "to"));
                 // Moving a table next to an element inside itself would detach the destination, so
                 // that is rejected before removal.
-                if (destinationElement.Ancestors<Table>().Any(table => table == current))
+                if (destinationElement == current || destinationElement.Ancestors<Table>().Any(table => table == current))
                     throw Invalid("moveTable destination cannot be inside the moved table");
                 current!.Remove();
                 if (String(operation, "position") == "before") destinationElement.InsertBeforeSelf(current);

@@ -86,7 +86,8 @@ internal static class FontMap
     }
 
     /// <summary>Render the resolved stack: the ascii family's chain first, then the
-    /// eastAsia family's, deduplicated case-insensitively, non-generic names quoted.</summary>
+    /// eastAsia family's, generic keywords last, deduplicated case-insensitively, non-generic
+    /// names quoted.</summary>
     public static string FamilyStack(string? ascii, string? eastAsia)
     {
         var families = new List<string>();
@@ -109,6 +110,8 @@ internal static class FontMap
 
         // Both names blank gives an empty string, not an empty quoted list.
         if (families.Count == 0) return "";
+        // Generic keywords go last, so CJK glyphs reach the eastAsia chain before a generic default.
+        families = families.OrderBy(Generic.Contains).ToList();
         var sb = new StringBuilder();
         for (var i = 0; i < families.Count; i++)
         {

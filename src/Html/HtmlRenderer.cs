@@ -155,11 +155,11 @@ public static class HtmlRenderer
 
     /// <summary>
     /// Section numbers start at 1 and the break belongs to the section that follows, so the count
-    /// of earlier new-page breaks plus 2 is the next section's index; for example the third such
-    /// break gives 4.
+    /// of earlier section breaks, continuous ones included as the header sections count them, plus
+    /// 2 is the next section's index; for example the third break gives 4.
     /// </summary>
     private static int SectionIndexAfter(Paragraph para) =>
-        para.ElementsBefore().OfType<Paragraph>().Count(SectionBreakStartsNewPage) + 2;
+        para.ElementsBefore().OfType<Paragraph>().Count(p => p.ParagraphProperties?.GetFirstChild<SectionProperties>() is not null) + 2;
 
     /// <summary>段落的 sectPr 是否让下一节从新页开始。</summary>
     private static bool SectionBreakStartsNewPage(Paragraph para)
@@ -631,6 +631,8 @@ public static class HtmlRenderer
                 sb.Append("<span data-docx-field=\"numpages\"></span>");
             return;
         }
+        // The cached result of a PAGE or NUMPAGES field is stale; its placeholder stands for it.
+        if (InPageFieldResult(run)) return;
         var drawing = run.Descendants<Drawing>().FirstOrDefault();
         // A run with a drawing renders only the image and drops any text in the same run.
         if (drawing is not null) { RenderImage(sb, drawing, doc); return; }
@@ -737,28 +739,28 @@ public static class HtmlRenderer
             sb.Append($"text-align:{align};");
         }
         if (space?.Before?.Value is { } before && int.TryParse(before, out var b))
-            sb.Append($"margin-top:{(b / 20.0).ToString("0.#")}pt;");
+            sb.Append($"margin-top:{(b / 20.0).ToString("0.#", CultureInfo.InvariantCulture)}pt;");
         if (space?.After?.Value is { } after && int.TryParse(after, out var af))
-            sb.Append($"margin-bottom:{(af / 20.0).ToString("0.#")}pt;");
+            sb.Append($"margin-bottom:{(af / 20.0).ToString("0.#", CultureInfo.InvariantCulture)}pt;");
         if (space?.Line?.Value is { } line && int.TryParse(line, out var ln))
         {
             var rule = space.LineRule?.Value ?? LineSpacingRuleValues.Auto;
             if (rule == LineSpacingRuleValues.Exact)
-                sb.Append($"line-height:{(ln / 20.0).ToString("0.#")}pt;");
+                sb.Append($"line-height:{(ln / 20.0).ToString("0.#", CultureInfo.InvariantCulture)}pt;");
             else if (rule == LineSpacingRuleValues.AtLeast)
                 // OOXML atLeast = 至少：用 max 仿 OOXML，不可用绝对值截断空间
-                sb.Append($"line-height:max(1.2em,{(ln / 20.0).ToString("0.#")}pt);");
+                sb.Append($"line-height:max(1.2em,{(ln / 20.0).ToString("0.#", CultureInfo.InvariantCulture)}pt);");
             else
-                sb.Append($"line-height:{(ln / 240.0).ToString("0.##")};");
+                sb.Append($"line-height:{(ln / 240.0).ToString("0.##", CultureInfo.InvariantCulture)};");
         }
         // Hanging indent wins over first-line indent and becomes a negative text-indent; 360 twips
         // gives -18pt.
         if (ind?.Hanging?.Value is { } hg && int.TryParse(hg, out var hanValue) && hanValue > 0)
-            sb.Append($"text-indent:-{(hanValue / 20.0).ToString("0.#")}pt;");
+            sb.Append($"text-indent:-{(hanValue / 20.0).ToString("0.#", CultureInfo.InvariantCulture)}pt;");
         else if (ind?.FirstLine?.Value is { } fl && int.TryParse(fl, out var flValue))
-            sb.Append($"text-indent:{(flValue / 20.0).ToString("0.#")}pt;");
+            sb.Append($"text-indent:{(flValue / 20.0).ToString("0.#", CultureInfo.InvariantCulture)}pt;");
         if (ind?.Left?.Value is { } left && int.TryParse(left, out var ilft))
-            sb.Append($"margin-left:{(ilft / 20.0).ToString("0.#")}pt;");
+            sb.Append($"margin-left:{(ilft / 20.0).ToString("0.#", CultureInfo.InvariantCulture)}pt;");
         return sb.ToString();
     }
 
@@ -860,12 +862,30 @@ public static class HtmlRenderer
     private static bool IsTblHeader(TableRow? row) =>
         row?.TableRowProperties?.GetFirstChild<TableHeader>() is { } th && OpenXmlOnOff.IsOn(th);
 
+    /// <summary>Whether the run lies between the separate and end marks of a PAGE or NUMPAGES field.</summary>
+    private static bool InPageFieldResult(Run run)
+    {
+        foreach (var before in run.ElementsBefore().OfType<Run>().Reverse())
+        {
+            var mark = before.GetFirstChild<FieldChar>()?.FieldCharType?.Value;
+            if (mark == FieldCharValues.Begin || mark == FieldCharValues.End) return false;
+            if (mark == FieldCharValues.Separate)
+                return before.ElementsBefore().OfType<Run>().Reverse()
+                    .TakeWhile(r => r.GetFirstChild<FieldChar>()?.FieldCharType?.Value != FieldCharValues.Begin)
+                    .Any(r => r.Elements<FieldCode>().Any(c => Regex.IsMatch(c.Text ?? "", @"\b(PAGE|NUMPAGES)\b", RegexOptions.IgnoreCase)));
+        }
+        return false;
+    }
+
     private static void RenderImage(StringBuilder sb, Drawing drawing, WordprocessingDocument doc)
     {
         var blip = drawing.Descendants<D.Blip>().FirstOrDefault();
         var rId = blip?.Embed?.Value;
         if (rId is null) return;
-        var imgPart = doc.MainDocumentPart?.GetPartById(rId) as ImagePart;
+        // The relationship belongs to the part that holds the drawing, e.g. a header's logo to the
+        // header part.
+        OpenXmlPart? owner = drawing.Ancestors<OpenXmlPartRootElement>().FirstOrDefault()?.OpenXmlPart ?? doc.MainDocumentPart;
+        var imgPart = owner is not null && owner.TryGetPartById(rId, out var found) ? found as ImagePart : null;
         if (imgPart is null) return;
         using var s = imgPart.GetStream();
         byte[] bytes;

@@ -72,6 +72,8 @@ public static class NodeBuilders
         int index = 0;
         bool inField = false;
         bool inResult = false;
+        // Nesting depth of complex fields; only the outermost one becomes a field node.
+        int depth = 0;
         var instr = new System.Text.StringBuilder();
         var resultText = new System.Text.StringBuilder();
 
@@ -101,28 +103,30 @@ public static class NodeBuilders
                 case Run run:
                     // Complex fields span several sibling runs: begin, instruction runs, separate,
                     // result runs, end. The flags track which part the next run belongs to. A run
-                    // holding a field character is consumed whole, even if it also holds text.
+                    // holding a field character is consumed whole, even if it also holds text. A
+                    // field nested in another only counts towards the outer one's text.
                     if (run.GetFirstChild<FieldChar>() is { } fieldChar)
                     {
                         FieldCharValues? charType = fieldChar.FieldCharType?.Value;
-                        if (charType == FieldCharValues.Begin)
+                        if (charType == FieldCharValues.Begin && depth++ == 0)
                         {
                             inField = true;
                             inResult = false;
                             instr.Clear();
                             resultText.Clear();
                         }
-                        else if (charType == FieldCharValues.Separate)
+                        else if (charType == FieldCharValues.Separate && depth == 1)
                             inResult = true;
-                        else if (charType == FieldCharValues.End)
+                        else if (charType == FieldCharValues.End && (depth == 0 || --depth == 0))
                             FlushField();
                         break;
                     }
-                    // Instruction text is collected only between begin and separate. A stray
-                    // instrText outside a field falls through and is read as an ordinary run.
-                    if (run.GetFirstChild<FieldCode>() is { } fieldCode && inField && !inResult)
+                    // Instruction text is collected only between the outer begin and separate; a
+                    // nested field's instruction in the result is dropped. A stray instrText
+                    // outside a field falls through and is read as an ordinary run.
+                    if (run.GetFirstChild<FieldCode>() is { } fieldCode && inField && (!inResult || depth > 1))
                     {
-                        instr.Append(fieldCode.Text);
+                        if (!inResult) instr.Append(fieldCode.Text);
                         break;
                     }
                     // Result runs are folded into the field node's text and get no r[n] index. Run
@@ -307,7 +311,7 @@ public static class NodeBuilders
         if (row.TableRowProperties?.GetFirstChild<TableRowHeight>() is { } rowHeight)
         {
             // Row height is in twips, 20 per point. For example, 567 gives "28.4pt".
-            if (rowHeight.Val?.Value is { } height) Set("height", $"{height / 20.0:0.#}pt", "/direct", fmt, provenance);
+            if (rowHeight.Val?.Value is { } height) Set("height", FormattableString.Invariant($"{height / 20.0:0.#}pt"), "/direct", fmt, provenance);
             if (rowHeight.HeightType?.Value is { } rule)
                 Set("heightRule", rule == HeightRuleValues.Auto ? "auto" : rule == HeightRuleValues.AtLeast ? "atLeast" : rule == HeightRuleValues.Exact ? "exact" : rule.ToString(), "/direct", fmt, provenance);
         }
@@ -392,7 +396,7 @@ public static class NodeBuilders
         if (BordersRead(properties.GetFirstChild<TableBorders>(), isCell: false) is { } borders)
             Set("borders", borders, source, fmt, provenance);
         if (properties.GetFirstChild<TableIndentation>()?.Width?.Value is { } indent)
-            Set("indent", $"{indent / 20.0:0.#}pt", source, fmt, provenance);
+            Set("indent", FormattableString.Invariant($"{indent / 20.0:0.#}pt"), source, fmt, provenance);
         if (properties.GetFirstChild<TableLayout>()?.Type?.Value is { } layout)
             Set("layout", layout == TableLayoutValues.Fixed ? "fixed" : "autofit", source, fmt, provenance);
         if (properties.GetFirstChild<TableCellSpacing>() is { } spacing
@@ -515,13 +519,14 @@ public static class NodeBuilders
         if (result.Count > 0) fmt["margins"] = result;
     }
 
-    private static string? LegacyMarginDesc(short? twips) => twips is { } value ? $"{value / 20.0:0.#}pt" : null;
+    private static string? LegacyMarginDesc(short? twips) => twips is { } value ? FormattableString.Invariant($"{value / 20.0:0.#}pt") : null;
 
     /// <summary>
     /// Returns the conditional blocks of one style that apply to this cell. Row index and column
     /// are 1-based; column is the grid column where the cell starts. For example, in a table with 4
     /// rows and 3 grid columns, the cell at row 4, column 3 gets LastRow, LastColumn,
-    /// Band2Horizontal and Band1Vertical, provided the look flags allow them.
+    /// Band2Horizontal and Band1Vertical, provided the look flags allow them and set no first row
+    /// or column apart.
     /// </summary>
     private static IEnumerable<TableStyleProperties> ActiveTableStyleConditions(Table table, TableRow row, int column, Style style)
     {
@@ -530,17 +535,22 @@ public static class NodeBuilders
         // The column count is the furthest grid edge reached by any cell, so rows with gridBefore
         // or spans are still measured correctly. An empty grid yields 0, and then no column is
         // ever the last one.
-        int columns = TableMergeGrid.Build(table).SelectMany(item => item).Select(item => item.Start + item.Span).DefaultIfEmpty(0).Max();
+        var grid = TableMergeGrid.Build(table);
+        int columns = grid.SelectMany(item => item).Select(item => item.Start + item.Span).DefaultIfEmpty(0).Max();
+        // A merged cell is in the last column when its span reaches it.
+        int columnEnd = grid.ElementAtOrDefault(rowIndex - 1)?.FirstOrDefault(item => item.Start + 1 == column) is { } cell ? column + cell.Span - 1 : column;
         TableLook? look = table.TableProperties?.TableLook;
         var enabled = new HashSet<TableStyleOverrideValues>();
         if (rowIndex == 1 && On(look?.FirstRow)) enabled.Add(TableStyleOverrideValues.FirstRow);
         if (rowIndex == rows.Count && On(look?.LastRow)) enabled.Add(TableStyleOverrideValues.LastRow);
         if (column == 1 && On(look?.FirstColumn)) enabled.Add(TableStyleOverrideValues.FirstColumn);
-        if (column == columns && On(look?.LastColumn)) enabled.Add(TableStyleOverrideValues.LastColumn);
+        if (columnEnd == columns && On(look?.LastColumn)) enabled.Add(TableStyleOverrideValues.LastColumn);
         // Banding is on unless the look explicitly disables it. A missing tblLook therefore
-        // enables horizontal and vertical bands but not first or last row or column.
-        if (!On(look?.NoHorizontalBand)) enabled.Add(rowIndex % 2 == 1 ? TableStyleOverrideValues.Band1Horizontal : TableStyleOverrideValues.Band2Horizontal);
-        if (!On(look?.NoVerticalBand)) enabled.Add(column % 2 == 1 ? TableStyleOverrideValues.Band1Vertical : TableStyleOverrideValues.Band2Vertical);
+        // enables horizontal and vertical bands but not first or last row or column. A header row
+        // or first column set apart by the look is not counted, so the band after it is band 1.
+        int bandRow = On(look?.FirstRow) ? rowIndex - 1 : rowIndex, bandColumn = On(look?.FirstColumn) ? column - 1 : column;
+        if (!On(look?.NoHorizontalBand)) enabled.Add(bandRow % 2 == 1 ? TableStyleOverrideValues.Band1Horizontal : TableStyleOverrideValues.Band2Horizontal);
+        if (!On(look?.NoVerticalBand)) enabled.Add(bandColumn % 2 == 1 ? TableStyleOverrideValues.Band1Vertical : TableStyleOverrideValues.Band2Vertical);
         return style.Elements<TableStyleProperties>().Where(item => item.Type?.Value is { } value && enabled.Contains(value));
     }
 
@@ -555,7 +565,7 @@ public static class NodeBuilders
     /// dropped, so the list keeps one entry per column.
     /// </summary>
     private static string GridWidthDesc(string? twips)
-        => double.TryParse(twips, out double d) ? $"{d / 20:0.#}pt" : "auto";
+        => double.TryParse(twips, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double d) ? FormattableString.Invariant($"{d / 20:0.#}pt") : "auto";
 
     /// <summary>
     /// Width units: auto and nil read as "auto". Pct values are fiftieths of a percent, so 5000
@@ -565,10 +575,10 @@ public static class NodeBuilders
     private static string? WidthDesc(TableWidthUnitValues? type, string? val)
     {
         if (type == TableWidthUnitValues.Auto || type == TableWidthUnitValues.Nil) return "auto";
-        if (val == null || !double.TryParse(val, out double width)) return null;
+        if (val == null || !double.TryParse(val, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double width)) return null;
         return type == TableWidthUnitValues.Pct
-            ? $"{width / 50:0.#}%"
-            : type == TableWidthUnitValues.Dxa ? $"{width / 20:0.#}pt" : null;
+            ? FormattableString.Invariant($"{width / 50:0.#}%")
+            : type == TableWidthUnitValues.Dxa ? FormattableString.Invariant($"{width / 20:0.#}pt") : null;
     }
 
     private static bool On(OnOffValue? value) => value?.Value ?? false;
@@ -605,7 +615,7 @@ public static class NodeBuilders
     {
         string kind = b.Val?.InnerText ?? "single";
         // Border size is in eighths of a point. For example, 4 gives "0.5pt".
-        string size = b.Size?.Value is { } s ? $" {s / 8.0:0.#}pt" : "";
+        string size = b.Size?.Value is { } s ? FormattableString.Invariant($" {s / 8.0:0.#}pt") : "";
         string color = b.Color?.Value is { } hex && !string.Equals(hex, "auto", StringComparison.OrdinalIgnoreCase) ? " " + hex : "";
         // The "nil" and "none" kinds collapse to "none", dropping size and colour. A missing val
         // is read as "single".
@@ -647,7 +657,7 @@ public static class NodeBuilders
         }
         // Font size is stored in half-points. For example, 21 gives "10.5pt".
         if (defaults?.FontSize?.Val is { } size && int.TryParse(size.Value, out int halfPoints))
-            fmt["size"] = $"{halfPoints / 2.0:0.#}pt";
+            fmt["size"] = FormattableString.Invariant($"{halfPoints / 2.0:0.#}pt");
         return new DocNode { Path = "/docDefaults", Type = "docDefaults", Format = fmt };
     }
 

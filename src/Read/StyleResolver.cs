@@ -161,7 +161,7 @@ public sealed class StyleResolver
         if (rPr.Underline?.Val is { } u) Set("underline", u.InnerText);
         // A non-numeric size is ignored. Half-points: 21 → "10.5pt", 24 → "12pt".
         if (rPr.FontSize?.Val?.Value is { } fs && int.TryParse(fs, out var half))
-            Set("size", $"{half / 2.0:0.#}pt"); // OOXML 字号单位为半磅
+            Set("size", FormattableString.Invariant($"{half / 2.0:0.#}pt")); // OOXML 字号单位为半磅
         if (rPr.Color?.Val?.Value is { } c) Set("color", c);
         if (rPr.Highlight?.Val is { } h) Set("highlight", h.InnerText);
         if (rPr.Caps is not null) Set("caps", rPr.Caps.Val?.Value ?? true);
@@ -210,9 +210,10 @@ public sealed class StyleResolver
         }
 
         // 分页控制（KeepNext / KeepLines / PageBreakBefore 均为 PPr 直接子）
-        if (IsOn(pPr.GetFirstChild<KeepNext>())) StyleResolver.Set(acc, "keepNext", true, source);
-        if (IsOn(pPr.GetFirstChild<KeepLines>())) StyleResolver.Set(acc, "keepLines", true, source);
-        if (IsOn(pPr.GetFirstChild<PageBreakBefore>())) StyleResolver.Set(acc, "pageBreakBefore", true, source);
+        // An explicit off is stored too, so it overrides an on inherited from the style.
+        if (pPr.GetFirstChild<KeepNext>() is { } keepNext) StyleResolver.Set(acc, "keepNext", IsOn(keepNext), source);
+        if (pPr.GetFirstChild<KeepLines>() is { } keepLines) StyleResolver.Set(acc, "keepLines", IsOn(keepLines), source);
+        if (pPr.GetFirstChild<PageBreakBefore>() is { } pageBreak) StyleResolver.Set(acc, "pageBreakBefore", IsOn(pageBreak), source);
     }
 
     /// <summary>按 OOXML 语义判定布尔型"On/Off"属性是"开启还是关闭"。
@@ -227,16 +228,16 @@ public sealed class StyleResolver
     private static bool IsOn(OnOffType? e) => e is not null && (e.Val?.Value ?? true);
 
     private static string TwipsToPt(string twips) =>
-        double.TryParse(twips, out var v) ? $"{v / 20.0:0.#}pt" : twips;
+        double.TryParse(twips, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var v) ? FormattableString.Invariant($"{v / 20.0:0.#}pt") : twips;
 
     private static string LineSpacingDesc(string line, LineSpacingRuleValues? rule)
     {
-        if (!double.TryParse(line, out var v)) return line;
+        if (!double.TryParse(line, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var v)) return line;
         // With exact/atLeast the value is in twips; otherwise it is 240ths of a line: 360 → "1.5",
         // 276 → "1.15". A missing rule takes the multiple branch.
         return rule == LineSpacingRuleValues.Exact || rule == LineSpacingRuleValues.AtLeast
-            ? $"{v / 20.0:0.#}pt"   // exact/atLeast：twip → pt
-            : $"{v / 240.0:0.##}";  // auto：240/line → 倍数
+            ? FormattableString.Invariant($"{v / 20.0:0.#}pt")   // exact/atLeast：twip → pt
+            : FormattableString.Invariant($"{v / 240.0:0.##}");  // auto：240/line → 倍数
     }
 
     private static void Set(Dictionary<string, ResolvedValue> acc, string key, object? value, string source)

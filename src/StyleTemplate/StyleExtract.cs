@@ -269,7 +269,7 @@ public static class StyleExtract
         if (b?.Val == null) return;
         var o = new Dictionary<string, object?> { ["style"] = b.Val.InnerText };
         // Border width is stored in eighths of a point, so a size of 12 becomes "1.5pt".
-        if (b.Size?.Value is { } size) o["size"] = $"{size / 8.0:0.##}pt";   // 1/8 pt
+        if (b.Size?.Value is { } size) o["size"] = FormattableString.Invariant($"{size / 8.0:0.##}pt");   // 1/8 pt
         if (b.Color?.Value is { } color && !IsAuto(color)) o["color"] = color;
         // Border spacing is already in points; zero is treated as no spacing and omitted.
         if (b.Space?.Value is { } sp && sp > 0) o["space"] = $"{sp}pt";
@@ -293,23 +293,23 @@ public static class StyleExtract
     }
 
     private static string? TwipsToPt(string? twips) =>
-        double.TryParse(twips, out var t) ? $"{t / 20.0:0.##}pt" : null;
+        double.TryParse(twips, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var t) ? FormattableString.Invariant($"{t / 20.0:0.##}pt") : null;
 
     private static string HalfPtToPt(string halfPt) =>
-        double.TryParse(halfPt, out var hp) ? $"{hp / 2.0:0.##}pt" : halfPt;
+        double.TryParse(halfPt, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var hp) ? FormattableString.Invariant($"{hp / 2.0:0.##}pt") : halfPt;
 
     /// <summary>w:line + rule → lineSpacing (exact/atLeast → pt; auto → multiple).</summary>
     private static string LineSpacing(string line, LineSpacingRuleValues? rule)
     {
         // A w:line value that does not parse as a number is passed through unchanged rather than
         // dropped, so the caller still sees the raw text.
-        if (!double.TryParse(line, out var l)) return line;
+        if (!double.TryParse(line, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var l)) return line;
         // Exact and atLeast rules store twentieths of a point; any other rule, including a missing
         // one, is read as 240ths of a line, so 360 with auto gives "1.5" and 360 with exact gives
         // "18pt".
         return (rule == LineSpacingRuleValues.Exact || rule == LineSpacingRuleValues.AtLeast)
-            ? $"{l / 20.0:0.##}pt"
-            : $"{l / 240.0:0.##}";
+            ? FormattableString.Invariant($"{l / 20.0:0.##}pt")
+            : FormattableString.Invariant($"{l / 240.0:0.##}");
     }
 
     /// <summary>toggle element: present (Word writes val="0" to turn off).</summary>

@@ -188,4 +188,16 @@ public class DocxEditTests
         Assert.Equal(2, body.Descendants<Hyperlink>().Count(h => h.InnerText.StartsWith("Intro")));
         Assert.Equal(2, body.Descendants<Hyperlink>().Count());
     }
+
+    [Fact]
+    public void EmptyDocIdPropertyIsReplacedOnce()
+    {
+        string path = Sample(Service.TempDir());
+        using (var doc = DocumentFormat.OpenXml.Packaging.WordprocessingDocument.Open(path, true))
+            doc.AddCustomFilePropertiesPart().Properties = new DocumentFormat.OpenXml.CustomProperties.Properties(new DocumentFormat.OpenXml.CustomProperties.CustomDocumentProperty(
+                new DocumentFormat.OpenXml.VariantTypes.VTLPWSTR("")) { FormatId = "{D5CDD505-2E9C-101B-9397-08002B2CF9AE}", PropertyId = 2, Name = "DorrozaDocId" });
+        using var service = new Service();
+        object Edit(string with) => service.Result("docx.edit", new { path, ops = new object[] { new { op = "replaceText", find = "replace me", with } } }).GetProperty("docId").GetString()!;
+        Assert.Equal(Edit("again"), service.Result("docx.edit", new { path, ops = new object[] { new { op = "replaceText", find = "again", with = "done" } } }).GetProperty("docId").GetString());
+    }
 }

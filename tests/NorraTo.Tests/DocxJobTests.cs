@@ -62,6 +62,26 @@ public class DocxJobTests
     }
 
     [Fact]
+    public void SuggestKeepsTabsAndFormattedParagraphMarks()
+    {
+        Paragraph tabbed = P("1000000A", "a");
+        tabbed.GetFirstChild<Run>()!.Append(new TabChar(), new Text("b"));
+        Paragraph bold = P("1000000B", "bold mark");
+        bold.PrependChild(new ParagraphProperties(new ParagraphMarkRunProperties(new Bold())));
+        string path = Docx(Path.Combine(Service.TempDir(), "s.docx"), tabbed, bold, P("1000000C", "end"));
+        using (var service = new Service())
+        {
+            service.Result("docx.suggestApply", new { path, paraId = "1000000A", kind = "edit", body = "ab!",
+                diff = new object[] { new { type = "equal", value = "ab" }, new { type = "insert", value = "!" } } });
+            service.Result("docx.suggestApply", new { path, paraId = "1000000B", kind = "delete" });
+        }
+        using var doc = Open(path);
+        var paras = doc.MainDocumentPart!.Document!.Body!.Elements<Paragraph>().ToList();
+        Assert.Single(paras[0].Descendants<TabChar>());
+        Assert.NotNull(paras[1].ParagraphProperties!.ParagraphMarkRunProperties!.GetFirstChild<Deleted>());
+    }
+
+    [Fact]
     public void SuggestDiffMarksOnlyChangedSpansAndFallsBackWhenItDoesNotLineUp()
     {
         string path = Docx(Path.Combine(Service.TempDir(), "d.docx"), P("1000000A", "old ", "text"), P("1000000B", "keep me"));

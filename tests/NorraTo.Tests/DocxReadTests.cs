@@ -113,4 +113,30 @@ public class DocxReadTests
         using var service = new Service();
         Assert.Equal("page <ins>no. </ins>7", service.Result("docx.read", new { path, selector = "dp_10000001", withRevision = true }).GetProperty("nodes")[0].GetProperty("text").GetString());
     }
+
+    [Fact]
+    public void NestedFieldsFirstRowBandsAndPointsUnderCommaCulture()
+    {
+        var nested = Field(" PAGE ", "3");
+        var outer = Field("IF 1 = 1 ", " pages");
+        var para = new Paragraph(outer[0], outer[1], outer[2], nested[0], nested[1], nested[2], nested[3], nested[4], outer[3], outer[4]) { ParagraphId = "10000001" };
+        para.PrependChild(new ParagraphProperties(new SpacingBetweenLines { Before = "150" }));
+        Table table = Table("3", [["Head"], ["one"], ["two"]]);
+        table.GetFirstChild<TableProperties>()!.Append(new TableStyle { Val = "Banded" }, new TableLook { FirstRow = true });
+        string path = Docx(Path.Combine(Service.TempDir(), "n.docx"), para, table);
+        using (var doc = WordprocessingDocument.Open(path, true))
+            doc.MainDocumentPart!.AddNewPart<StyleDefinitionsPart>().Styles = new Styles(new Style(
+                new TableStyleProperties(new TableStyleConditionalFormattingTableCellProperties(new Shading { Val = ShadingPatternValues.Clear, Fill = "AAAAAA" })) { Type = TableStyleOverrideValues.Band1Horizontal },
+                new TableStyleProperties(new TableStyleConditionalFormattingTableCellProperties(new Shading { Val = ShadingPatternValues.Clear, Fill = "BBBBBB" })) { Type = TableStyleOverrideValues.Band2Horizontal })
+                { Type = StyleValues.Table, StyleId = "Banded" });
+        using var service = new Service("de_DE.UTF-8");
+        var node = service.Result("docx.read", new { path, selector = "dp_10000001", mode = "annotated" }).GetProperty("nodes")[0];
+        Assert.Equal("7.5pt", node.GetProperty("format").GetProperty("spaceBefore").GetString());
+        var field = Assert.Single(node.GetProperty("children").EnumerateArray(), c => c.GetProperty("type").GetString() == "field");
+        Assert.Equal("IF", field.GetProperty("format").GetProperty("fieldType").GetString());
+        Assert.Equal("3 pages", field.GetProperty("text").GetString());
+        JsonElement Cell(int row) => service.Result("docx.read", new { path, selector = $"/body/tbl[1]/tr[{row}]/tc[1]", mode = "annotated" }).GetProperty("nodes")[0];
+        Assert.Equal("AAAAAA", Cell(2).GetProperty("format").GetProperty("shading").GetString());
+        Assert.Equal("BBBBBB", Cell(3).GetProperty("format").GetProperty("shading").GetString());
+    }
 }

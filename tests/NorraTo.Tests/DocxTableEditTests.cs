@@ -193,4 +193,23 @@ public class DocxTableEditTests
         Assert.Equal("plain", table.Elements<TableRow>().ElementAt(2).Elements<TableCell>().First().InnerText);
         Assert.Equal("210", table.GetFirstChild<TableProperties>()!.TableWidth!.Width!.Value);
     }
+
+    [Fact]
+    public void TableInAContentControlDoesNotStopEditsAndMoveOntoItselfIsRefused()
+    {
+        string dir = Service.TempDir();
+        string path = TwoTables(dir);
+        using (var doc = DocumentFormat.OpenXml.Packaging.WordprocessingDocument.Open(path, true))
+        {
+            var body = doc.MainDocumentPart!.Document!.Body!;
+            body.InsertBefore(new SdtBlock(new SdtContentBlock(Table("7", [["in control"]]))), body.Elements<SectionProperties>().Single());
+        }
+        using var service = new Service();
+        var r = service.Result("docx.tableEdit", new { path, table = "/body/tbl[1]", operations = new object[] {
+            new { action = "setCellContent", cell = new { row = 2, column = 3 }, content = new[] { "edited" } } } });
+        Assert.Equal(["/body/tbl[1]", "/body/tbl[2]"], r.GetProperty("allTables").EnumerateArray().Select(t => t.GetString()));
+        Assert.Equal("edited", Cells(path, 0)[1][2]);
+        Assert.Equal(-32602, service.ErrorCode("docx.tableEdit", new { path, table = "/body/tbl[1]", operations = new object[] {
+            new { action = "moveTable", to = "/body/tbl[1]", position = "after" } } }));
+    }
 }

@@ -72,4 +72,39 @@ public class DocxToHtmlTests
         int before = html.IndexOf(">before<", StringComparison.Ordinal), after = html.IndexOf(">after<", StringComparison.Ordinal);
         Assert.Single(System.Text.RegularExpressions.Regex.Matches(html[before..after], "class=\"pb\""));
     }
+
+    [Fact]
+    public void HeaderImageFooterPageFieldSectionsAndFontsRenderUnderCommaCulture()
+    {
+        var spaced = P("1000000A", "first");
+        spaced.PrependChild(new ParagraphProperties(new SpacingBetweenLines { Before = "150" }));
+        spaced.GetFirstChild<Run>()!.PrependChild(new RunProperties(new RunFonts { Ascii = "Calibri", EastAsia = "SimSun" }));
+        var continuous = new Paragraph(new ParagraphProperties(new SectionProperties(new SectionType { Val = SectionMarkValues.Continuous }))) { ParagraphId = "1000000B" };
+        var nextPage = new Paragraph(new ParagraphProperties(new SectionProperties(new SectionType { Val = SectionMarkValues.NextPage }))) { ParagraphId = "1000000C" };
+        string path = Docx(Path.Combine(Service.TempDir(), "h.docx"), spaced, continuous, nextPage, P("1000000D", "last"));
+        using (var doc = WordprocessingDocument.Open(path, true))
+        {
+            var main = doc.MainDocumentPart!;
+            var header = main.AddNewPart<HeaderPart>();
+            var image = header.AddImagePart(ImagePartType.Png);
+            using (var png = new MemoryStream(Convert.FromBase64String(DocxEditTests.Png1x1))) image.FeedData(png);
+            header.Header = new Header(new Paragraph(new Run(new Drawing(new DocumentFormat.OpenXml.Drawing.Wordprocessing.Inline(
+                new DocumentFormat.OpenXml.Drawing.Graphic(new DocumentFormat.OpenXml.Drawing.GraphicData(new DocumentFormat.OpenXml.Drawing.Blip { Embed = header.GetIdOfPart(image) })))))));
+            var footer = main.AddNewPart<FooterPart>();
+            footer.Footer = new Footer(new Paragraph(Field(" PAGE ", "stale-7")));
+            var section = main.Document!.Body!.Elements<SectionProperties>().Single();
+            section.PrependChild(new FooterReference { Type = HeaderFooterValues.Default, Id = main.GetIdOfPart(footer) });
+            section.PrependChild(new HeaderReference { Type = HeaderFooterValues.Default, Id = main.GetIdOfPart(header) });
+        }
+        using var service = new Service("de_DE.UTF-8");
+        string html = service.Result("docx.toHtml", new { path, embedCjkFonts = false }).GetProperty("html").GetString()!;
+        Assert.Contains("margin-top:7.5pt", html);
+        Assert.Contains("<img", html);
+        Assert.Contains("data-docx-field=\"page\"", html);
+        Assert.DoesNotContain("stale-7", html);
+        Assert.Contains("data-section=\"3\"", html);
+        // The run's stack: the CJK chain comes before any generic keyword.
+        string stack = System.Text.RegularExpressions.Regex.Match(html, "font-family:('Calibri'[^\"]*)").Groups[1].Value;
+        Assert.True(stack.IndexOf("'SimSun'", StringComparison.Ordinal) < stack.IndexOf("sans-serif", StringComparison.Ordinal), stack);
+    }
 }
