@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using System.Text.RegularExpressions;
 
 namespace Dorroza.NorraTo.FillTemplate;
 
@@ -19,8 +20,11 @@ public static class Blocks {
     /// 段里真正生效的占位符(不被 /*…*/ C 注释套着的)。注释里的 {{#if}} 只是文档,
     /// 不算块控制 —— 否则 note="temporary" /* {{#if ProjectCoverIsNotice}} */ 这种段会被误判成 #if 块。
     /// </summary>
-    public static IReadOnlyList<Token> LiveTokens(FlatPara flat)
-        => Placeholder.Parse(flat.Text).Where(t => !flat.SpansBarrier(t.Start, t.End)).ToList();
+    public static IReadOnlyList<Token> LiveTokens(FlatPara flat) {
+        var comments = Regex.Matches(flat.Text, @"/\*.*?\*/", RegexOptions.Singleline);
+        return Placeholder.Parse(flat.Text).Where(t => !flat.SpansBarrier(t.Start, t.End)
+            && !comments.Any(c => t.Start >= c.Index && t.End <= c.Index + c.Length)).ToList();
+    }
 
     /// <summary>
     /// 这段是不是“块控制标记段”(自成一段的那种):

@@ -122,8 +122,9 @@ public static class TemplateScan
             var flat = RunFlatten.Flatten(para);
             var all = Placeholder.Parse(flat.Text);
             // Tokens that cross a line break, tab or field barrier are dropped here and only
-            // reported as warnings, so they never reach block pairing or field collection.
-            var tokens = all.Where(t => !flat.SpansBarrier(t.Start, t.End)).ToList();
+            // reported as warnings, so they never reach block pairing or field collection; tokens
+            // inside a /* */ comment are dropped too.
+            var tokens = Blocks.LiveTokens(flat).ToList();
             foreach (var broken in all.Where(t => flat.SpansBarrier(t.Start, t.End)))
                 warnings.Add($"占位符 {{{{{broken.Raw.Trim()}}}}} 被换行 / 制表符 / 域打断，未登记；把它放进同一段连续文字里再试。");
 
@@ -305,14 +306,13 @@ public static class TemplateScan
     private static string CellText(TableCell cell) =>
         string.Concat(cell.Elements<Paragraph>().Select(p => RunFlatten.Flatten(p).Text)).Trim();
 
-    /// <summary>这行是不是块标记行（开头是 <c>{{#</c> 或 <c>{{/</c>）。</summary>
-    private static bool IsMarkerRow(TableRow row)
+    /// <summary>这行是不是块标记行（开头是 <paramref name="prefix"/>，如 <c>{{#each</c>）。</summary>
+    private static bool IsMarkerRow(TableRow row, string prefix)
     {
-        // A row counts as a marker row when the joined text of all its cells starts with {{# or
-        // {{/. Any marker kind qualifies, so the first and second such rows are taken as the loop
-        // bounds.
+        // A row counts as a marker row when the joined text of all its cells starts with the
+        // prefix. Only loop markers bound the cloned rows; a conditional block clones nothing.
         var text = string.Concat(row.Elements<TableCell>().Select(CellText)).Trim();
-        return text.StartsWith("{{#", StringComparison.Ordinal) || text.StartsWith("{{/", StringComparison.Ordinal);
+        return text.StartsWith(prefix, StringComparison.Ordinal);
     }
 
     /// <summary>
@@ -326,11 +326,11 @@ public static class TemplateScan
         foreach (var table in main.Document?.Body?.Descendants<Table>() ?? Enumerable.Empty<Table>())
         {
             var rows = table.Elements<TableRow>().ToList();
-            var open = rows.FindIndex(IsMarkerRow);
+            var open = rows.FindIndex(row => IsMarkerRow(row, "{{#each"));
             // A result of 0 means the first marker is in row 0, so there is no header row above
             // it; -1 means the table has no marker row. Both cases are skipped.
             if (open <= 0) continue; // 表头行在前的才是「手敲编号 + 行克隆」
-            var close = rows.FindIndex(open + 1, IsMarkerRow);
+            var close = rows.FindIndex(open + 1, row => IsMarkerRow(row, "{{/each"));
             if (close < 0) continue;
             var header = rows[0].Elements<TableCell>().Select(CellText).ToList();
             var label = string.Join(" / ", header.Where(h => h.Length > 0).Take(4));

@@ -293,7 +293,7 @@ public static class OverlayModel
                 FileId = Str(item, "fileId") ?? throw Bad("字段出处缺 fileId"),
                 Dp = Str(item, "dp") ?? throw Bad("字段出处缺 dp"),
                 Find = Str(item, "find") ?? "",
-                Nth = item.TryGetProperty("nth", out var n) && n.TryGetInt32(out var nth) && nth >= 1 ? nth : 1,
+                Nth = item.TryGetProperty("nth", out var n) && n.ValueKind == JsonValueKind.Number && n.TryGetInt32(out var nth) && nth >= 1 ? nth : 1,
                 Part = Str(item, "part"),
                 Place = Str(item, "place")
             });
@@ -326,7 +326,7 @@ public static class OverlayModel
         var kind = Str(el, "kind") ?? "para";
         List<string>? dps = null;
         if (el.TryGetProperty("dps", out var dpsEl) && dpsEl.ValueKind == JsonValueKind.Array)
-            dps = dpsEl.EnumerateArray().Select(x => x.GetString() ?? "").Where(s => s.Length > 0).ToList();
+            dps = dpsEl.EnumerateArray().Select(x => x.ValueKind == JsonValueKind.String ? x.GetString() ?? "" : throw Bad("圈住范围的 dps 只能是字符串")).Where(s => s.Length > 0).ToList();
         return new OverlayRef { Kind = kind, Dp = Str(el, "dp"), Dps = dps };
     }
 
@@ -336,7 +336,7 @@ public static class OverlayModel
             throw Bad("条件缺 test");
         List<string>? values = null;
         if (t.TryGetProperty("values", out var vals) && vals.ValueKind == JsonValueKind.Array)
-            values = vals.EnumerateArray().Select(x => x.GetString() ?? "").ToList();
+            values = vals.EnumerateArray().Select(x => x.ValueKind == JsonValueKind.String ? x.GetString() ?? "" : throw Bad("条件 test 的 values 只能是字符串")).ToList();
         return new OverlayTest
         {
             FieldId = Str(t, "fieldId") ?? throw Bad("条件 test 缺 fieldId"),
@@ -366,7 +366,7 @@ public static class OverlayModel
     private static List<string>? Strs(JsonElement el, string key)
     {
         if (!el.TryGetProperty(key, out var v) || v.ValueKind != JsonValueKind.Array) return null;
-        var list = v.EnumerateArray().Select(x => x.GetString() ?? "").Where(s => s.Length > 0).ToList();
+        var list = v.EnumerateArray().Select(x => x.ValueKind == JsonValueKind.String ? x.GetString() ?? "" : "").Where(s => s.Length > 0).ToList();
         // An array whose entries are all empty or non-string becomes null, the same as an absent
         // options key.
         return list.Count > 0 ? list : null;

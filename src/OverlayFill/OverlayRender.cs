@@ -248,7 +248,15 @@ public static class OverlayRender
                     .OrderByDescending(o => o.Length)
                     .FirstOrDefault(o => loc.Find.Contains(o, StringComparison.Ordinal));
                 // 兜底：出处里没带上本条自己的选项，按清单次序对位。
-                if (mine is null && field.Locations.Count == options.Count) mine = options[locationIndex];
+                if (mine is null && field.Locations.Count == options.Count)
+                {
+                    mine = options[locationIndex];
+                    // The option's name is not in the text, so its box there takes the mark; with
+                    // no box, the value is written.
+                    int box = loc.Find.ToList().FindIndex(IsChoiceMarker);
+                    if (box < 0) return value;
+                    return loc.Find[..box] + (string.Equals(value, mine, StringComparison.Ordinal) ? '√' : '¨') + loc.Find[(box + 1)..];
+                }
                 if (mine is null) return value;
                 return MarkOption(loc.Find, mine, string.Equals(value, mine, StringComparison.Ordinal));
             }
@@ -256,25 +264,31 @@ public static class OverlayRender
             // 单处：这条出处里每个选项各自判定选没选；一个选项都不在出处里，直接填 value。
             if (field.Locations.Count != 1) return value;
             string text = loc.Find;
-            bool matched = false;
-            // Longest-first marking keeps a short option from matching inside a longer one that
-            // has already been marked.
+            // Longest first, each option takes its first occurrence that is not inside a longer
+            // option's, so "同意" is not found inside "不同意". The marks then go in from right to
+            // left, which keeps the earlier positions in place.
+            var claimed = new List<(int Start, int End, string Option)>();
             foreach (string option in options.OrderByDescending(o => o.Length))
             {
-                matched |= text.Contains(option, StringComparison.Ordinal);
-                text = MarkOption(text, option, string.Equals(value, option, StringComparison.Ordinal));
+                int at = text.IndexOf(option, StringComparison.Ordinal);
+                while (at >= 0 && claimed.Any(c => at < c.End && at + option.Length > c.Start))
+                    at = text.IndexOf(option, at + 1, StringComparison.Ordinal);
+                if (at >= 0) claimed.Add((at, at + option.Length, option));
             }
+            foreach (var (start, _, option) in claimed.OrderByDescending(c => c.Start))
+                text = MarkOption(text, option, string.Equals(value, option, StringComparison.Ordinal), start);
             // If no option appears in the found text, the plain value replaces it.
-            return matched ? text : value;
+            return claimed.Count > 0 ? text : value;
         }
 
         /// <summary>
         /// 给选项打标：选中写 "√"，没选写 "¨"。选项后（隔着空白）已有方框字符就把它换掉，
         /// 否则把标记插在选项后面。
         /// </summary>
-        private static string MarkOption(string text, string option, bool selected)
+        private static string MarkOption(string text, string option, bool selected, int start = -1)
         {
-            int start = text.IndexOf(option, StringComparison.Ordinal);
+            // Without a given position, the option's first occurrence is marked.
+            if (start < 0) start = text.IndexOf(option, StringComparison.Ordinal);
             if (start < 0) return text;
             int end = start + option.Length;
             char mark = selected ? '√' : '¨';

@@ -446,7 +446,7 @@ public sealed record StyleTemplateCreateSpec(
     /// </summary>
     internal static int ListLevel(JsonElement item) =>
         item.ValueKind == JsonValueKind.Object && item.TryGetProperty("level", out var level) &&
-        level.TryGetInt32(out var value)
+        level.ValueKind == JsonValueKind.Number && level.TryGetInt32(out var value)
             ? Math.Clamp(value, 0, 8)
             : 0;
 

@@ -97,15 +97,17 @@ public class DocxCreateTests
     }
 
     [Fact]
-    public void TemplateTableWithoutRowsKeepsTheTemplateRows()
+    public void TemplateTableWithoutRowsKeepsItsRowsAndATextLevelReadsAsZero()
     {
         string dir = Service.TempDir();
         var (template, styles) = TestDocs.StyleTemplate(dir);
         string output = Path.Combine(dir, "t.docx");
         using var service = new Service();
         service.Result("docx.create", new { @out = output, styleId = "tpl-1", styleTemplatePath = template, styleTemplateStylesPath = styles,
-            content = new object[] { "Before", new { table = new { template = "default" } } } });
+            content = new object[] { "Before", new { table = new { template = "default" } },
+                new { list = new { ordered = true, items = new object[] { new { text = "level as text", level = "1" } } } } } });
         using var doc = Open(output);
         Assert.Equal(["Head AHead B", "Cell ACell B"], doc.MainDocumentPart!.Document!.Body!.Descendants<TableRow>().Select(r => r.InnerText));
+        Assert.Contains(doc.MainDocumentPart.Document.Body.Elements<Paragraph>(), p => p.InnerText == "level as text");
     }
 }

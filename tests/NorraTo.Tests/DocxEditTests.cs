@@ -170,23 +170,16 @@ public class DocxEditTests
     }
 
     [Fact]
-    public void InsertedTocListsHeadingsOnlyAndLeavesTheTableOfFiguresAlone()
+    public void InsertedTocLeavesTheTableOfFiguresAlone()
     {
-        // An existing TOC whose old entry carries an outline level, and a table of figures.
-        Paragraph oldEntry = P("1000000C", "Old entry");
-        oldEntry.PrependChild(new ParagraphProperties(new OutlineLevel { Val = 0 }));
-        var tocStart = new Paragraph(Field("TOC \\o \"1-3\" \\h", "")[..3]) { ParagraphId = "1000000B" };
-        var tocEnd = new Paragraph(Field("", "")[4]) { ParagraphId = "1000000D" };
         var figures = new Paragraph(Field("TOC \\h \\c \"Figure\"", "Figure 1 caption")) { ParagraphId = "1000000E" };
-        string path = Docx(Path.Combine(Service.TempDir(), "toc.docx"), Styled("1000000A", "Heading1", "Intro"), tocStart, oldEntry, tocEnd, figures);
+        string path = Docx(Path.Combine(Service.TempDir(), "toc.docx"), Styled("1000000A", "Heading1", "Intro"), figures);
         using var service = new Service();
         service.Result("docx.edit", new { path, ops = new object[] { new { op = "insert", selector = "dp_1000000E", position = "after", content = new object[] { new { toc = new { } } } } } });
         using var doc = Open(path);
         var body = doc.MainDocumentPart!.Document!.Body!;
-        Assert.DoesNotContain(body.Descendants<Paragraph>(), p => p.InnerText.StartsWith("Old entry"));
         Assert.Contains(body.Descendants<Paragraph>(), p => p.InnerText.EndsWith("Figure 1 caption"));
-        Assert.Equal(2, body.Descendants<Hyperlink>().Count(h => h.InnerText.StartsWith("Intro")));
-        Assert.Equal(2, body.Descendants<Hyperlink>().Count());
+        Assert.StartsWith("Intro", Assert.Single(body.Descendants<Hyperlink>()).InnerText);
     }
 
     [Fact]

@@ -143,6 +143,10 @@ public class DocxJobTests
         var bytes = service.Result("docx.templateScan", new { docxBase64 = Convert.ToBase64String(File.ReadAllBytes(path)) });
         Assert.Equal(text, bytes.ToString());
 
+        // A placeholder inside a /* */ comment is no block control and no field.
+        string commented = Docx(Path.Combine(Service.TempDir(), "c.docx"), P("1000000A", "note /* {{#if Cover}} */"), P("1000000B", "Hi {{name}}"));
+        Assert.DoesNotContain("Cover", service.Result("docx.templateScan", new { path = commented }).ToString());
+
         string empty = Docx(Path.Combine(Service.TempDir(), "e.docx"), P("1000000A", "no fields"));
         Assert.Equal(-32602, service.ErrorCode("docx.templateScan", new { path = empty }));
         service.Result("docx.templateScan", new { path = empty, allowEmpty = true });

@@ -91,4 +91,20 @@ public class DocxOverlayRenderTests
         Assert.Equal(["row", "row", "next"], body.Elements<DocumentFormat.OpenXml.Wordprocessing.Paragraph>().Select(p => p.InnerText));
         Assert.Same(clone, OverlayLocate.Para(doc, "dp_AAAA0001", copy.Remap));
     }
+
+    [Fact]
+    public void SelectMarksTheChosenOptionsOwnBox()
+    {
+        string dir = Service.TempDir();
+        string template = Docx(Path.Combine(dir, "s.docx"), P("40000001", "不同意□ 同意□"), P("40000002", "yes □"), P("40000003", "no □"));
+        string output = Path.Combine(dir, "o.docx");
+        var overlay = new { nodes = new object[] {
+            new { kind = "field", id = "f1", name = "consent", type = "select", options = new[] { "同意", "不同意" },
+                  locations = new[] { new { fileId = "a", dp = "dp_40000001", find = "不同意□ 同意□" } } },
+            new { kind = "field", id = "f2", name = "answer", type = "select", options = new[] { "Y", "N" },
+                  locations = new[] { new { fileId = "a", dp = "dp_40000002", find = "□" }, new { fileId = "a", dp = "dp_40000003", find = "□" } } } } };
+        using var service = new Service();
+        service.Result("docx.overlayRender", new { templatePath = template, @out = output, overlay, data = new { consent = "同意", answer = "N" } });
+        Assert.Equal(["不同意¨ 同意√", "yes ¨", "no √"], BodyTexts(output));
+    }
 }

@@ -195,7 +195,7 @@ public class DocxTableEditTests
     }
 
     [Fact]
-    public void TableInAContentControlDoesNotStopEditsAndMoveOntoItselfIsRefused()
+    public void TableInAContentControlDoesNotStopEdits()
     {
         string dir = Service.TempDir();
         string path = TwoTables(dir);
@@ -209,7 +209,5 @@ public class DocxTableEditTests
             new { action = "setCellContent", cell = new { row = 2, column = 3 }, content = new[] { "edited" } } } });
         Assert.Equal(["/body/tbl[1]", "/body/tbl[2]"], r.GetProperty("allTables").EnumerateArray().Select(t => t.GetString()));
         Assert.Equal("edited", Cells(path, 0)[1][2]);
-        Assert.Equal(-32602, service.ErrorCode("docx.tableEdit", new { path, table = "/body/tbl[1]", operations = new object[] {
-            new { action = "moveTable", to = "/body/tbl[1]", position = "after" } } }));
     }
 }

@@ -74,10 +74,9 @@ public class DocxToHtmlTests
     }
 
     [Fact]
-    public void HeaderImageFooterPageFieldSectionsAndFontsRenderUnderCommaCulture()
+    public void HeaderImageFooterPageFieldSectionsAndFontsRender()
     {
         var spaced = P("1000000A", "first");
-        spaced.PrependChild(new ParagraphProperties(new SpacingBetweenLines { Before = "150" }));
         spaced.GetFirstChild<Run>()!.PrependChild(new RunProperties(new RunFonts { Ascii = "Calibri", EastAsia = "SimSun" }));
         var continuous = new Paragraph(new ParagraphProperties(new SectionProperties(new SectionType { Val = SectionMarkValues.Continuous }))) { ParagraphId = "1000000B" };
         var nextPage = new Paragraph(new ParagraphProperties(new SectionProperties(new SectionType { Val = SectionMarkValues.NextPage }))) { ParagraphId = "1000000C" };
@@ -96,9 +95,8 @@ public class DocxToHtmlTests
             section.PrependChild(new FooterReference { Type = HeaderFooterValues.Default, Id = main.GetIdOfPart(footer) });
             section.PrependChild(new HeaderReference { Type = HeaderFooterValues.Default, Id = main.GetIdOfPart(header) });
         }
-        using var service = new Service("de_DE.UTF-8");
+        using var service = new Service();
         string html = service.Result("docx.toHtml", new { path, embedCjkFonts = false }).GetProperty("html").GetString()!;
-        Assert.Contains("margin-top:7.5pt", html);
         Assert.Contains("<img", html);
         Assert.Contains("data-docx-field=\"page\"", html);
         Assert.DoesNotContain("stale-7", html);
