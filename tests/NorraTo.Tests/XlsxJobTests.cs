@@ -129,9 +129,11 @@ public class XlsxJobTests
     {
         string path = Path.Combine(Service.TempDir(), "w.xlsx");
         using (var service = new Service("de_DE.UTF-8"))
-            service.Result("xlsx.create", new { @out = path, sheets = new object[] { new { name = "S", rows = new object[] { new object[] { 1.5, "=A1*2+0.25", "=FOO(1)", "=C1+1" } } } } });
+            service.Result("xlsx.create", new { @out = path, sheets = new object[] { new { name = "S", rows = new object[] { new object[] { 1.5, "=A1*2+0.25", "=FOO(1)", "=C1+1" } },
+                styles = new[] { new { addr = "A1", format = new { size = "10.5pt" } } } } } });
         using var doc = SpreadsheetDocument.Open(path, false);
         Assert.Equal("3.25", CellText(doc.WorkbookPart!, "S", "B1"));
+        Assert.Contains(doc.WorkbookPart!.WorkbookStylesPart!.Stylesheet.Fonts!.Elements<Font>(), f => f.FontSize?.Val?.Value == 10.5);
         Assert.Equal("#NOTEVAL", CellText(doc.WorkbookPart!, "S", "D1"));
     }
 
