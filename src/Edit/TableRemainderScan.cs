@@ -27,14 +27,21 @@ public static class TableRemainderScan
         @"【[^】]*】|待核实|待补充|未获取|待目标公司提供",
         RegexOptions.Compiled);
 
+    /// <summary>
+    /// Whether a /body/tbl[..]/tr[..]/tc[..] path reaches the table: a table inside a content
+    /// control or another non-cell wrapper has none.
+    /// </summary>
+    public static bool HasBodyPath(Table table) =>
+        table.Ancestors().TakeWhile(a => a is not Body).All(a => a is Table or TableRow or TableCell);
+
     /// <returns>(总命中数, 表外命中数, 表外命中样例, 有剩余项或未填写的表, 超额截断数)</returns>
     public static object Scan(
         Body body, string currentPath, Func<Table, string> pathOf)
     {
         var tables = new List<object>();
         var total = 0;
-        // Tables inside a content control or another non-cell wrapper have no path and are left out.
-        foreach (var table in body.Descendants<Table>().Where(item => item.Ancestors().TakeWhile(a => a is not Body).All(a => a is Table or TableRow or TableCell)))
+        // Tables without a path are left out.
+        foreach (var table in body.Descendants<Table>().Where(HasBodyPath))
         {
             var path = pathOf(table);
             var hits = CollectHits(DirectCellTexts(table));

@@ -98,9 +98,7 @@ public static class DocxTableEditHandler
         // After copyTable, the copy becomes the receipt scope; a copy later removed with its
         // parent has no Parent and is ignored.
         var targetSelector = copied?.Parent is null ? null : PathOf(body, copied);
-        // Tables inside a content control or another non-cell wrapper have no /body/tbl path.
-        var allTables = body.Descendants<Table>().Where(item => item.Ancestors().TakeWhile(a => a is not Body).All(a => a is Table or TableRow or TableCell))
-            .Select(item => PathOf(body, item)).ToArray();
+        var allTables = body.Descendants<Table>().Where(TableRemainderScan.HasBodyPath).Select(item => PathOf(body, item)).ToArray();
         var receiptSelector = targetSelector ?? newSelector;
         // A table whose path differs from the caller's selector also means earlier paths are
         // stale.
