@@ -232,6 +232,6 @@ public static class BuiltinStyles
         // The right tab with a dot leader is placed at 8306 twips and carries the page numbers of
         // the entries.
         p.Tabs = new Tabs(new TabStop { Val = TabStopValues.Right, Leader = TabStopLeaderCharValues.Dot,
-                                         Position = 8306 });
+                                         Position = EditApply.BodyWidthTwips });
     }
 }

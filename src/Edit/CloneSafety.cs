@@ -18,14 +18,14 @@ public static class CloneSafety
             ? []
             : DocRoots.AllRoots(mp)
                 .SelectMany(root => root.Descendants<DWP.DocProperties>())
-                .Select(properties => (uint)(properties.Id?.Value ?? 0))
+                .Select(properties => properties.Id?.Value ?? 0)
                 .Where(id => id != 0)
                 .ToHashSet();
     }
 
     public static HashSet<uint> DocPropertyIds(OpenXmlElement scope) =>
         scope.Descendants<DWP.DocProperties>()
-            .Select(properties => (uint)(properties.Id?.Value ?? 0))
+            .Select(properties => properties.Id?.Value ?? 0)
             .Where(id => id != 0)
             .ToHashSet();
 

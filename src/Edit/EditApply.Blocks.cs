@@ -42,7 +42,7 @@ public static partial class EditApply
         // The children are cloned again because they already have rPr as their parent, and an
         // element can belong to only one parent.
         pPr.ParagraphMarkRunProperties = new ParagraphMarkRunProperties(rPr.ChildElements
-            .Select(c => (OpenXmlElement)c.CloneNode(true)).ToArray());
+            .Select(c => c.CloneNode(true)).ToArray());
     }
 
     /// <summary>把 <c>rPr/*</c> 的子元素(字体/字号/颜色/加粗…)写进 <paramref name="rPr"/> 里对应名字的位置。</summary>
@@ -178,7 +178,7 @@ public static partial class EditApply
         bool all, string? selector = null, int nth = 1)
     {
         if (string.IsNullOrEmpty(find))
-            throw new RpcException(-32602, "replaceText 的 find 不能为空");
+            throw new RpcException(RpcErrorCodes.InvalidParams, "replaceText 的 find 不能为空");
         return selector != null
             ? ReplaceTextInPara(doc, selector, find, @with, all, nth)
             : ReplaceTextAll(doc, find, @with, all);
@@ -282,11 +282,11 @@ public static partial class EditApply
     {
         OpenXmlElement anchor = LocateBlock(source.MainDocumentPart!.Document!.Body!, selector);
         if (anchor is not Paragraph src)
-            throw new RpcException(-32602,
+            throw new RpcException(RpcErrorCodes.InvalidParams,
                 $"like 指向的 '{selector}' 不是段落，没法照搬它的格式。");
         Paragraph like = (Paragraph)src.CloneNode(true);
         // A fresh paraId stops the copy from colliding with its source or any id already in used.
-        like.ParagraphId = (HexBinaryValue)Read.ParaIds.New(used);
+        like.ParagraphId = Read.ParaIds.New(used);
         // Section properties are removed so the copy does not bring in a section break.
         like.ParagraphProperties?.RemoveAllChildren<SectionProperties>();
         // Ids inside the clone are prepared against the destination's drawing ids, which may be a
@@ -360,11 +360,11 @@ public static partial class EditApply
                     $"段落 #{selector[1..]} 没找到（可能被删了，重新 docx_read）");
         }
         // Header and footer addresses are tried before the /body pattern, which would reject them.
-        Paragraph? hf = FindHeaderFooterPara(body, selector, out int hfIndex);
+        Paragraph? hf = FindHeaderFooterPara(body, selector, out _);
         if (hf != null) return hf;
         Match m = Regex.Match(selector, @"^/body/(p|tbl)\[(\d+)\]$");
         if (!m.Success)
-            throw new RpcException(-32602,
+            throw new RpcException(RpcErrorCodes.InvalidParams,
                 $"insert/replace 锚点支持 #<paraId> / /body/p[N] / /body/tbl[N] / /header[N]/p[M] / /footer[N]/p[M]：{selector}");
         // The index is one-based. p[0] becomes -1, which ElementAtOrDefault turns into null and so
         // reports not found.

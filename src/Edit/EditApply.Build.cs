@@ -5,7 +5,6 @@ using Dorroza.NorraTo.Rpc;
 using Dorroza.NorraTo.StyleTemplate;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Wordprocessing;
-using OX = DocumentFormat.OpenXml;
 
 namespace Dorroza.NorraTo.Edit;
 
@@ -13,7 +12,7 @@ namespace Dorroza.NorraTo.Edit;
 public static partial class EditApply
 {
     // 表格靠 like 或样式模板，新段落靠 like、style、继承或样式模板正文槽位。
-    public static List<OX.OpenXmlElement> BuildBlocks(WordprocessingDocument doc, JsonElement content,
+    public static List<OpenXmlElement> BuildBlocks(WordprocessingDocument doc, JsonElement content,
         ParagraphProperties? inherit = null, SectionProperties? baseSection = null, RunProperties? inheritRun = null, StyleCloneContext? styleClone = null,
         string? defaultLike = null, HashSet<uint>? drawingIds = null)
     {
@@ -25,7 +24,7 @@ public static partial class EditApply
         // this batch.
         var used = doc.MainDocumentPart!.Document!.Descendants<Paragraph>().Select(p => p.ParagraphId?.Value).OfType<string>()
             .ToHashSet(StringComparer.OrdinalIgnoreCase);
-        var list = new List<OX.OpenXmlElement>();
+        var list = new List<OpenXmlElement>();
         var items = content.EnumerateArray().ToList();
         for (var i = 0; i < items.Count; i++)
         {
@@ -33,7 +32,7 @@ public static partial class EditApply
             // Any object with a "block" key is rejected before dispatch, so the old
             // template-fragment form fails loudly instead of turning into a plain paragraph.
             if (block.ValueKind == JsonValueKind.Object && block.TryGetProperty("block", out _))
-                throw new RpcException(-32602, "样式模板不再支持结构片段。不要传 block.template。签署页、落款用普通段落或表格。");
+                throw new RpcException(RpcErrorCodes.InvalidParams, "样式模板不再支持结构片段。不要传 block.template。签署页、落款用普通段落或表格。");
             // Dispatch order matters: a block with several keys is built by the first match only,
             // and anything unmatched becomes a paragraph.
             if (block.TryGetProperty("table", out var tbl) && tbl.ValueKind == JsonValueKind.Object) list.Add(BuildStyledTable(doc, block, tbl, used, styleClone, defaultLike));
@@ -58,11 +57,11 @@ public static partial class EditApply
         // like and table.template are mutually exclusive; one table has exactly one source of
         // structure.
         if (hasLike && hasTpl)
-            throw new RpcException(-32602, "表格不能同时用 like 和 table.template。复制本文档已有表用 like，插入样式模板表用 table.template。");
+            throw new RpcException(RpcErrorCodes.InvalidParams, "表格不能同时用 like 和 table.template。复制本文档已有表用 like，插入样式模板表用 table.template。");
         if (hasLike) return BuildTableLike(doc, tbl, used, like!, null, styleClone);
         if (hasTpl)
         {
-            if (styleClone is null) throw new RpcException(-32602, "这份文档没有关联样式模板，不能插入模板表格。正确形态：{table:{rows:[[\"列\"],[\"值\"]],like:\"/body/tbl[1]\"}}。下一步：改用 like 复制本文档已有表格。");
+            if (styleClone is null) throw new RpcException(RpcErrorCodes.InvalidParams, "这份文档没有关联样式模板，不能插入模板表格。正确形态：{table:{rows:[[\"列\"],[\"值\"]],like:\"/body/tbl[1]\"}}。下一步：改用 like 复制本文档已有表格。");
             var tname = tn.GetString()!;
             if (styleClone is { } sc)
             {
@@ -77,7 +76,7 @@ public static partial class EditApply
         // refusing to build a table from scratch.
         if (IsTableSelector(defaultLike))
             return BuildTableLike(doc, tbl, used, defaultLike!, null, styleClone);
-        throw new RpcException(-32602, string.Join("\n",
+        throw new RpcException(RpcErrorCodes.InvalidParams, string.Join("\n",
             "不能从零画表。",
             "正确形态：{table:{rows:[[...]]},like:\"/body/tbl[N]\"}，或文档头部有 styleId 时用 table.template。",
             "下一步：like 一张本文档已有表，或改用样式模板里的 table.template。"));
@@ -95,30 +94,29 @@ public static partial class EditApply
         // A table selector in defaultLike cannot shape a paragraph, so a bare paragraph after a
         // table must say where its look comes from.
         if (string.IsNullOrEmpty(like) && !hasStyle && IsTableSelector(defaultLike))
-            throw new RpcException(-32602, string.Join("\n",
+            throw new RpcException(RpcErrorCodes.InvalidParams, string.Join("\n",
                 "跟在表格后面插入段落，不能抄这张表的长相。",
                 "正确形态：{text:\"同级条款\",like:\"dp_<一段>\"}，或文档头部有 styleId 时用已绑定槽位 style:\"Heading1\"。",
                 "下一步：给这段加上 like 指向已有段落，或改用样式模板槽位。"));
-        List<RunProperties>? like_rprs = null;
+        List<RunProperties>? likeRunProps = null;
         Paragraph para;
         if (!string.IsNullOrEmpty(like))
         {
             para = CloneLikeParagraph(doc, doc, like!, used);
             // Run properties are taken from the clone before its runs are cleared, so new runs can
             // reuse them one by one.
-            like_rprs = RunRprsOf(para);
+            likeRunProps = RunRprsOf(para);
         }
         else if (hasStyle && styleClone is not null)
         {
-            var sc = styleClone;
             // A style that names a template slot copies the slot paragraph; any other name is used
             // as a plain style id and must already be defined.
-            if (sc.Spec.TryStyleSlot(st.GetString()!, out var sloc))
+            if (styleClone.Spec.TryStyleSlot(st.GetString()!, out var sloc))
             {
-                para = CloneLikeParagraph(sc.Source, doc, sc.Spec.RequireStyleSlot(st.GetString()!), used);
+                para = CloneLikeParagraph(styleClone.Source, doc, styleClone.Spec.RequireStyleSlot(st.GetString()!), used);
                 // Heading slots also get their outline level from the slot definition.
                 StyleTemplateCreateSpec.ApplyHeadingOutline(para, sloc);
-                like_rprs = RunRprsOf(para);
+                likeRunProps = RunRprsOf(para);
             }
             else
             {
@@ -150,13 +148,12 @@ public static partial class EditApply
         }
         else if (styleClone is not null)
         {
-            var sc = styleClone;
             // With no like, style or inherit, the template's body slot supplies the look; without
             // that slot the paragraph stays bare.
-            if (sc.Spec.TryStyleSlot("body", out _))
+            if (styleClone.Spec.TryStyleSlot("body", out _))
             {
-                para = CloneLikeParagraph(sc.Source, doc, sc.Spec.RequireStyleSlot("body"), used);
-                like_rprs = RunRprsOf(para);
+                para = CloneLikeParagraph(styleClone.Source, doc, styleClone.Spec.RequireStyleSlot("body"), used);
+                likeRunProps = RunRprsOf(para);
             }
             else
                 para = new Paragraph { ParagraphId = ParaIds.New(used) };
@@ -172,19 +169,19 @@ public static partial class EditApply
         if (block.TryGetProperty("runs", out var runs) && runs.ValueKind == JsonValueKind.Array)
         {
             // Only a cloned paragraph carries old runs to remove; a fresh one starts empty.
-            if (like_rprs is not null) ClearParagraphRuns(para);
+            if (likeRunProps is not null) ClearParagraphRuns(para);
             var ri = 0;
             foreach (var r in runs.EnumerateArray())
             {
                 // An explicit style suppresses inheritRun, so run formatting comes from the style
                 // alone.
-                RunProperties? baseRpr = like_rprs is not null ? PickRunRpr(like_rprs, ri) : (hasStyle ? null : inheritRun);
+                RunProperties? baseRpr = likeRunProps is not null ? PickRunRpr(likeRunProps, ri) : (hasStyle ? null : inheritRun);
                 AppendRun(doc, para, r, baseRpr);
                 ri++;
             }
         }
         else if (block.TryGetProperty("text", out var text) && text.ValueKind == JsonValueKind.String)
-            if (like_rprs is not null) ReplaceParagraphText(para, text.GetString() ?? "");
+            if (likeRunProps is not null) ReplaceParagraphText(para, text.GetString() ?? "");
             else para.AppendChild(TextRun(text.GetString() ?? "", hasStyle ? null : (RunProperties?)inheritRun?.CloneNode(true)));
         return para;
     }

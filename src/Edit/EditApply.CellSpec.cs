@@ -1,7 +1,4 @@
 using System.Text.Json;
-using DocumentFormat.OpenXml;
-using DocumentFormat.OpenXml.Packaging;
-using DocumentFormat.OpenXml.Wordprocessing;
 
 namespace Dorroza.NorraTo.Edit;
 
@@ -12,7 +9,7 @@ public static partial class EditApply
     /// </summary>
     private sealed record CellSpec(
         List<CellPara> Paras,
-        int Cs, int Rs,
+        int ColSpan, int RowSpan,
         string? Shading,
         string? Align,
         string? VAlign);

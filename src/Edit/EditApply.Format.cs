@@ -103,7 +103,7 @@ public static partial class EditApply
 
         var mm = Regex.Match(selector, @"^/body/p\[(\d+)\](?:/r\[(\d+)\])?$");
         if (!mm.Success)
-            throw new RpcException(-32602, $"format 目标支持 #<paraId> / /body/p[N] / /body/p[N]/r[M] / /header[N]/p[M] / /footer[N]/p[M]：{selector}");
+            throw new RpcException(RpcErrorCodes.InvalidParams, $"format 目标支持 #<paraId> / /body/p[N] / /body/p[N]/r[M] / /header[N]/p[M] / /footer[N]/p[M]：{selector}");
         int paraIdx = int.Parse(mm.Groups[1].Value);
         // Only top-level body paragraphs are counted, so p[N] ignores paragraphs inside tables.
         // This differs from FindByParaId, which searches all descendants.

@@ -1,21 +1,9 @@
-using DocumentFormat.OpenXml;
-using DocumentFormat.OpenXml.Wordprocessing;      // 带了 DocumentFormat.OpenXml 就要用这个
+using DocumentFormat.OpenXml.Wordprocessing;
 using DocumentFormat.OpenXml.Packaging;
 using Dorroza.NorraTo.Read;
 using Dorroza.NorraTo.Rpc;
 using Dorroza.NorraTo.StyleTemplate;
-using Body   = DocumentFormat.OpenXml.Wordprocessing.Body;
-using Break  = DocumentFormat.OpenXml.Wordprocessing.Break;
-using Run    = DocumentFormat.OpenXml.Wordprocessing.Run;
-using Table  = DocumentFormat.OpenXml.Wordprocessing.Table;
-using RowProps = DocumentFormat.OpenXml.Wordprocessing.TableRowProperties;
-using CellProps = DocumentFormat.OpenXml.Wordprocessing.TableCellProperties;
-using ParaProps = DocumentFormat.OpenXml.Wordprocessing.ParagraphProperties;
-using RunProps = DocumentFormat.OpenXml.Wordprocessing.RunProperties;
-using Drawing = DocumentFormat.OpenXml.Wordprocessing.Drawing;
-using System.Text;
 using System.Text.Json;
-using Text = DocumentFormat.OpenXml.Wordprocessing.Text;   // 显式声明：OOXML 的 Text 赢过全局隐式 using
 
 namespace Dorroza.NorraTo.Edit;
 
@@ -56,21 +44,21 @@ public static partial class EditApply
         if (sec.TryGetProperty("columns", out var cols) && cols.ValueKind == JsonValueKind.Number && cols.GetInt32() >= 2)
             section.Append(new Columns { ColumnCount = (short)cols.GetInt32(), Space = "720" });
         var p = new Paragraph(new ParagraphProperties(section));
-        // 分節符自帶一個段落，也要给它一个 paraId
+        // 分节符自带一个段落，也要给它一个 paraId
         p.ParagraphId = ParaIds.New(used);
         return p;
     }
 
-    // ---------- 整表石像 ----------
+    // ---------- 整表照搬（like） ----------
     private static Table BuildTableLike(WordprocessingDocument doc, JsonElement tbl, HashSet<string> used, string likeSel, WordprocessingDocument? source = null, StyleCloneContext? styleClone = null)
     {
         var located = LocateBlock((source ?? doc).MainDocumentPart!.Document!.Body!, likeSel);
         var like = located as Table ?? (located as Paragraph)?.Ancestors<Table>().FirstOrDefault()
-            ?? throw new RpcException(-32602, $"like 指向的 '{likeSel}' 不是表格，没法照搬它的格式。");
+            ?? throw new RpcException(RpcErrorCodes.InvalidParams, $"like 指向的 '{likeSel}' 不是表格，没法照搬它的格式。");
         var clone = (Table)like.CloneNode(true);
         var donorRows = clone.Elements<TableRow>().ToList();
         if (donorRows.Count == 0)
-            throw new RpcException(-32602, "like 参照表没有行。");
+            throw new RpcException(RpcErrorCodes.InvalidParams, "like 参照表没有行。");
 
         var rows = tbl.TryGetProperty("rows", out var rr) && rr.ValueKind == JsonValueKind.Array
             ? rr.EnumerateArray().Select(row => row.ValueKind == JsonValueKind.Array
@@ -256,7 +244,7 @@ public static partial class EditApply
         var cellIndex = 0;
         foreach (var cell in table.Elements<TableRow>().SelectMany(row => row.Elements<TableCell>()))
         {
-            var props = cell.TableCellProperties ?? (cell.TableCellProperties = new CellProps());
+            var props = cell.TableCellProperties ?? (cell.TableCellProperties = new TableCellProperties());
             props.GridSpan = null;
             props.VerticalMerge = null;
             if (writeWidth is not { Count: > 0 })

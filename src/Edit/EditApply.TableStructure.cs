@@ -1,4 +1,3 @@
-using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using DocumentFormat.OpenXml;
@@ -32,7 +31,7 @@ public static partial class EditApply
         // unchanged.
         if (gridSpan <= 1 && !vRestart && !vContinue && !vContAbove)
         {
-            throw new RpcException(-32602, "该单元格没有合并，无可拆分（把普通格拆成多格请用 insertCol / insertRow）");
+            throw new RpcException(RpcErrorCodes.InvalidParams, "该单元格没有合并，无可拆分（把普通格拆成多格请用 insertCol / insertRow）");
         }
         var used = ParaIdSet(body);
 
@@ -94,14 +93,14 @@ public static partial class EditApply
         }
     }
 
-    // T6 整表复制（深克隆插旁）
+    // 整表复制（深克隆插旁）
     static void CopyTable(WordprocessingDocument doc, Body body, string selector, string? to, string position)
     {
         var tm = TableSel.Match(selector);
-        if (!tm.Success) throw new RpcException(-32602, "copy 的 selector 要是整表 /body/tbl[N]：" + selector);
+        if (!tm.Success) throw new RpcException(RpcErrorCodes.InvalidParams, "copy 的 selector 要是整表 /body/tbl[N]：" + selector);
         var src = body.Elements<Table>().ElementAtOrDefault(int.Parse(tm.Groups[1].Value) - 1)
             ?? throw new RpcException(-32000, "table not found: " + selector);
-        if (string.IsNullOrEmpty(to)) throw new RpcException(-32602,
+        if (string.IsNullOrEmpty(to)) throw new RpcException(RpcErrorCodes.InvalidParams,
             "copy 需要 to（复制到哪个锚点旁）");
         var anchor = LocateBlock(body, to);
         var clone = (Table)src.CloneNode(true);
@@ -143,14 +142,14 @@ public static partial class EditApply
         cell.AppendChild(new Paragraph { ParagraphId = ParaIds.New(used) });
     }
 
-    // F8 表格列操作：按"逻辑列"裁 tr（各行物理格数可能不同，列要对齐）
+    // 表格列操作：按"逻辑列"裁 tr（各行物理格数可能不同，列要对齐）
     static void DeleteCol(Body body, string selector)
     {
         var (tbl, r0, ci) = LocateCellPos(body, selector);
         int total = TotalCols(tbl);
         // At least one column must stay, because removing the last one would leave rows with no
         // cells.
-        if (total <= 1) throw new RpcException(-32602, "只剩一列，删它会清空表格结构；要删整表用 delete /body/tbl[N]");
+        if (total <= 1) throw new RpcException(RpcErrorCodes.InvalidParams, "只剩一列，删它会清空表格结构；要删整表用 delete /body/tbl[N]");
         // The column is fixed by logical position, so rows with different physical cell counts
         // still lose the same grid column.
         int startCol = LogicalColOf(tbl.Elements<TableRow>().ElementAt(r0), ci).startCol;
@@ -171,7 +170,7 @@ public static partial class EditApply
                 col += span;
             }
         }
-        var grid = tbl.GetFirstChild<TableGrid>();   // F9 tblGrid 同步：删掉对应的 gridCol
+        var grid = tbl.GetFirstChild<TableGrid>();   // tblGrid 同步：删掉对应的 gridCol
         // The grid column at the same logical index is removed so tblGrid stays in step with the
         // rows.
         grid?.Elements<GridColumn>().ElementAtOrDefault(startCol)?.Remove();
@@ -189,13 +188,13 @@ public static partial class EditApply
     {
         string[] segs = selector.Split('/', StringSplitOptions.RemoveEmptyEntries);
         if (segs.Length < 3 || segs[0] != "body")
-            throw new RpcException(-32602, "行操作的 selector 要是 /body/tbl[N]/tr[M]（嵌套表再往里接 /tc[K]/tbl[J]/tr[I]）：" + selector);
+            throw new RpcException(RpcErrorCodes.InvalidParams, "行操作的 selector 要是 /body/tbl[N]/tr[M]（嵌套表再往里接 /tc[K]/tbl[J]/tr[I]）：" + selector);
         OpenXmlElement scope = body;
         Table? tbl = null; TableRow? row = null; int rowIdx = -1;
         for (int i = 1; i < segs.Length; i++)
         {
             var m = Regex.Match(segs[i], @"^(tbl|tr|tc)\[(\d+)\]$");
-            if (!m.Success) throw new RpcException(-32602, "行操作的 selector 认不出这一段「" + segs[i] + "」：" + selector);
+            if (!m.Success) throw new RpcException(RpcErrorCodes.InvalidParams, "行操作的 selector 认不出这一段「" + segs[i] + "」：" + selector);
             int idx = int.Parse(m.Groups[2].Value) - 1;
             switch (m.Groups[1].Value)
             {
@@ -219,7 +218,7 @@ public static partial class EditApply
         }
         // The selector must end at a row; a path stopping at a table or cell is rejected even when
         // every segment resolved.
-        if (tbl is null || row is null) throw new RpcException(-32602, "行操作的 selector 要指到某一行（…/tr[M]）：" + selector);
+        if (tbl is null || row is null) throw new RpcException(RpcErrorCodes.InvalidParams, "行操作的 selector 要指到某一行（…/tr[M]）：" + selector);
         return (tbl, row, rowIdx);
     }
 
@@ -228,10 +227,10 @@ public static partial class EditApply
         scope.Descendants<Paragraph>().Select(p => p.ParagraphId?.Value).Where(v => !string.IsNullOrEmpty(v))!,
         StringComparer.OrdinalIgnoreCase);
 
-    // F8b 插行：克隆参考行（带版式）插前/后；给了 cells 就替换各格文字
+    // 插行：克隆参考行（带版式）插前/后；给了 cells 就替换各格文字
     static void InsertRow(Body body, string selector, string position, int count, string[]? cells)
     {
-        var (tbl, refRow, rowIdx) = LocateRow(body, selector);
+        var (tbl, refRow, _) = LocateRow(body, selector);
         // Paragraph and property ids are collected from the whole body, not just the table,
         // because new ids must be unique across the document.
         var scope = tbl.Ancestors<Body>().FirstOrDefault() as OpenXmlElement ?? tbl;
@@ -285,18 +284,18 @@ public static partial class EditApply
         }
     }
 
-    // F8c 删行：表格至少保留一行
+    // 删行：表格至少保留一行
     static void DeleteRow(Body body, string selector)
     {
         var (tbl, r, _) = LocateRow(body, selector);
         // A table must keep at least one row; deleting the whole table goes through a different
         // selector.
         if (tbl.Elements<TableRow>().Count() <= 1)
-            throw new RpcException(-32602, "这是表格最后一行，删它会清空表格结构；要删整表用 delete /body/tbl[N]");
+            throw new RpcException(RpcErrorCodes.InvalidParams, "这是表格最后一行，删它会清空表格结构；要删整表用 delete /body/tbl[N]");
         r.Remove();
     }
 
-    // F5 格式补充：字/段的 bold/italic/underline/strike（直接格式，不管样式）。
+    // 格式补充：字/段的 bold/italic/underline/strike（直接格式，不管样式）。
     // 指到 run 时只改该 run；指到段落时改段内每个 run 及段落标记。
     public static void Format(WordprocessingDocument doc, string selector, JsonElement props)
     {
@@ -304,12 +303,12 @@ public static partial class EditApply
         ValidateEmphasisProps(props);
         // format 只管段/run 的强调；改不了的东西要响亮指出来
         if (selector.StartsWith("/styles/", StringComparison.Ordinal))
-            throw new RpcException(-32602,
+            throw new RpcException(RpcErrorCodes.InvalidParams,
                 "format 不能改样式定义。\n"
               + "正确形态：selector 用 dp_<paraId> 或 /body/p[N]（可加 /r[M]），props 只含 bold / italic / underline / strike。\n"
               + "下一步：改这段或这个 run 的强调；要换皮用 like 复制已有段落。");
         if (TableSel.IsMatch(selector) || CellSel.IsMatch(selector))
-            throw new RpcException(-32602,
+            throw new RpcException(RpcErrorCodes.InvalidParams,
                 "format 不能改表格或单元格的边框、底纹、对齐。\n"
               + "正确形态：改表里的字用 replaceText / replacePara；改表结构用 table op。\n"
               + "下一步：把 selector 换成段落或 run。");

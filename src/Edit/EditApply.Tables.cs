@@ -12,7 +12,7 @@ public static partial class EditApply
         WordprocessingDocument doc, TableCell cell, JsonElement spec)
     {
         Paragraph para = cell.Elements<Paragraph>().FirstOrDefault()
-                         ?? (Paragraph)cell.AppendChild(new Paragraph());
+                         ?? cell.AppendChild(new Paragraph());
         // Only the first paragraph is kept; the overlay always leaves the cell with exactly one
         // paragraph.
         foreach (Paragraph more in cell.Elements<Paragraph>().Skip(1).ToList())
@@ -304,7 +304,7 @@ public static partial class EditApply
                 {
                     Width = c == 0
                         ? KvKeyColTwips.ToString()
-                        : (5906 / (gridCols - 1)).ToString()
+                        : ((BodyWidthTwips - KvKeyColTwips) / (gridCols - 1)).ToString()
                 });
             }
             else
@@ -414,16 +414,16 @@ public static partial class EditApply
     // their column span and vertical merge state ("restart", "continue"
     // or "none"); cells covered by a row span above become "continue"
     // cells. Returns the rows and the grid's column count (at least 1).
-    private static (List<List<(CellSpec? Spec, int Cs, string VMerge)>> Rows, int GridCols)
+    private static (List<List<(CellSpec? Spec, int ColSpan, string VMerge)>> Rows, int GridCols)
         LayoutTable(List<List<CellSpec>> rowSpecs)
     {
-        var rows = new List<List<(CellSpec? Spec, int Cs, string VMerge)>>();
+        var rows = new List<List<(CellSpec? Spec, int ColSpan, string VMerge)>>();
         // Open row spans by start column: rows still to cover, span width.
-        var open = new Dictionary<int, (int Left, int Cs)>();
+        var open = new Dictionary<int, (int Left, int ColSpan)>();
         int gridCols = 0;
         foreach (List<CellSpec> specs in rowSpecs)
         {
-            var cells = new List<(CellSpec? Spec, int Cs, string VMerge)>();
+            var cells = new List<(CellSpec? Spec, int ColSpan, string VMerge)>();
             int col = 0;
             int next = 0;
             // The loop keeps going after this row's specs run out while a span from above is open
@@ -436,7 +436,7 @@ public static partial class EditApply
                 // open, so a row's cells flow around the covered columns.
                 if (open.TryGetValue(col, out var span) && span.Left > 0)
                 {
-                    cells.Add((null, span.Cs, "continue"));
+                    cells.Add((null, span.ColSpan, "continue"));
                     span.Left--;
                     if (span.Left == 0)
                     {
@@ -448,7 +448,7 @@ public static partial class EditApply
                     }
                     // A continue cell takes the full width of the span above it, so the grid
                     // columns stay aligned under the merged cell.
-                    col += span.Cs;
+                    col += span.ColSpan;
                 }
                 else
                 {
@@ -461,14 +461,14 @@ public static partial class EditApply
                         continue;
                     }
                     CellSpec spec = specs[next++];
-                    cells.Add((spec, spec.Cs, spec.Rs > 1 ? "restart" : "none"));
-                    if (spec.Rs > 1)
+                    cells.Add((spec, spec.ColSpan, spec.RowSpan > 1 ? "restart" : "none"));
+                    if (spec.RowSpan > 1)
                     {
                         // The number of rows still to cover excludes this row. For example,
                         // rowspan 3 leaves 2 continue cells.
-                        open[col] = (spec.Rs - 1, spec.Cs);
+                        open[col] = (spec.RowSpan - 1, spec.ColSpan);
                     }
-                    col += spec.Cs;
+                    col += spec.ColSpan;
                 }
             }
             rows.Add(cells);

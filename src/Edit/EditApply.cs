@@ -1,5 +1,3 @@
-using System.Buffers;
-using System.Linq;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using DocumentFormat.OpenXml;
@@ -18,7 +16,7 @@ public static partial class EditApply
 {
     // 正文内容区可用宽度（twips）：A4(11906) 页宽 − 左右页边距各 1800 = 8306。
     // 竖向四宫格（横线）单格宽 = 此值 ÷ 列数，作内容必然对齐、溢出不了。
-    private const int BodyWidthTwips = 8306;
+    internal const int BodyWidthTwips = 8306;
 
     // 横排「标签：值」键值格左列宽（twips）：左 2400，右取余下的 5906。
     private const int KvKeyColTwips = 2400;
@@ -26,13 +24,13 @@ public static partial class EditApply
     private static void ValidateEmphasisProps(JsonElement props)
     {
         if (props.ValueKind != JsonValueKind.Object)
-            throw new RpcException(-32602, "format 的 props 必须是对象。");
+            throw new RpcException(RpcErrorCodes.InvalidParams, "format 的 props 必须是对象。");
         foreach (var p in props.EnumerateObject())
         {
             // Only the simple emphasis keys are allowed. Any other key fails the whole request
             // before anything is applied.
             if (!KnownEmphasisProps.Contains(p.Name.ToLowerInvariant()))
-                throw new RpcException(-32602, string.Join("\n",
+                throw new RpcException(RpcErrorCodes.InvalidParams, string.Join("\n",
                     $"format 不支持 \"{p.Name}\"。",
                     "正确形态：{\"op\":\"format\",\"selector\":\"dp_<paraId>\",\"props\":{\"bold\":true}}，还可 italic / underline / strike。",
                     "下一步：去掉字号、颜色、对齐、样式名等字段；要换皮用 like 复制已有段落，或文档头部有 styleId 时用已绑定槽位。"));
@@ -50,9 +48,9 @@ public static partial class EditApply
             // A style definition cannot apply another paragraph style; inheritance goes through
             // basedOn instead.
             if (k == "style")
-                throw new RpcException(-32602, "样式定义 /styles 不能再设 style（套另一段落样式）。要让一个样式继承另一个用 basedOn，不走这里");
+                throw new RpcException(RpcErrorCodes.InvalidParams, "样式定义 /styles 不能再设 style（套另一段落样式）。要让一个样式继承另一个用 basedOn，不走这里");
             if (!KnownRunProps.Contains(k) && !KnownParaProps.Contains(k))
-                throw new RpcException(-32602, $"不支持的格式属性 \"{p.Name}\"。改字体用 font / fontEastAsia / fontLatin，或抄 docx_read 的 font.ascii / font.eastAsia 等回写");
+                throw new RpcException(RpcErrorCodes.InvalidParams, $"不支持的格式属性 \"{p.Name}\"。改字体用 font / fontEastAsia / fontLatin，或抄 docx_read 的 font.ascii / font.eastAsia 等回写");
         }
     }
 
@@ -62,7 +60,7 @@ public static partial class EditApply
             return;
         foreach (var p in props.EnumerateObject())
             if (!known.Contains(p.Name.ToLowerInvariant()))
-                throw new RpcException(-32602, $"{what}不支持的属性 \"{p.Name}\"。支持：{string.Join(" / ", known)}");
+                throw new RpcException(RpcErrorCodes.InvalidParams, $"{what}不支持的属性 \"{p.Name}\"。支持：{string.Join(" / ", known)}");
     }
 
     /// 定位单元格词法形式 /body/tbl[T]/tr[R]/tc[C]（1-based 三段），缺则抛错
@@ -271,7 +269,7 @@ public static partial class EditApply
                 CopyTable(doc, body, selector, StrProp(op, "to"), position);
                 break;
             default:
-                throw new RpcException(-32602, "暂不支持的表格操作：" + action);
+                throw new RpcException(RpcErrorCodes.InvalidParams, "暂不支持的表格操作：" + action);
         }
     }
 
@@ -280,7 +278,7 @@ public static partial class EditApply
     {
         var m = CellSel.Match(selector);
         if (!m.Success)
-            throw new RpcException(-32602, "列/单元格操作的 selector 要是 /body/tbl[N]/tr[M]/tc[K]：" + selector);
+            throw new RpcException(RpcErrorCodes.InvalidParams, "列/单元格操作的 selector 要是 /body/tbl[N]/tr[M]/tc[K]：" + selector);
         return (body.Elements<Table>().ElementAtOrDefault(int.Parse(m.Groups[1].Value) - 1)
                 ?? throw new RpcException(-32000, "table not found: " + selector),
             int.Parse(m.Groups[2].Value) - 1, int.Parse(m.Groups[3].Value) - 1);
@@ -345,12 +343,12 @@ public static partial class EditApply
     private static void InsertCol(Body body, string selector, string position, int count)
     {
         var (tbl, ri, ci) = LocateCellPos(body, selector);
-        var (col, _) = LogicalColOf(tbl.Elements<TableRow>().ElementAt(ri), ci);
+        var (col, anchorSpan) = LogicalColOf(tbl.Elements<TableRow>().ElementAt(ri), ci);
         // The insertion point is a logical column, counted after flattening gridSpan; with
         // "before" the new cells sit at the anchor's start column, otherwise just past its span.
         // Example: cells spanning 1, 2 and 1 with tc[2] selected give a start of 1 and a span of
         // 2, so "after" targets column 3.
-        var target = position == "before" ? col : col + LogicalColOf(tbl.Elements<TableRow>().ElementAt(ri), ci).span;
+        var target = position == "before" ? col : col + anchorSpan;
         var used = ParaIdSet(body);
 
         foreach (var row in tbl.Elements<TableRow>())
@@ -385,9 +383,9 @@ public static partial class EditApply
         var (tbl, ri, ci) = LocateCellPos(body, selector);
         var rows = tbl.Elements<TableRow>().ToList();
         if (rowSpan < 1 || colSpan < 1 || (rowSpan == 1 && colSpan == 1))
-            throw new RpcException(-32602, "merge 至少要跨 2 行或 2 列（rows/cols）");
+            throw new RpcException(RpcErrorCodes.InvalidParams, "merge 至少要跨 2 行或 2 列（rows/cols）");
         if (ri + rowSpan > rows.Count)
-            throw new RpcException(-32602, $"纵向合并 {rowSpan} 行超出表格（共 {rows.Count} 行）");
+            throw new RpcException(RpcErrorCodes.InvalidParams, $"纵向合并 {rowSpan} 行超出表格（共 {rows.Count} 行）");
 
         // 1. 校验每行在 colSpan 范围内有足够的独立格。ci 是「物理格下标」（0-based）：
         //    同一 tc[K] 在各行的物理位置可能并不同列（横跨格会错位），
@@ -401,7 +399,7 @@ public static partial class EditApply
             // physical cells from there. Everything is checked before any change, so a rejected
             // merge leaves the table untouched.
             if (physIdx < 0 || physIdx + colSpan > rowCells.Count)
-                throw new RpcException(-32602, $"第 {r + 1} 行在逻辑列 {anchorLogicalCol} 起横向合并 {colSpan} 列超出该行");
+                throw new RpcException(RpcErrorCodes.InvalidParams, $"第 {r + 1} 行在逻辑列 {anchorLogicalCol} 起横向合并 {colSpan} 列超出该行");
             for (var c = physIdx; c < physIdx + colSpan; c++)
             {
                 var existingSpan = rowCells[c].TableCellProperties?.GridSpan?.Val?.Value ?? 1;
@@ -409,7 +407,7 @@ public static partial class EditApply
                 // Any cell in the area that already spans columns or carries vMerge is rejected.
                 // This keeps the span arithmetic below limited to plain single cells.
                 if (existingSpan > 1 || hasVMerge)
-                    throw new RpcException(-32602, "目标区域已有合并单元格，先 split 拆开再合");
+                    throw new RpcException(RpcErrorCodes.InvalidParams, "目标区域已有合并单元格，先 split 拆开再合");
             }
         }
 

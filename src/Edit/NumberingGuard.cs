@@ -111,9 +111,9 @@ public static class NumberingGuard
         // The error message depends on the route: a direct numPr tells the user the paragraph
         // itself is numbered, otherwise the style is named.
         if (directNumId is > 0)
-            throw new RpcException(-32602,
+            throw new RpcException(RpcErrorCodes.InvalidParams,
                 $"该段已接入自动编号，正文却以 '{prefix}' 开头会双重。去掉开头编号，只留文字。", null);
-        throw new RpcException(-32602,
+        throw new RpcException(RpcErrorCodes.InvalidParams,
             $"样式 '{styleId}' 自带自动编号，正文却以 '{prefix}' 开头 —— Word 会自动加编号，" +
             "手敲会双重（变 '1. 1. ...' / '第一条第一条'）。去掉开头编号，只留标题文字。", null);
     }

@@ -155,7 +155,7 @@ public static class TocMaterialize
             : resolver.StyleHeadingLevel(styleId)
               ?? (styleId.StartsWith("Heading", StringComparison.Ordinal)
                   && int.TryParse(styleId.AsSpan("Heading".Length), out int heading) && heading is >= 1 and <= 9
-                  ? heading : (int?)null);
+                  ? heading : null);
     }
 
     internal static Paragraph InstructionParagraph(string instruction)
@@ -285,7 +285,7 @@ public static class TocMaterialize
         {
             Val = TabStopValues.Right,
             Leader = TabStopLeaderCharValues.Dot,
-            Position = 8306,
+            Position = EditApply.BodyWidthTwips,
         });
     }
 
