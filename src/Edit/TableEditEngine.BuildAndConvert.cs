@@ -18,34 +18,34 @@ public static partial class TableEditEngine
         var widths = Property(grid, "columns").EnumerateArray().Select(column => OptionalString(column, "width")).ToList();
         // The grid always has columnCount columns even when fewer widths are listed; columns
         // without a width get no Width attribute at all.
-        for (var grid_index = 0; grid_index < columnCount; grid_index++) tableGrid.Append(new GridColumn { Width = widths.ElementAtOrDefault(grid_index) is { } value ? (StringValue)Twips(value) : null! });
+        for (var gridIndex = 0; gridIndex < columnCount; gridIndex++) tableGrid.Append(new GridColumn { Width = widths.ElementAtOrDefault(gridIndex) is { } value ? (StringValue)Twips(value) : null! });
         table.Append(tableGrid);
         var rows = Property(model, "rows").EnumerateArray().ToList();
         // Each cell is cloned so its JSON stays usable after the enumeration that produced it.
         var cells = rows.SelectMany(row => Property(row, "cells").EnumerateArray())
             .Select(cell => { var range = Property(cell, "range"); return new ModelCell(Integer(range, "rowStart"), Integer(range, "rowEnd"), Integer(range, "columnStart"), Integer(range, "columnEnd"), cell.Clone()); }).ToList();
-        for (var row_number = 1; row_number <= rows.Count; row_number++)
+        for (var rowNumber = 1; rowNumber <= rows.Count; rowNumber++)
         {
-            var source_row = rows[row_number - 1];
+            var sourceRow = rows[rowNumber - 1];
             var row = new TableRow();
-            if (source_row.TryGetProperty("properties", out var row_properties)) ApplyRowProperties(row, row_properties);
+            if (sourceRow.TryGetProperty("properties", out var rowProperties)) ApplyRowProperties(row, rowProperties);
             // Cells are chosen by their row range and ordered by starting column, so a cell listed
             // under one row can still appear in later rows. Column gaps or overlapping ranges are
             // passed through as given.
-            foreach (var owner in cells.Where(owner => owner.RowStart <= row_number && owner.RowEnd >= row_number).OrderBy(owner => owner.ColumnStart))
+            foreach (var owner in cells.Where(owner => owner.RowStart <= rowNumber && owner.RowEnd >= rowNumber).OrderBy(owner => owner.ColumnStart))
             {
                 var cell = new TableCell();
-                if (owner.Value.TryGetProperty("properties", out var cell_properties)) SetCellProperties(cell, cell_properties);
-                var cell_properties_node = cell.TableCellProperties ?? (cell.TableCellProperties = new TableCellProperties());
+                if (owner.Value.TryGetProperty("properties", out var cellProperties)) SetCellProperties(cell, cellProperties);
+                var cellPropertiesNode = cell.TableCellProperties ?? (cell.TableCellProperties = new TableCellProperties());
                 var span = owner.ColumnEnd - owner.ColumnStart + 1;
-                if (span > 1) cell_properties_node.GridSpan = new GridSpan { Val = span };
+                if (span > 1) cellPropertiesNode.GridSpan = new GridSpan { Val = span };
                 // Every row a vertically merged cell covers gets its own cell element: the first
                 // row restarts the merge and each later row continues it, so the grid stays
                 // aligned row by row.
-                if (owner.RowEnd > owner.RowStart) cell_properties_node.VerticalMerge = new VerticalMerge { Val = row_number == owner.RowStart ? MergedCellValues.Restart : MergedCellValues.Continue };
+                if (owner.RowEnd > owner.RowStart) cellPropertiesNode.VerticalMerge = new VerticalMerge { Val = rowNumber == owner.RowStart ? MergedCellValues.Restart : MergedCellValues.Continue };
                 // Content is written only into the starting row of a vertical merge; continuation
                 // cells stay empty apart from the paragraph added below.
-                if (row_number == owner.RowStart) foreach (var child in BuildBlocks(cell, Property(owner.Value, "blocks"))) cell.Append(child);
+                if (rowNumber == owner.RowStart) foreach (var child in BuildBlocks(cell, Property(owner.Value, "blocks"))) cell.Append(child);
                 // Every cell must end up holding at least one paragraph or table, because a cell
                 // without block content is not valid, so an empty paragraph is added when none was
                 // built.

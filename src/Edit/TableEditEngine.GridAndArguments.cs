@@ -1,6 +1,3 @@
-using System;
-using System.Linq;
-using System.Collections.Generic;
 using System.Text.Json;
 using Dorroza.NorraTo.Rpc;
 using DocumentFormat.OpenXml;
@@ -145,7 +142,7 @@ public static partial class TableEditEngine
 		properties.GridSpan = span <= 1 ? null : new GridSpan { Val = span };
 	}
 
-	private static int GridBefore(TableRow row) => (int)(row.TableRowProperties?.GetFirstChild<GridBefore>()?.Val?.Value ?? 0);
+	private static int GridBefore(TableRow row) => row.TableRowProperties?.GetFirstChild<GridBefore>()?.Val?.Value ?? 0;
 
 	// range.from/to are inclusive logical columns across the whole grid.
 	private static TableCell? PhysicalCellStartingAt(TableRow row, int logicalColumn)
@@ -280,7 +277,7 @@ public static partial class TableEditEngine
 			: null;
 	}
 
-	private static RpcException Invalid(string message) => new(-32602, message, null);
+	private static RpcException Invalid(string message) => new(RpcErrorCodes.InvalidParams, message, null);
 
 	public sealed partial record ProtectionPolicy(
 		bool AllowHeaderWrite = false,

@@ -1,9 +1,8 @@
-using System.Collections.Generic;
 using System.Text.Json;
-using System.Linq;
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Wordprocessing;
+using Dorroza.NorraTo.Read;
 
 namespace Dorroza.NorraTo.Edit;
 
@@ -80,7 +79,7 @@ public static partial class TableEditEngine
         var targetRow = Integer(target, "row");
         var targetColumn = Integer(target, "column");
         var include = String(operation, "include");
-        var logicalGrid = Dorroza.NorraTo.Read.LogicalTableGrid.Build(table);
+        var logicalGrid = LogicalTableGrid.Build(table);
         var copiedCells = new List<(TableCell Target, List<OpenXmlElement>? Content, TableCellProperties? Format)>();
         for (var row = sourceTop; row <= sourceBottom; row++)
             for (var column = sourceLeft; column <= sourceRight; column++)

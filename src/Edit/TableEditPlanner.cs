@@ -1,4 +1,3 @@
-using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using DocumentFormat.OpenXml;
@@ -160,10 +159,10 @@ public static class TableEditPlanner
                 }
                 else
                 {
-                    var (from0, from1, to0, to1) = Range(from);
-                    state.ValidateWholeRange(from0, from1, to0, to1);
-                    rows = to0 - from0 + 1;
-                    columns = to1 - from1 + 1;
+                    var (fromRow, fromColumn, toRow, toColumn) = Range(from);
+                    state.ValidateWholeRange(fromRow, fromColumn, toRow, toColumn);
+                    rows = toRow - fromRow + 1;
+                    columns = toColumn - fromColumn + 1;
                 }
 
                 var destination = Property(operation, "to");
@@ -321,7 +320,7 @@ public static class TableEditPlanner
         return property.ValueKind == JsonValueKind.Number && property.TryGetInt32(out var number) ? number : throw Invalid("'" + name + "' must be an integer");
     }
 
-    private static RpcException Invalid(string message) => new(-32602, message);
+    private static RpcException Invalid(string message) => new(RpcErrorCodes.InvalidParams, message);
 
     public sealed record Size(int Rows, int Columns);
     public sealed record PlannedOperation(int Index, string Action, Size Before, Size After);
