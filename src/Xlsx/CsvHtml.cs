@@ -26,7 +26,7 @@ public static class CsvHtml
         int rowLimit = 0,
         bool fragment = false)
     {
-        int limit = rowLimit > 0 ? rowLimit : 200;
+        int limit = rowLimit > 0 ? rowLimit : XlsxHtml.DefaultRowLimit;
         int start = rowStart > 0 ? rowStart : 1;
         // Computed in long so a huge rowStart plus limit clamps to int.MaxValue instead of
         // wrapping; start 1, limit 200 gives end 200.

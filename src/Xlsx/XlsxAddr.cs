@@ -9,7 +9,7 @@ public static class XlsxAddr
     {
         // Ten characters is the length of the longest legal address, XFD1048576.
         if (string.IsNullOrEmpty(a) || a.Length > 10)
-            throw new RpcException(-32602, "无效单元格地址：" + a);
+            throw new RpcException(RpcErrorCodes.InvalidParams, "无效单元格地址：" + a);
         int i = 0;
         int col = 0;
         while (i < a.Length && char.IsAsciiLetter(a[i]))
@@ -29,7 +29,7 @@ public static class XlsxAddr
         // are rejected.
         if (col < 1 || col > 16384 || i == a.Length || !a[i..].All(char.IsAsciiDigit) || !int.TryParse(a[i..], out int row) || row is < 1 or > 1048576)
         {
-            throw new RpcException(-32602, "需要 A1 到 XFD1048576 内的单个单元格地址（不支持范围）：" + a);
+            throw new RpcException(RpcErrorCodes.InvalidParams, "需要 A1 到 XFD1048576 内的单个单元格地址（不支持范围）：" + a);
         }
 
         return (row, col);

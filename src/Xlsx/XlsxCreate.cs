@@ -16,9 +16,9 @@ public static class XlsxCreate
         Sheets sheets = wb.Workbook.AppendChild(new Sheets());
         uint sid = 1;
         // A missing, non-array or empty sheets value yields a single blank Sheet1.
-        if (p.TryGetProperty("sheets", out JsonElement secs) && secs.ValueKind == JsonValueKind.Array && secs.GetArrayLength() > 0)
+        if (p.TryGetProperty("sheets", out JsonElement sheetSpecs) && sheetSpecs.ValueKind == JsonValueKind.Array && sheetSpecs.GetArrayLength() > 0)
         {
-            foreach (JsonElement sp in secs.EnumerateArray())
+            foreach (JsonElement sp in sheetSpecs.EnumerateArray())
             {
                 string name = sp.TryGetProperty("name", out JsonElement n) && n.ValueKind == JsonValueKind.String
                     ? n.GetString()!

@@ -1,6 +1,3 @@
-using System;
-using System.Collections.Generic;
-using System.Linq;
 using System.Text.Json;
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
@@ -71,7 +68,7 @@ public static class XlsxEdit
                 case "rowHeight": XlsxStructure.RowHeight(wb, op); break;
                 case "freeze": XlsxStructure.Freeze(wb, op); break;
                 case "findReplace": repl += XlsxStructure.FindReplace(wb, op); break;
-                default: throw new Rpc.RpcException(-32602, "未知 op：" + Str(op, "op"));
+                default: throw new Rpc.RpcException(Rpc.RpcErrorCodes.InvalidParams, "未知 op：" + Str(op, "op"));
             }
             n++;
         }
@@ -84,7 +81,7 @@ public static class XlsxEdit
             .Select(e => (e.Description ?? "") + "（" + e.Path?.XPath + "）")
             .Take(5).ToList();
         if (newErrs.Count > 0)
-            throw new Rpc.RpcException(-32602, "改坏了（未落盘）：" + string.Join("；", newErrs));
+            throw new Rpc.RpcException(Rpc.RpcErrorCodes.InvalidParams, "改坏了（未落盘）：" + string.Join("；", newErrs));
         doc.Save();
         return new { ops = n, replacements = repl };
     }
@@ -195,9 +192,9 @@ public static class XlsxEdit
 
     private static void SetCell(WorkbookPart wb, JsonElement op)
     {
-        var addr = Str(op, "addr") ?? throw new Rpc.RpcException(-32602, "setCell 缺 addr");
+        var addr = Str(op, "addr") ?? throw new Rpc.RpcException(Rpc.RpcErrorCodes.InvalidParams, "setCell 缺 addr");
         var (sheet, cellRef) = XlsxAddr.Split(addr);
-        if (sheet == null) throw new Rpc.RpcException(-32602, "addr 要带 sheet，如 Sheet1!A1：" + addr);
+        if (sheet == null) throw new Rpc.RpcException(Rpc.RpcErrorCodes.InvalidParams, "addr 要带 sheet，如 Sheet1!A1：" + addr);
         var ws = SheetWs(wb, sheet);
 
         if (cellRef.Contains(':'))
@@ -206,15 +203,15 @@ public static class XlsxEdit
             // than copied into every cell.
             if (op.TryGetProperty("value", out _) || op.TryGetProperty("formula", out _)
                 || !op.TryGetProperty("format", out var fmt0) || fmt0.ValueKind != JsonValueKind.Object)
-                throw new Rpc.RpcException(-32602,
+                throw new Rpc.RpcException(Rpc.RpcErrorCodes.InvalidParams,
                     "setCell 范围地址仅支持 format，不能带 value 或 formula；写值或公式请使用单个单元格地址");
             var parts = cellRef.Split(':');
-            if (parts.Length != 2) throw new Rpc.RpcException(-32602, "无效范围地址：" + addr);
+            if (parts.Length != 2) throw new Rpc.RpcException(Rpc.RpcErrorCodes.InvalidParams, "无效范围地址：" + addr);
             var (r1, c1) = XlsxAddr.Parse(parts[0]);
             var (r2, c2) = XlsxAddr.Parse(parts[1]);
             // Ranges must be written top-left first, so "B2:A1" is rejected instead of being
             // swapped.
-            if (r1 > r2 || c1 > c2) throw new Rpc.RpcException(-32602, "范围必须从左上到右下：" + addr);
+            if (r1 > r2 || c1 > c2) throw new Rpc.RpcException(Rpc.RpcErrorCodes.InvalidParams, "范围必须从左上到右下：" + addr);
             for (var r = r1; r <= r2; r++)
                 for (var cc = c1; cc <= c2; cc++)
                     XlsxStyleWrite.Apply(wb, GetOrCreateCell(ws, XlsxAddr.ColName(cc) + r), fmt0);
@@ -292,9 +289,9 @@ public static class XlsxEdit
 
     private static void Merge(WorkbookPart wb, JsonElement op, bool add)
     {
-        var range = Str(op, "range") ?? throw new Rpc.RpcException(-32602, "merge 缺 range");
+        var range = Str(op, "range") ?? throw new Rpc.RpcException(Rpc.RpcErrorCodes.InvalidParams, "merge 缺 range");
         var (sheet, rng) = XlsxAddr.Split(range);
-        if (sheet == null) throw new Rpc.RpcException(-32602, "range 要带 sheet，如 Sheet1!A1:B2：" + range);
+        if (sheet == null) throw new Rpc.RpcException(Rpc.RpcErrorCodes.InvalidParams, "range 要带 sheet，如 Sheet1!A1:B2：" + range);
         var ws = SheetWs(wb, sheet);
         var mcs = ws.GetFirstChild<MergeCells>();
         if (add)
@@ -327,10 +324,10 @@ public static class XlsxEdit
 
     private static void AddSheet(WorkbookPart wb, JsonElement op)
     {
-        var name = Str(op, "name") ?? throw new Rpc.RpcException(-32602, "addSheet 缺 name");
+        var name = Str(op, "name") ?? throw new Rpc.RpcException(Rpc.RpcErrorCodes.InvalidParams, "addSheet 缺 name");
         var sheets = wb.Workbook.Sheets ?? (wb.Workbook.Sheets = wb.Workbook.AppendChild(new Sheets()));
         if (sheets.Elements<Sheet>().Any(s => string.Equals(s.Name?.Value, name, StringComparison.OrdinalIgnoreCase)))
-            throw new Rpc.RpcException(-32602, "sheet 已存在：" + name);
+            throw new Rpc.RpcException(Rpc.RpcErrorCodes.InvalidParams, "sheet 已存在：" + name);
         var wsPart = wb.AddNewPart<WorksheetPart>();
         wsPart.Worksheet = new SS.Worksheet(new SheetData());
         // New sheet id is one above the largest existing id, so ids stay unique even after
@@ -341,14 +338,14 @@ public static class XlsxEdit
 
     private static void DeleteSheet(WorkbookPart wb, JsonElement op)
     {
-        var name = Str(op, "sheet") ?? throw new Rpc.RpcException(-32602, "deleteSheet 缺 sheet");
+        var name = Str(op, "sheet") ?? throw new Rpc.RpcException(Rpc.RpcErrorCodes.InvalidParams, "deleteSheet 缺 sheet");
         var sheets = wb.Workbook.Sheets;
         var sheet = sheets?.Elements<Sheet>().FirstOrDefault(s =>
             string.Equals(s.Name?.Value, name, StringComparison.OrdinalIgnoreCase))
             ?? throw new Rpc.RpcException(-32000, "没找到 sheet：" + name);
         // A workbook must keep at least one sheet.
         if (sheets!.Elements<Sheet>().Count() <= 1)
-            throw new Rpc.RpcException(-32602, "不能删最后一个 sheet");
+            throw new Rpc.RpcException(Rpc.RpcErrorCodes.InvalidParams, "不能删最后一个 sheet");
         var rid = sheet.Id?.Value;
         // The worksheet part is deleted along with the entry so no orphan part is left in the
         // package.
@@ -358,8 +355,8 @@ public static class XlsxEdit
 
     private static void RenameSheet(WorkbookPart wb, JsonElement op)
     {
-        var name = Str(op, "sheet") ?? throw new Rpc.RpcException(-32602, "renameSheet 缺 sheet");
-        var newName = Str(op, "name") ?? throw new Rpc.RpcException(-32602, "renameSheet 缺 name");
+        var name = Str(op, "sheet") ?? throw new Rpc.RpcException(Rpc.RpcErrorCodes.InvalidParams, "renameSheet 缺 sheet");
+        var newName = Str(op, "name") ?? throw new Rpc.RpcException(Rpc.RpcErrorCodes.InvalidParams, "renameSheet 缺 name");
         var sheet = wb.Workbook.Sheets?.Elements<Sheet>().FirstOrDefault(s =>
             string.Equals(s.Name?.Value, name, StringComparison.OrdinalIgnoreCase))
             ?? throw new Rpc.RpcException(-32000, "没找到 sheet：" + name);

@@ -17,11 +17,11 @@ public static class XlsxFmt
         // Colour and locale sections such as [Red] or [$-409], and quoted text, name no date part;
         // elapsed-time sections such as [h] stay.
         string fc = System.Text.RegularExpressions.Regex.Replace(code, @"\[(?![hms]+\])[^\]]*\]|""[^""]*""", "").ToLowerInvariant();
-        bool hasY = fc.Contains('y') || fc.Contains('d');
-        bool hasH = fc.Contains('h');
+        bool hasDate = fc.Contains('y') || fc.Contains('d');
+        bool hasTime = fc.Contains('h');
         // A '%' anywhere overrides date detection; a bare 'd' or 'y' is treated as a date, and an
         // 'h' alone gives a time of day.
-        if ((hasY || hasH) && !fc.Contains('%'))
+        if ((hasDate || hasTime) && !fc.Contains('%'))
         {
             // Excel 日期序列 1899-12-30 起算
             try
@@ -30,8 +30,8 @@ public static class XlsxFmt
                 // 45000.5 gives 2023-03-15 12:00; an out-of-range serial throws and falls back to
                 // raw.
                 var dt = new DateTime(1899, 12, 30).AddDays(v);
-                if (hasY && hasH) return dt.ToString("yyyy-MM-dd HH:mm");
-                if (hasY) return dt.ToString("yyyy-MM-dd");
+                if (hasDate && hasTime) return dt.ToString("yyyy-MM-dd HH:mm");
+                if (hasDate) return dt.ToString("yyyy-MM-dd");
                 return dt.ToString("HH:mm:ss");
             }
             catch { return raw; }

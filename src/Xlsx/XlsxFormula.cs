@@ -1,5 +1,3 @@
-using System.Linq;
-
 namespace Dorroza.NorraTo.Xlsx;
 
 /// <summary>公式无法求值时抛出。</summary>
@@ -8,7 +6,7 @@ public sealed class NotEvalException : Exception
     public NotEvalException(string m) : base(m) { }
 }
 
-/// <summary>7.4a 最小 Excel 公式求值器（覆盖常用子集，递归下降，无外库）。</summary>
+/// <summary>最小 Excel 公式求值器（覆盖常用子集，递归下降，无外库）。</summary>
 public sealed class XlsxFormula
 {
     private readonly Func<string, object?> _resolve;
@@ -187,7 +185,7 @@ public sealed class XlsxFormula
             // Both branches are already evaluated before IF chooses between them, so an error in
             // the unused branch still throws. With no third argument, a false condition yields
             // false.
-            case "IF": return Bool(a[0]) ? a[1] : (a.Count > 2 ? a[2] : (object)false);
+            case "IF": return Bool(a[0]) ? a[1] : (a.Count > 2 ? a[2] : false);
             case "AND": return a.All(Bool);
             case "OR": return a.Any(Bool);
             case "NOT": return !Bool(a[0]);

@@ -18,11 +18,11 @@ public static class XlsxRead
 
     public static DocReadResult Read(string path, string selector, string mode, string? find = null)
     {
-        using var sd = DocumentFormat.OpenXml.Packaging.SpreadsheetDocument.Open(path, false);
+        using var sd = SpreadsheetDocument.Open(path, false);
         var wb = sd.WorkbookPart ?? throw new RpcException(-32603, "workbook 缺失");
         var sst = XlsxSst.Load(wb);
         var sheets = (wb.Workbook.Sheets?.Elements<Sheet>().ToList()) ?? new List<Sheet>();
-        bool find_ = !string.IsNullOrEmpty(find);
+        bool findMode = !string.IsNullOrEmpty(find);
 
         string? sheetSel = null;
         (int r1, int c1, int r2, int c2)? range = null;
@@ -37,7 +37,7 @@ public static class XlsxRead
             else sheetSel = selector;
         }
 
-        bool annotated = mode == "annotated", outline = !find_ && mode == "outline", stats = !find_ && mode == "stats";
+        bool annotated = mode == "annotated", outline = !findMode && mode == "outline", stats = !findMode && mode == "stats";
         var style = (outline || stats) ? null : new XlsxStyle(wb);
         var outSheets = new List<DocNode>();
         int outTotalCounts = 0, outFormula = 0, outError = 0, outText = 0, outNumber = 0;
@@ -66,13 +66,13 @@ public static class XlsxRead
             // Each remaining sheet gets an equal share of what is left, but never less than
             // PerSheetMin and never more than the remainder. Example: 3 sheets, nothing emitted
             // yet, gives min(5000, max(200, 1666)) = 1666 cells for the first sheet.
-            int cellBudget = (outline || stats || find_) ? int.MaxValue
+            int cellBudget = (outline || stats || findMode) ? int.MaxValue
                 : Math.Min(TotalCellCap - outEmitted,
                            Math.Max(PerSheetMin, (TotalCellCap - outEmitted) / (picked.Count - si)));
             // Same split for bytes. Example: 131072 bytes over 4 sheets gives 32768 for the first;
             // once little is left, the 8192 floor still applies unless the remainder itself is
             // smaller.
-            int sizeBudget = (outline || stats || find_) ? int.MaxValue
+            int sizeBudget = (outline || stats || findMode) ? int.MaxValue
                 : Math.Min(TotalBudgetBytes - outTotalSize,
                            Math.Max(PerSheetByteMin, (TotalBudgetBytes - outTotalSize) / (picked.Count - si)));
 
@@ -96,8 +96,8 @@ public static class XlsxRead
                 if (!reader.IsStartElement) continue;
                 if (reader.ElementType == typeof(SheetDimension))
                 {
-                    var sd2 = (SheetDimension)reader.LoadCurrentElement()!;
-                    dimRef = sd2.Reference?.Value;
+                    var dimension = (SheetDimension)reader.LoadCurrentElement()!;
+                    dimRef = dimension.Reference?.Value;
                     // The dimension element comes before the rows, so reading it is cheap. With no
                     // budget left, the sheet is abandoned here with only its dimension known,
                     // which produces the "nothing read" hint below.
@@ -122,22 +122,22 @@ public static class XlsxRead
 
                 // find 模式：先判定本行是否命中，只对命中行产出节点；超出上限时整行跳过并标 truncated，
                 // 不做行内截断，命中行仍继续计数
-                if (find_)
+                if (findMode)
                 {
                     var rowCells = new List<(string Ref, int c, int r, string Text, string? Formula, string? Type, Cell Cell)>();
                     bool hit = false;
                     foreach (var c in row.Elements<Cell>())
                     {
-                        string ref_ = c.CellReference?.Value ?? "";
-                        if (ref_.Length == 0) continue;
-                        var (row0, col0) = ParseAddr(ref_);
+                        string reference = c.CellReference?.Value ?? "";
+                        if (reference.Length == 0) continue;
+                        var (row0, col0) = ParseAddr(reference);
                         if (range != null && (col0 < range.Value.c1 || col0 > range.Value.c2 || row0 < range.Value.r1 || row0 > range.Value.r2)) continue;
                         string text = CellText(c, sst);
                         string? formula = c.CellFormula?.Text;
                         // A cell with empty text and no formula is dropped, so blank styled cells
                         // never reach output or stats.
                         if (string.IsNullOrEmpty(text) && formula == null) continue;
-                        rowCells.Add((ref_, col0, row0, text, formula, TypeOf(c), c));
+                        rowCells.Add((reference, col0, row0, text, formula, TypeOf(c), c));
                         if (text.Contains(find!, StringComparison.OrdinalIgnoreCase)) hit = true;
                     }
                     if (!hit) continue;
@@ -150,16 +150,16 @@ public static class XlsxRead
                     {
                         maxColSeen = Math.Max(maxColSeen, nc);
                         maxRowSeen = Math.Max(maxRowSeen, nr);
-                        var diplay2 = XlsxFmt.Display(text, style?.NumFmtFor(cell), ctype is "text" or "bool" or "error");
-                        if (diplay2.Length > MaxCellTextLen) diplay2 = diplay2[..MaxCellTextLen] + "…";
-                        var fmt2 = new Dictionary<string,object?>();
-                        if (!string.IsNullOrEmpty(formula)) fmt2["formula"] = "=" + formula;
-                        if (ctype != null) fmt2["type"] = ctype;
-                        if (annotated) style?.Apply(fmt2, cell);
-                        list.Add(new DocNode { Path = $"{name}!{refStr}", Type = "cell", Text = diplay2 });
-                        formats.Add((refStr, fmt2));
+                        var hitDisplay = XlsxFmt.Display(text, style?.NumFmtFor(cell), ctype is "text" or "bool" or "error");
+                        if (hitDisplay.Length > MaxCellTextLen) hitDisplay = hitDisplay[..MaxCellTextLen] + "…";
+                        var hitFmt = new Dictionary<string,object?>();
+                        if (!string.IsNullOrEmpty(formula)) hitFmt["formula"] = "=" + formula;
+                        if (ctype != null) hitFmt["type"] = ctype;
+                        if (annotated) style?.Apply(hitFmt, cell);
+                        list.Add(new DocNode { Path = $"{name}!{refStr}", Type = "cell", Text = hitDisplay });
+                        formats.Add((refStr, hitFmt));
                         outEmitted++;
-                        outTotalSize += Encoding.UTF8.GetByteCount(diplay2) + refStr.Length + 4;
+                        outTotalSize += Encoding.UTF8.GetByteCount(hitDisplay) + refStr.Length + 4;
                     }
                     outMatches++;
                     continue;
@@ -167,9 +167,9 @@ public static class XlsxRead
 
                 foreach (var cell in row.Elements<Cell>())
                 {
-                    string ref_ = cell.CellReference?.Value ?? "";
-                    if (ref_.Length == 0) continue;
-                    var (rdx, col) = ParseAddr(ref_);
+                    string reference = cell.CellReference?.Value ?? "";
+                    if (reference.Length == 0) continue;
+                    var (rdx, col) = ParseAddr(reference);
                     if (range != null && (col < range.Value.c1 || col > range.Value.c2 || rdx < range.Value.r1 || rdx > range.Value.r2)) continue;
 
                     string text = CellText(cell, sst);
@@ -199,7 +199,7 @@ public static class XlsxRead
                     if (display.Length > MaxCellTextLen) display = display[..MaxCellTextLen] + "…";
                     // Estimate is UTF-8 text length plus the reference plus 4 bytes of overhead.
                     // Example: "abc" at "B2" counts 3+2+4 = 9.
-                    int estBytes = Encoding.UTF8.GetByteCount(display) + ref_.Length + 4;
+                    int estBytes = Encoding.UTF8.GetByteCount(display) + reference.Length + 4;
                     // 字节预算：超出即截断；单 cell 兜底只在 emitted==0 时放行
                     if (emitted > 0 && emittedBytes + estBytes > sizeBudget) { truncated = true; sheetBudgetHit = true; resumeRow = rdx; break; }
                     maxColSeen = Math.Max(maxColSeen, col);
@@ -210,8 +210,8 @@ public static class XlsxRead
                     if (!string.IsNullOrEmpty(formula)) fmt["formula"] = "=" + formula;
                     if (ctype != null) fmt["type"] = ctype;
                     if (annotated) style?.Apply(fmt, cell);
-                    list.Add(new DocNode { Path = $"{name}!{ref_}", Type = "cell", Text = display });
-                    formats.Add((ref_, fmt));
+                    list.Add(new DocNode { Path = $"{name}!{reference}", Type = "cell", Text = display });
+                    formats.Add((reference, fmt));
                     outEmitted++;
                     emitted++;
                     emittedBytes += estBytes;
@@ -232,45 +232,45 @@ public static class XlsxRead
             // format map.
             for (int j = 0; j < list.Count; j++)
             {
-                var (cellRef, ws) = formats[j];
-                if (mergeByStart.TryGetValue(cellRef, out var start)) ws["mergeStart"] = start;
-                list[j].Format = ws.Count > 0 ? ws : null;
+                var (cellRef, cellFmt) = formats[j];
+                if (mergeByStart.TryGetValue(cellRef, out var start)) cellFmt["mergeStart"] = start;
+                list[j].Format = cellFmt.Count > 0 ? cellFmt : null;
             }
 
             // Stats returns only the workbook summary, and find omits sheets with no hit, so
             // neither adds a sheet node here.
-            if (stats || (find_ && matches == 0)) continue;
-            (int rows, int cols) rng2 = (maxRowSeen, maxColSeen);
+            if (stats || (findMode && matches == 0)) continue;
+            (int rows, int cols) declaredSize = (maxRowSeen, maxColSeen);
             if (dimRef != null)
             {
                 var d = ParseRange(dimRef);
-                if (d != null) rng2 = (d.Value.r2, d.Value.c2);
+                if (d != null) declaredSize = (d.Value.r2, d.Value.c2);
             }
             // The reported ref comes from cells actually seen; the declared dimension is used only
             // when nothing was seen.
             string sheetRef = maxRowSeen > 0 ? $"A1:{XlsxRef.ColName(maxColSeen)}{maxRowSeen}" : (dimRef ?? "(空)");
-            int rows = maxRowSeen > 0 ? maxRowSeen : rng2.rows;
-            int cols = maxColSeen > 0 ? maxColSeen : rng2.cols;
+            int rows = maxRowSeen > 0 ? maxRowSeen : declaredSize.rows;
+            int cols = maxColSeen > 0 ? maxColSeen : declaredSize.cols;
             var sheetFmt = new Dictionary<string,object?> { ["sheetIndex"] = sheetIdx2,
                 ["ref"] = sheetRef,
                 ["rows"] = rows,
                 ["cols"] = cols };
-            if (find_)
+            if (findMode)
             {
                 sheetFmt["matches"] = matches;
                 if (truncated) sheetFmt["truncated"] = $"命中 {matches} 行，超出单次输出上限只显示了一部分。用更具体的关键词，或配 selector:\"{name}\" 限定本表再搜";
             }
             else if (truncated)
             {
-                string lastCol = XlsxRef.ColName(Math.Max(maxColSeen, rng2.cols));
+                string lastCol = XlsxRef.ColName(Math.Max(maxColSeen, declaredSize.cols));
                 // The suggested next chunk starts at the row the budget stopped in (the one after
                 // maxRowSeen when no row was cut) and is 200 rows, capped at the declared last row
                 // when that is known to be further down. Example: maxRowSeen 350, dimension to row
                 // 400, gives A351:…400.
                 int fromRow = resumeRow > 0 ? resumeRow : maxRowSeen + 1;
-                int nextRow = rng2.rows > maxRowSeen ? Math.Min(fromRow + 199, rng2.rows) : fromRow + 199;
+                int nextRow = declaredSize.rows > maxRowSeen ? Math.Min(fromRow + 199, declaredSize.rows) : fromRow + 199;
                 sheetFmt["truncated"] = maxRowSeen == 0
-                    ? $"本次未读入内容（整表 {dimRef ?? "范围未知"}）。单独读本表用 selector:\"{name}\"，或指定区域如 selector:\"{name}!A1:{XlsxRef.ColName(Math.Max(rng2.cols, 1))}50\""
+                    ? $"本次未读入内容（整表 {dimRef ?? "范围未知"}）。单独读本表用 selector:\"{name}\"，或指定区域如 selector:\"{name}!A1:{XlsxRef.ColName(Math.Max(declaredSize.cols, 1))}50\""
                     : $"已截断：本表只读到第 {maxRowSeen} 行（整表 {dimRef ?? sheetRef}）。继续读下一段用 selector:\"{name}!A{fromRow}:{lastCol}{nextRow}\"，或按需指定区域";
             }
             if (outline)
@@ -288,8 +288,8 @@ public static class XlsxRead
 
         if (stats)
         {
-            var wsmeta = new Dictionary<string,object?> { ["sheets"] = sheets.Count, ["cells"] = outTotalCounts, ["formula"] = outFormula, ["error"] = outError, ["text"] = outText, ["number"] = outNumber };
-            return new DocReadResult { Total = 1, Nodes = new List<DocNode> { new() { Path = "/", Type = "workbook", Format = wsmeta } } };
+            var workbookMeta = new Dictionary<string,object?> { ["sheets"] = sheets.Count, ["cells"] = outTotalCounts, ["formula"] = outFormula, ["error"] = outError, ["text"] = outText, ["number"] = outNumber };
+            return new DocReadResult { Total = 1, Nodes = new List<DocNode> { new() { Path = "/", Type = "workbook", Format = workbookMeta } } };
         }
         // An unknown sheet name is an error; a known sheet that yields no sheet node (find without
         // hits) gives an empty result.

@@ -154,8 +154,8 @@ public static class XlsxStructure
         var active = cols > 0 && rows > 0 ? PaneValues.BottomRight : cols > 0 ? PaneValues.TopRight : PaneValues.BottomLeft;
         view.InsertAt(new Pane
         {
-            HorizontalSplit = cols > 0 ? (DoubleValue)(double)cols : null,
-            VerticalSplit = rows > 0 ? (DoubleValue)(double)rows : null,
+            HorizontalSplit = cols > 0 ? (DoubleValue)cols : null,
+            VerticalSplit = rows > 0 ? (DoubleValue)rows : null,
             TopLeftCell = tl,
             ActivePane = active,
             State = PaneStateValues.Frozen,
@@ -328,9 +328,9 @@ public static class XlsxStructure
     }
 
     private static int? IntProp(JsonElement op, string k) =>
-        op.TryGetProperty(k, out var e) && e.ValueKind == JsonValueKind.Number ? e.GetInt32() : (int?)null;
+        op.TryGetProperty(k, out var e) && e.ValueKind == JsonValueKind.Number ? e.GetInt32() : null;
     private static double? DblProp(JsonElement op, string k) =>
-        op.TryGetProperty(k, out var e) && e.ValueKind == JsonValueKind.Number ? e.GetDouble() : (double?)null;
+        op.TryGetProperty(k, out var e) && e.ValueKind == JsonValueKind.Number ? e.GetDouble() : null;
     private static string? Str(JsonElement op, string k) =>
         op.TryGetProperty(k, out var e) && e.ValueKind == JsonValueKind.String ? e.GetString() : null;
 
