@@ -4,7 +4,6 @@ using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Wordprocessing;
 using Dorroza.NorraTo.Edit;
-using Dorroza.NorraTo.Read;
 using Dorroza.NorraTo.Rpc;
 using Dorroza.NorraTo.StyleTemplate;
 

@@ -1,4 +1,3 @@
-using System.Linq;
 using System.Text.Json;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Wordprocessing;
@@ -37,11 +36,11 @@ public static class DocxLocateHandler
             if (!string.Equals(all[i].ParagraphId?.Value, paraId, StringComparison.OrdinalIgnoreCase)) continue;
             Paragraph para = all[i];
             // append / prepend 沿段落样式链看自动编号；edit 看命中段自身。
-            bool manual = mode == "append" || mode == "prepend";
+            bool inheritsStyle = mode == "append" || mode == "prepend";
             // In append or prepend mode, numbering is judged from the paragraph's style chain,
             // since new text inherits the style; in edit mode, the hit paragraph's own properties
             // count.
-            bool autoNum = manual
+            bool autoNum = inheritsStyle
                 ? NumberingGuard.StyleHasAutoNumbering(doc, para.ParagraphProperties?.ParagraphStyleId?.Val?.Value)
                 : NumberingGuard.HasAutoNumbering(doc, para);
             // Only looks at the caller's body text, never the document, so it is null whenever

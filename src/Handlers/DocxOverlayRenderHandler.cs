@@ -9,8 +9,8 @@ namespace Dorroza.NorraTo.Handlers;
 
 /// <summary>
 /// 拿"叠层模板"（tier1 模板分析的 overlay 段）填值，套出一份 docx。`data` 的键是清单里的字段名
-/// （收文类型名 / datasheet 表头 / 定/变量名 / seq_item 字段名），毫无业务知识——docx.cs 不解释值的
-/// 含义。chart-in-cell（收文类型层4）本步不处理，只在结果里列出。
+/// （收文类型名 / datasheet 表头 / 定/变量名 / seq_item 字段名），毫无业务知识——这里不解释值的
+/// 含义。chart-in-cell（收文类型层4）不处理，只在结果里列出。
 /// </summary>
 public static class DocxOverlayRenderHandler
 {

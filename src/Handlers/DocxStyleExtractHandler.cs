@@ -32,7 +32,7 @@ public static class DocxStyleExtractHandler
         return Task.FromResult<object?>(StyleExtract.Extract(doc));
     }
 
-    /// <summary>抽取以双语通用字体为底色的默认模板样式规范（路径 B：无需输出 docx）。</summary>
+    /// <summary>抽取以双语通用字体为底色的默认模板样式规范（无需输出 docx）。</summary>
     private static Dictionary<string, object> ExtractBuiltin()
     {
         // Extract 只读 Styles 部件 / DocDefaults；主文档部件是必要宿主，仅给最小占位，不影响样式内容。

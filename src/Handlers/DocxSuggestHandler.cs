@@ -1,11 +1,5 @@
-using System;
-using System.Collections.Generic;
 using System.Globalization;
-using System.IO;
-using System.Linq;
 using System.Text.Json;
-using System.Threading;
-using System.Threading.Tasks;
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Wordprocessing;
@@ -51,7 +45,6 @@ public static class DocxSuggestHandler
 
     public static Task<object?> HandleAsync(JsonElement? @params, CancellationToken ct)
     {
-        _ = ct;
         if (@params is not { } p) throw new RpcException(RpcErrorCodes.InvalidParams, "missing params");
 
         var path = GetString(p, "path") ?? throw new RpcException(RpcErrorCodes.InvalidParams, "missing path");
@@ -71,10 +64,9 @@ public static class DocxSuggestHandler
         DocxIo.SweepStaleTemp(path);
         using var writable = DocxIo.OpenWritable(path);
         var doc = writable.Doc;
-        if (doc.MainDocumentPart?.Document?.Body is not { } body2)
+        if (doc.MainDocumentPart?.Document?.Body is not { } bodyEl)
             throw new RpcException(RpcErrorCodes.InvalidParams, "文档缺少正文");
 
-        Body bodyEl = body2;
         var para = bodyEl.Descendants<Paragraph>()
             .FirstOrDefault(x => string.Equals(x.ParagraphId?.Value, paraId, StringComparison.OrdinalIgnoreCase))
             ?? throw new RpcException(-32000, $"段落 {paraId} 没找到（可能被删了，重新 docx_read）");

@@ -8,7 +8,7 @@ using DocumentFormat.OpenXml.Wordprocessing;
 namespace Dorroza.NorraTo.Handlers;
 
 /// <summary>
-/// Validated N-D TableEditPlan v1. Preview is not a separate RPC: validate, diff and receipt are returned together.
+/// Validated table edits. Preview is not a separate RPC: validate, diff and receipt are returned together.
 /// </summary>
 public static class DocxTableEditHandler
 {
@@ -40,7 +40,7 @@ public static class DocxTableEditHandler
         // when inserting first, so later operations in the batch are checked against this policy.
         var protection = TableEditEngine.CreateProtectionPolicy(target ?? new Table(), OptionalBoolean(p, "allowHeaderWrite"),
             OptionalBoolean(p, "allowSummaryWrite"), OptionalBoolean(p, "allowNoteWrite"),
-            p.TryGetProperty("rowRoles", out var roles) ? roles : (JsonElement?)null);
+            p.TryGetProperty("rowRoles", out var roles) ? roles : null);
         var results = new List<object?>();
         var operationNumber = 0;
         Table? copied = null;
@@ -116,7 +116,7 @@ public static class DocxTableEditHandler
             protectedRows,
             diffReceipt = receiptSelector is null ? null : new { path, scope = receiptSelector, style = "full", granularity = "model", summaryLines = new[] { 0, 20 } },
             nextActions = wholeTableChanged ? new[] { "/body/tbl[N] 是当前位置编号，本批复制/移动/删除后已变化，不要再用旧路径。" } : Array.Empty<string>(),
-            ExistingTableWarnings = TableRemainderScan.Scan(body, newSelector, item => PathOf(body, item))
+            existingTableWarnings = TableRemainderScan.Scan(body, newSelector, item => PathOf(body, item))
         });
     }
 
@@ -209,7 +209,7 @@ public static class DocxTableEditHandler
     private static Table PrepareIndependentTable(WordprocessingDocument document, Table table)
     {
         if (table.TableProperties is null) table.PrependChild(new TableProperties());
-        Edit.HeadingNumbering.ForkSharedDirectNumbering(document, table);
+        HeadingNumbering.ForkSharedDirectNumbering(document, table);
         return table;
     }
 
@@ -308,10 +308,10 @@ public static class DocxTableEditHandler
                 TableCell cell => cell.ChildElements.Where(child => child is Paragraph or Table).Select(child => child.CloneNode(true)).ToList(),
                 _ => throw Invalid($"contentFrom selector 必须指向段落、单元格或整表：{selector}")
             };
-            Edit.TableContentImporter.Import(destination, doc, blocks);
+            TableContentImporter.Import(destination, doc, blocks);
             // Runs after the import, so ids are prepared against the destination document's
             // existing ids rather than the source's.
-            foreach (var block in blocks) Edit.CloneSafety.Prepare(block, Edit.CloneSafety.DocPropertyIds(destination));
+            foreach (var block in blocks) CloneSafety.Prepare(block, CloneSafety.DocPropertyIds(destination));
             var properties = element is TableCell sourceCell ? sourceCell.TableCellProperties?.CloneNode(true) as TableCellProperties : null;
             var paragraphProperties = element is Paragraph sourceParagraph ? sourceParagraph.ParagraphProperties?.CloneNode(true) as ParagraphProperties : null;
             return new TableEditEngine.ResolvedContent(blocks, properties, paragraphProperties);
@@ -442,5 +442,5 @@ public static class DocxTableEditHandler
         return value.TryGetProperty(name, out var property) && property.ValueKind == JsonValueKind.String ? property.GetString() : null;
     }
 
-    private static RpcException Invalid(string message) => new(-32602, message);
+    private static RpcException Invalid(string message) => new(RpcErrorCodes.InvalidParams, message);
 }

@@ -1,8 +1,3 @@
-using System;
-using System.IO;
-using System.Linq;
-using System.Threading;
-using System.Threading.Tasks;
 using DocumentFormat.OpenXml.Packaging;
 using System.Text.Json;
 using Dorroza.NorraTo.Edit;
@@ -17,15 +12,15 @@ namespace Dorroza.NorraTo.Handlers;
 /// </summary>
 public static class DocxTemplateRenderHandler {
     public static Task<object> HandleAsync(JsonElement? @params, CancellationToken ct) {
-        if (@params is null) throw new RpcException(-32602, "missing params");
+        if (@params is null) throw new RpcException(RpcErrorCodes.InvalidParams, "missing params");
         var p = @params.Value;
 
-        var templatePath = GetString(p, "templatePath") ?? throw new RpcException(-32602, "missing templatePath");
-        var outPath      = GetString(p, "out")          ?? throw new RpcException(-32602, "missing out");
+        var templatePath = GetString(p, "templatePath") ?? throw new RpcException(RpcErrorCodes.InvalidParams, "missing templatePath");
+        var outPath      = GetString(p, "out")          ?? throw new RpcException(RpcErrorCodes.InvalidParams, "missing out");
         if (!p.TryGetProperty("data", out var data) || data.ValueKind != JsonValueKind.Object) {
-            throw new RpcException(-32602, "缺少 data：templateRender 需要一个 data 对象，键是模板里的字段名。");
+            throw new RpcException(RpcErrorCodes.InvalidParams, "缺少 data：templateRender 需要一个 data 对象，键是模板里的字段名。");
         }
-        if (!File.Exists(templatePath)) throw new RpcException(-32602, "文件不存在：" + templatePath);
+        if (!File.Exists(templatePath)) throw new RpcException(RpcErrorCodes.InvalidParams, "文件不存在：" + templatePath);
 
         // Missing parent folders of out are created before rendering, so they remain even if the
         // result is later refused.
@@ -60,7 +55,7 @@ public static class DocxTemplateRenderHandler {
 
         // An existing file at out is overwritten.
         File.WriteAllBytes(outPath, memory.ToArray());
-        return Task.FromResult<object>(new { ok = true, path = outPath, warnings = warnings });
+        return Task.FromResult<object>(new { ok = true, path = outPath, warnings });
     }
 
     private static string? GetString(JsonElement obj, string key) =>
@@ -75,7 +70,7 @@ public static class DocxTemplateRenderHandler {
 /// </summary>
 public static class DocxTemplateScanHandler {
     public static Task<object> HandleAsync(JsonElement? @params, CancellationToken ct) {
-        if (@params is null) throw new RpcException(-32602, "missing params");
+        if (@params is null) throw new RpcException(RpcErrorCodes.InvalidParams, "missing params");
         var p = @params.Value;
 
         // Only a JSON true enables allowEmpty. Absence or any other value means false.
@@ -93,8 +88,8 @@ public static class DocxTemplateScanHandler {
 
         var path = p.ValueKind == JsonValueKind.Object && p.TryGetProperty("path", out var pe) && pe.ValueKind == JsonValueKind.String
             ? pe.GetString() : null;
-        if (string.IsNullOrEmpty(path)) throw new RpcException(-32602, "missing path or docxBase64");
-        if (!File.Exists(path)) throw new RpcException(-32602, "文件不存在：" + path);
+        if (string.IsNullOrEmpty(path)) throw new RpcException(RpcErrorCodes.InvalidParams, "missing path or docxBase64");
+        if (!File.Exists(path)) throw new RpcException(RpcErrorCodes.InvalidParams, "文件不存在：" + path);
 
         using var doc = DocxIo.Open(path);
         return Task.FromResult<object>(TemplateScan.Scan(doc, allowEmpty));

@@ -1,10 +1,6 @@
 using Dorroza.NorraTo.Html;
 using Dorroza.NorraTo.Rpc;
 using DocumentFormat.OpenXml.Packaging;
-using System;
-using System.IO;
-using System.Threading;
-using System.Threading.Tasks;
 using System.Text.Json;
 
 namespace Dorroza.NorraTo.Handlers
@@ -13,10 +9,10 @@ namespace Dorroza.NorraTo.Handlers
     {
         public static Task<object> HandleAsync(JsonElement? @params, CancellationToken ct)
         {
-            // docx.toHtml({path, highlight?})。highlight.paraId 的段落渲染成 <p class="hl">，外包一个 .docx-view 容器。
+            // docx.toHtml({path, highlight?})。highlight.paraId 的段落渲染成 <p id="cite-target" class="cite-target">。
             if (@params is null)
             {
-                throw new RpcException(-32602, "missing params");
+                throw new RpcException(RpcErrorCodes.InvalidParams, "missing params");
             }
             var p = @params.Value;
 
@@ -35,7 +31,7 @@ namespace Dorroza.NorraTo.Handlers
             bool embedCjkFonts = !(p.ValueKind == JsonValueKind.Object
                 && p.TryGetProperty("embedCjkFonts", out var ecf) && ecf.ValueKind == JsonValueKind.False);
 
-            // bytes First —— 复用 validate 验过的模式。
+            // docxBase64 优先，其次 path。
             var b64doc = GetString(p, "docxBase64");
             // path is read only when no docxBase64 string is present. The document is disposed
             // once the HTML string has been built.
@@ -48,11 +44,11 @@ namespace Dorroza.NorraTo.Handlers
             var path = GetString(p, "path");
             if (string.IsNullOrEmpty(path))
             {
-                throw new RpcException(-32602, "missing path or docxBase64");
+                throw new RpcException(RpcErrorCodes.InvalidParams, "missing path or docxBase64");
             }
             if (!File.Exists(path))
             {
-                throw new RpcException(-32602, "file not found: " + path);
+                throw new RpcException(RpcErrorCodes.InvalidParams, "file not found: " + path);
             }
             return DocxIo.Open(path);
         }

@@ -1,9 +1,5 @@
 using Dorroza.NorraTo.Pdf;
 using Dorroza.NorraTo.Rpc;
-using System;
-using System.IO;
-using System.Threading;
-using System.Threading.Tasks;
 using System.Text.Json;
 
 namespace Dorroza.NorraTo.Handlers
@@ -12,11 +8,11 @@ namespace Dorroza.NorraTo.Handlers
     {
         public static Task<object> HandleAsync(JsonElement? @params, CancellationToken ct)
         {
-            // pdf.read({path})：解 PDF 自带的文本层,按页分开返回。见 PdfTextLayer。
-            if (@params is null) throw new RpcException(-32602, "missing params");
+            // pdf.textLayer({path})：解 PDF 自带的文本层,按页分开返回。见 PdfTextLayer。
+            if (@params is null) throw new RpcException(RpcErrorCodes.InvalidParams, "missing params");
             var p = @params.Value;
 
-            var path = GetString(p, "path") ?? throw new RpcException(-32602, "missing path");
+            var path = GetString(p, "path") ?? throw new RpcException(RpcErrorCodes.InvalidParams, "missing path");
             // A missing file reports -32000, while a missing path argument reports -32602.
             if (!File.Exists(path)) throw new RpcException(-32000, "文件不存在：" + path);
 

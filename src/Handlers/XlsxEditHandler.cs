@@ -1,9 +1,5 @@
 using Dorroza.NorraTo.Rpc;
 using Dorroza.NorraTo.Xlsx;
-using System;
-using System.IO;
-using System.Threading;
-using System.Threading.Tasks;
 using System.Text.Json;
 
 namespace Dorroza.NorraTo.Handlers
@@ -12,20 +8,20 @@ namespace Dorroza.NorraTo.Handlers
     {
         public static Task<object> HandleAsync(JsonElement? @params, CancellationToken ct)
         {
-            // xlsx.edit({path, ops:[{sheet, cell, value}]})
-            // 对齐 docx.edit / doc.edit:按单元格名把字填进去。
-            if (@params is null) throw new RpcException(-32602, "missing params");
+            // xlsx.edit({path, ops:[{op:"setCell", addr:"Sheet1!A1", value}, …]})
+            // 对齐 docx.edit:按单元格名把字填进去。
+            if (@params is null) throw new RpcException(RpcErrorCodes.InvalidParams, "missing params");
             var p = @params.Value;
 
             var path = (p.TryGetProperty("path", out var pe) && pe.ValueKind == JsonValueKind.String ? pe.GetString() : null)
-                ?? throw new RpcException(-32602, "missing path");
+                ?? throw new RpcException(RpcErrorCodes.InvalidParams, "missing path");
             if (!File.Exists(path)) throw new RpcException(-32000, "文件不存在：" + path);
 
             // ops must be a JSON array. An empty array still passes and is handed to
             // XlsxEdit.Apply.
             if (!p.TryGetProperty("ops", out var opsEl) || opsEl.ValueKind != JsonValueKind.Array)
             {
-                throw new RpcException(-32602, "missing ops");
+                throw new RpcException(RpcErrorCodes.InvalidParams, "missing ops");
             }
 
             // path is handed straight to Apply; this handler makes no copy of the file first.

@@ -1,9 +1,5 @@
 using Dorroza.NorraTo.Rpc;
 using Dorroza.NorraTo.Xlsx;
-using System;
-using System.IO;
-using System.Threading;
-using System.Threading.Tasks;
 using System.Text.Json;
 
 namespace Dorroza.NorraTo.Handlers
@@ -13,14 +9,14 @@ namespace Dorroza.NorraTo.Handlers
         public static Task<object> HandleAsync(JsonElement? @params, CancellationToken ct)
         {
             // xlsx.read({path, selector?, mode?, find?})
-            if (@params is null) throw new RpcException(-32602, "missing params");
+            if (@params is null) throw new RpcException(RpcErrorCodes.InvalidParams, "missing params");
             var p = @params.Value;
 
-            var path = GetString(p, "path") ?? throw new RpcException(-32602, "missing path");
+            var path = GetString(p, "path") ?? throw new RpcException(RpcErrorCodes.InvalidParams, "missing path");
             var selector = GetString(p, "selector");     // "Sheet1!A1" / "Q&A" / "Sheet1!A1:C5" / "A1"
             // mode falls back to "text" when absent or not a string. Any other string value is
             // passed through unchecked.
-            var mode = GetString(p, "mode") ?? "text";   // "text" | "html"
+            var mode = GetString(p, "mode") ?? "text";   // "text" | "annotated" | "outline" | "stats"
             var find = GetString(p, "find");
 
             // selector and find stay null when absent or not strings. Only path existence is

@@ -1,12 +1,6 @@
 using Dorroza.NorraTo.Rpc;
 using Dorroza.NorraTo.Xlsx;
-using System;
-using System.Collections.Generic;
-using System.IO;
-using System.Linq;
 using System.Text.Json;
-using System.Threading;
-using System.Threading.Tasks;
 
 namespace Dorroza.NorraTo.Handlers
 {
@@ -16,11 +10,11 @@ namespace Dorroza.NorraTo.Handlers
         {
             // xlsx.toHtml({path, sheet?, all?, highlight?, rowStart?, rowLimit?, fragment?})
             // `.csv` 走 CsvHtml,这两条分支的返回形状一样 —— 调用方不用分支。
-            if (@params is null) throw new RpcException(-32602, "missing params");
+            if (@params is null) throw new RpcException(RpcErrorCodes.InvalidParams, "missing params");
             var p = @params.Value;
 
             var path = (p.TryGetProperty("path", out var pe) && pe.ValueKind == JsonValueKind.String ? pe.GetString() : null)
-                ?? throw new RpcException(-32602, "missing path");
+                ?? throw new RpcException(RpcErrorCodes.InvalidParams, "missing path");
             if (!File.Exists(path)) throw new RpcException(-32000, "文件不存在：" + path);
             // CSV is detected only by the .csv extension, case-insensitively. Every other
             // extension takes the xlsx path.
@@ -31,7 +25,7 @@ namespace Dorroza.NorraTo.Handlers
             {
                 // all=true returns before sheet, highlight and paging are read, so those arguments
                 // have no effect in this mode.
-                return Task.FromResult<object>(new { html = isCsv ? Dorroza.NorraTo.Xlsx.CsvHtml.RenderAll(path) : Dorroza.NorraTo.Xlsx.XlsxHtml.RenderAll(path) });
+                return Task.FromResult<object>(new { html = isCsv ? CsvHtml.RenderAll(path) : XlsxHtml.RenderAll(path) });
             }
 
             // --- 读请求 ---
@@ -68,9 +62,9 @@ namespace Dorroza.NorraTo.Handlers
             {
                 // The CSV branch ignores sheet and highlight; only the row window and fragment
                 // apply.
-                var (html, totalRows, rowStart_, rowEnd) = Dorroza.NorraTo.Xlsx.CsvHtml.Render(path, rowStart, rowLimit, fragment);
+                var (html, totalRows, csvRowStart, rowEnd) = CsvHtml.Render(path, rowStart, rowLimit, fragment);
                 // `sheets`/`sheet` 两个字段保留、值给占位,和 xlsx 分支的返回形状一致。
-                return Task.FromResult<object>(new { html, sheets = new[] { "CSV" }, sheet = "CSV", totalRows, rowStart = rowStart_, rowEnd });
+                return Task.FromResult<object>(new { html, sheets = new[] { CsvHtml.SheetName }, sheet = CsvHtml.SheetName, totalRows, rowStart = csvRowStart, rowEnd });
             }
 
             // --- xlsx 分支 ---
