@@ -1,6 +1,3 @@
-using System;
-using System.Collections.Generic;
-using System.Linq;
 using Dorroza.NorraTo.Edit;
 using Dorroza.NorraTo.Model;
 using DocumentFormat.OpenXml;
@@ -50,7 +47,7 @@ public static class NodeBuilders
             if (resolver.ParagraphNumberingIsOrdered(para.ParagraphProperties?.NumberingProperties, styleId))
             {
                 string? number = resolver.CurrentNumber(para);
-                node.Format = new Dictionary<string, object?>(System.StringComparer.Ordinal)
+                node.Format = new Dictionary<string, object?>(StringComparer.Ordinal)
                 {
                     ["numbering"] = number != null ? $"自动编号 当前={number}" : "自动编号",
                 };
@@ -96,7 +93,7 @@ public static class NodeBuilders
             inResult = false;
         }
 
-        foreach (DocumentFormat.OpenXml.OpenXmlElement child in para.ChildElements)
+        foreach (OpenXmlElement child in para.ChildElements)
         {
             switch (child)
             {
@@ -324,7 +321,7 @@ public static class NodeBuilders
     {
         var children = new List<DocNode>();
         int cp = 0, tp = 0;
-        foreach (DocumentFormat.OpenXml.OpenXmlElement child in cell.ChildElements)
+        foreach (OpenXmlElement child in cell.ChildElements)
         {
             switch (child)
             {
@@ -511,11 +508,11 @@ public static class NodeBuilders
     private static void ReadDefaultMargins(TableCellMarginDefault margins, Dictionary<string, object?> fmt, Dictionary<string, string> provenance, string source)
     {
         var result = fmt.TryGetValue("margins", out object? existing) ? new Dictionary<string, string>((Dictionary<string, string>)existing!) : new Dictionary<string, string>();
-        void set(string side, string? value) { if (value == null) return; result[side] = value; provenance["margins." + side] = source; }
-        set("top", WidthDesc(margins.TopMargin?.Type?.Value, margins.TopMargin?.Width?.Value));
-        set("bottom", WidthDesc(margins.BottomMargin?.Type?.Value, margins.BottomMargin?.Width?.Value));
-        set("left", LegacyMarginDesc(margins.TableCellLeftMargin?.Width?.Value));
-        set("right", LegacyMarginDesc(margins.TableCellRightMargin?.Width?.Value));
+        void SetSide(string side, string? value) { if (value == null) return; result[side] = value; provenance["margins." + side] = source; }
+        SetSide("top", WidthDesc(margins.TopMargin?.Type?.Value, margins.TopMargin?.Width?.Value));
+        SetSide("bottom", WidthDesc(margins.BottomMargin?.Type?.Value, margins.BottomMargin?.Width?.Value));
+        SetSide("left", LegacyMarginDesc(margins.TableCellLeftMargin?.Width?.Value));
+        SetSide("right", LegacyMarginDesc(margins.TableCellRightMargin?.Width?.Value));
         if (result.Count > 0) fmt["margins"] = result;
     }
 
@@ -723,7 +720,7 @@ public static class NodeBuilders
         var result = new List<DocNode>();
         int i = 0;
         // Header and footer numbering follows part enumeration order, not section references.
-        foreach (HeaderPart headerPart in (IEnumerable<HeaderPart>?)main?.HeaderParts ?? Array.Empty<HeaderPart>())
+        foreach (HeaderPart headerPart in main?.HeaderParts ?? Array.Empty<HeaderPart>())
             result.Add(PartParagraphs(headerPart.Header, $"/header[{++i}]", "header", resolver));
         return result;
     }
@@ -733,12 +730,12 @@ public static class NodeBuilders
         MainDocumentPart? main = doc.MainDocumentPart;
         var result = new List<DocNode>();
         int i = 0;
-        foreach (FooterPart footerPart in (IEnumerable<FooterPart>?)main?.FooterParts ?? Array.Empty<FooterPart>())
+        foreach (FooterPart footerPart in main?.FooterParts ?? Array.Empty<FooterPart>())
             result.Add(PartParagraphs(footerPart.Footer, $"/footer[{++i}]", "footer", resolver));
         return result;
     }
 
-    private static DocNode PartParagraphs(DocumentFormat.OpenXml.OpenXmlElement root, string path, string type, StyleResolver resolver)
+    private static DocNode PartParagraphs(OpenXmlElement root, string path, string type, StyleResolver resolver)
     {
         // Descendants also pulls in paragraphs inside tables and text boxes in the header or
         // footer, flattened into one p[n] sequence.

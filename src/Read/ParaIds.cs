@@ -18,11 +18,11 @@ public static class ParaIds
     /// kept; missing ones get a new 8-hex-uppercase id that is not yet used.</summary>
     public static bool EnsureAll(WordprocessingDocument doc)
     {
-        var body = doc.MainDocumentPart?.Document;
-        if (body is null) return false;
+        var document = doc.MainDocumentPart?.Document;
+        if (document is null) return false;
         // Runs first so cells filled here also get ids.
-        bool changed = EnsureCellParagraphs(body);
-        var ps = body.Descendants<Paragraph>().ToList();
+        bool changed = EnsureCellParagraphs(document);
+        var ps = document.Descendants<Paragraph>().ToList();
         if (ps.Count == 0) return changed;
         var used = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         foreach (var p in ps)

@@ -1,4 +1,3 @@
-using System.Text;
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Wordprocessing;
@@ -123,9 +122,9 @@ public sealed class StyleResolver
         if (notes is null) return dict;
         foreach (var n in notes)
         {
-            // The cast to long? is needed so both branches of ?? share one type. Ids of 0 and
-            // below are skipped, which excludes the separator notes that usually carry those ids.
-            var id = (long?)(n as Footnote)?.Id?.Value ?? (n as Endnote)?.Id?.Value;
+            // Ids of 0 and below are skipped, which excludes the separator notes that usually carry
+            // those ids.
+            var id = (n as Footnote)?.Id?.Value ?? (n as Endnote)?.Id?.Value;
             if (id is > 0) dict[id.Value] = n.InnerText; // 按注释自身 w:id 对齐取文本
         }
         return dict;
@@ -296,7 +295,7 @@ public sealed class StyleResolver
         var eff = EffectiveNumberingProperties(para);
         // numId 0 explicitly turns numbering off, so it is treated the same as having no numPr.
         if (eff?.NumberingId?.Val?.Value is not int numId || numId == 0) return null;
-        var ilvl = (int)(eff.NumberingLevelReference?.Val?.Value ?? 0);
+        var ilvl = eff.NumberingLevelReference?.Val?.Value ?? 0;
         // The index is clamped because the level array has exactly nine slots; a bad ilvl reads
         // level 0 or 8 instead of throwing.
         var lvl = LevelsOf(numId)?[Math.Clamp(ilvl, 0, 8)];
@@ -334,7 +333,7 @@ public sealed class StyleResolver
         if (np?.NumberingId?.Val?.Value is not int numId) return false;
 
         var levels = LevelsOf(numId);
-        var ilvl = (int)(np.NumberingLevelReference?.Val?.Value ?? 0);
+        var ilvl = np.NumberingLevelReference?.Val?.Value ?? 0;
         // The level array is indexed directly, so ilvl must be checked against 0..8 first.
         if (levels is null || ilvl < 0 || ilvl > 8) return false;
 
@@ -347,7 +346,7 @@ public sealed class StyleResolver
     {
         var np = StyleNumPr(style);
         if (np?.NumberingId?.Val?.Value is not int numId) return null;
-        return Describe(numId, (int)(np.NumberingLevelReference?.Val?.Value ?? 0), source: "样式");
+        return Describe(numId, np.NumberingLevelReference?.Val?.Value ?? 0, source: "样式");
     }
 
     // ---- 分页控制 ----
@@ -377,7 +376,7 @@ public sealed class StyleResolver
         var fromDirect = direct?.NumberingId is not null;
         var np = fromDirect ? direct : StyleNumPr(styleId is null ? null : _byId.GetValueOrDefault(styleId));
         if (np?.NumberingId?.Val?.Value is not int numId) return null;
-        return Describe(numId, (int)(np.NumberingLevelReference?.Val?.Value ?? 0), source: fromDirect ? "段落" : "样式");
+        return Describe(numId, np.NumberingLevelReference?.Val?.Value ?? 0, source: fromDirect ? "段落" : "样式");
     }
 
     // ---- 自动编号显示文本(计数器) ----
@@ -427,7 +426,7 @@ public sealed class StyleResolver
     {
         var np = EffectiveNumberingProperties(para);
         if (np?.NumberingId?.Val?.Value is not int numId || numId == 0) return null;
-        return (numId, (int)(np.NumberingLevelReference?.Val?.Value ?? 0));
+        return (numId, np.NumberingLevelReference?.Val?.Value ?? 0);
     }
 
     private Level?[]? LevelsOf(int numId)

@@ -1,22 +1,6 @@
 namespace Dorroza.NorraTo.Read;
 
-using A = DocumentFormat.OpenXml.Drawing;
-using DCF = DocumentFormat.OpenXml.ExtendedProperties;
-using DCP = DocumentFormat.OpenXml.CustomProperties;
-using DCU = DocumentFormat.OpenXml.CustomXmlDataProperties;
-using DDS = DocumentFormat.OpenXml.Drawing.Diagrams;
-using DGC = DocumentFormat.OpenXml.Drawing.Charts;
-using DGS = DocumentFormat.OpenXml.Drawing.Spreadsheet;
-using DOP = DocumentFormat.OpenXml.ExtendedProperties;
-using DP = DocumentFormat.OpenXml.Packaging;
-using DVML = DocumentFormat.OpenXml.Vml;
-using M = DocumentFormat.OpenXml.Math;
-using O = DocumentFormat.OpenXml.Office;
-using VT = DocumentFormat.OpenXml.VariantTypes;
 using W = DocumentFormat.OpenXml.Wordprocessing;
-using ACX = DocumentFormat.OpenXml.Office.ActiveX;
-using W14 = DocumentFormat.OpenXml.Office2010.Word;
-using W15 = DocumentFormat.OpenXml.Office2013.Word;
 
 /// <summary>
 /// Shared vMerge placement: rows are scanned in order; each cell keeps its declared
@@ -189,9 +173,9 @@ internal static class TableMergeGrid
 
     private static int ColCount(W.Table table, List<W.TableRow> rows)
     {
-        var from_grid = table.GetFirstChild<W.TableGrid>()?.Elements<W.GridColumn>().Count() ?? 0;
-        int from_rows = rows.Select(RowWidth).DefaultIfEmpty(0).Max();
-        return from_rows > 0 ? from_rows : from_grid;
+        var fromGrid = table.GetFirstChild<W.TableGrid>()?.Elements<W.GridColumn>().Count() ?? 0;
+        int fromRows = rows.Select(RowWidth).DefaultIfEmpty(0).Max();
+        return fromRows > 0 ? fromRows : fromGrid;
     }
 
     internal static int InferredColumnCount(W.Table table)

@@ -1,22 +1,6 @@
 namespace Dorroza.NorraTo.Read;
 
-using A = DocumentFormat.OpenXml.Drawing;
-using DCF = DocumentFormat.OpenXml.ExtendedProperties;
-using DCP = DocumentFormat.OpenXml.CustomProperties;
-using DCU = DocumentFormat.OpenXml.CustomXmlDataProperties;
-using DDS = DocumentFormat.OpenXml.Drawing.Diagrams;
-using DGC = DocumentFormat.OpenXml.Drawing.Charts;
-using DGS = DocumentFormat.OpenXml.Drawing.Spreadsheet;
-using DOP = DocumentFormat.OpenXml.ExtendedProperties;
-using DP = DocumentFormat.OpenXml.Packaging;
-using DVML = DocumentFormat.OpenXml.Vml;
-using M = DocumentFormat.OpenXml.Math;
-using O = DocumentFormat.OpenXml.Office;
-using VT = DocumentFormat.OpenXml.VariantTypes;
 using W = DocumentFormat.OpenXml.Wordprocessing;
-using ACX = DocumentFormat.OpenXml.Office.ActiveX;
-using W14 = DocumentFormat.OpenXml.Office2010.Word;
-using W15 = DocumentFormat.OpenXml.Office2013.Word;
 
 using System.Text.RegularExpressions;
 
