@@ -7,7 +7,6 @@ using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Wordprocessing;
 using D = DocumentFormat.OpenXml.Drawing;
-using W = DocumentFormat.OpenXml.Wordprocessing;
 
 namespace Dorroza.NorraTo.Html;
 
@@ -90,7 +89,7 @@ public static class HtmlRenderer
         return used;
     }
     /// <summary>WD 1440 twip = 96px CSS 1in → 1:1 像素映射，纸张边距走 CSS padding。</summary>
-    internal static int pp(double tw) => (int)Math.Round(tw / 15.0);
+    internal static int TwipsToPx(double tw) => (int)Math.Round(tw / 15.0);
 
     private readonly record struct PageGeom(int W, int H, int PadTop, int PadRight, int PadBottom, int PadLeft);
 
@@ -116,7 +115,7 @@ public static class HtmlRenderer
         if (pgMar?.Right?.Value is { } mr) mRight = mr;
         if (pgMar?.Bottom?.Value is { } mb) mBottom = Math.Abs((double)mb);
         if (pgMar?.Left?.Value is { } ml) mLeft = ml;
-        return new PageGeom(pp(wTw), pp(hTw), pp(mTop), pp(mRight), pp(mBottom), pp(mLeft));
+        return new PageGeom(TwipsToPx(wTw), TwipsToPx(hTw), TwipsToPx(mTop), TwipsToPx(mRight), TwipsToPx(mBottom), TwipsToPx(mLeft));
     }
 
     /// <summary>段标记本身 pageBreakBefore，或段首空 run 里的 w:br type=page。</summary>
@@ -816,7 +815,7 @@ public static class HtmlRenderer
             if (tc.Elements<Paragraph>().Any(p => counter.Info(p) is { ordered: true })) sb.Append(" data-numbering=\"auto\"");
             sb.Append('>');
             // 单元格内按文档序渲染段落与嵌套表
-            var tableInt = 0;
+            var nestedTables = 0;
             foreach (var child in tc.ChildElements)
             {
                 if (child is Paragraph cp)
@@ -825,11 +824,11 @@ public static class HtmlRenderer
                 }
                 else if (child is Table nested)
                 {
-                    tableInt++;
+                    nestedTables++;
                     // Nested table paths use 1-based grid row and column positions, so they count
                     // grid slots, not emitted td elements.
                     var nestedPath = path is { Length: > 0 }
-                        ? $"{path}/tr[{rowPos}]/tc[{colPos}]/tbl[{tableInt}]"
+                        ? $"{path}/tr[{rowPos}]/tc[{colPos}]/tbl[{nestedTables}]"
                         : null;
                     RenderTable(sb, nested, resolver, counter, doc, highlightParaId, path: nestedPath);
                 }
@@ -902,5 +901,5 @@ public static class HtmlRenderer
     /// </summary>
     private static string HtmlEncode(string s) => s.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;")
         .Replace("\"", "&quot;").Replace("'", "&#39;");
-    private static string? SafeHex(string? v) => v is not null && System.Text.RegularExpressions.Regex.IsMatch(v, "^(?:[0-9A-Fa-f]{6}|[0-9A-Fa-f]{3})$") ? v : null;
+    private static string? SafeHex(string? v) => v is not null && Regex.IsMatch(v, "^(?:[0-9A-Fa-f]{6}|[0-9A-Fa-f]{3})$") ? v : null;
 }

@@ -1,13 +1,12 @@
-using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Wordprocessing;
 using Dorroza.NorraTo.Read;
 
 namespace Dorroza.NorraTo.Html;
 
-/// <summary>Tracks numbered-list counters so DocxToHtmlConverter can emit literal "1."/"2."/"a." markers.
-/// Mirrors NumberingExtractor's stateful behavior but exposes a per-paragraph Next.
-/// Also exposes <see cref="Info"/> for callers (e.g. HTML converter) that only need to know whether a
+/// <summary>Tracks numbered-list counters so HtmlRenderer can emit literal "1."/"2."/"a." markers.
+/// Mirrors StyleResolver.ComputeNumbering's stateful behavior but exposes a per-paragraph Next.
+/// Also exposes <see cref="Info"/> for callers (e.g. HtmlRenderer) that only need to know whether a
 /// paragraph sits inside a list and what its level is, without consuming a counter value.</summary>
 public sealed class NumberingCounter
 {
@@ -65,7 +64,7 @@ public sealed class NumberingCounter
         // later one adds one. Deeper levels are removed just below, so they restart from their own
         // start value when this level advances.
         if (_counts.TryGetValue(key, out var c)) _counts[key] = c + 1;
-        else _counts[key] = (int)(level.StartNumberingValue?.Val?.Value ?? 1);
+        else _counts[key] = level.StartNumberingValue?.Val?.Value ?? 1;
 
         // Reset deeper levels
         foreach (var k in _counts.Keys.Where(k => k.numId == numId && k.level > ilvl).ToList())
