@@ -1,6 +1,3 @@
-using System;
-using System.Collections.Generic;
-using System.Linq;
 using System.Text.Json;
 using Dorroza.NorraTo.Edit;
 using Dorroza.NorraTo.Read;
@@ -15,7 +12,7 @@ public static class TemplateRender
 {
     public static string[] Render(WordprocessingDocument doc, JsonElement data)
     {
-        var main = doc.MainDocumentPart ?? throw new RpcException(-32602, "文档缺少主体部件");
+        var main = doc.MainDocumentPart ?? throw new RpcException(RpcErrorCodes.InvalidParams, "文档缺少主体部件");
 
         var scope = Scope.Root(data);
         // Collected once for the whole document so clones from any part or loop pass never reuse a
@@ -280,7 +277,7 @@ public static class TemplateRender
         // in as given.
         if (!scope.TryResolve(token.Name, out var value) || value.ValueKind == JsonValueKind.Null)
         {
-            throw new RpcException(-32602,
+            throw new RpcException(RpcErrorCodes.InvalidParams,
                 $"缺少字段「{token.Name}」的值：模板这个位置要填它，但 data 里没给（或给了 null）。" +
                 $"请在 data 里补上 \"{token.Name}\"。");
         }
@@ -318,13 +315,13 @@ public static class TemplateRender
     {
         if (!scope.TryResolve(name, out var value))
         {
-            throw new RpcException(-32602,
+            throw new RpcException(RpcErrorCodes.InvalidParams,
                 $"缺少循环数据「{name}」：模板有 {{{{#each {name}}}}}，但 data 里没有 \"{name}\"。" +
                 "请在 data 里补一个数组。");
         }
         if (value.ValueKind != JsonValueKind.Array)
         {
-            throw new RpcException(-32602,
+            throw new RpcException(RpcErrorCodes.InvalidParams,
                 $"字段「{name}」用于 {{{{#each}}}} 循环，但它不是数组。请把 \"{name}\" 传成数组（每项一个循环体）。");
         }
         return value.EnumerateArray();

@@ -25,7 +25,7 @@ public static class TemplateScan
     /// <summary>扫出模板里所有占位符：返回 {fields, need} 结构。</summary>
     public static object Scan(WordprocessingDocument doc, bool allowEmpty = false)
     {
-        var main = doc.MainDocumentPart ?? throw new RpcException(-32602, "文档缺少主体部件");
+        var main = doc.MainDocumentPart ?? throw new RpcException(RpcErrorCodes.InvalidParams, "文档缺少主体部件");
         var errors = new List<string>();
         // The ordinal set de-duplicates warnings, so the same broken or padded placeholder
         // repeated in many paragraphs is reported once.
@@ -51,7 +51,7 @@ public static class TemplateScan
             errors.Add("模板里没有找到任何 {{占位符}}。填充模板需要用 {{字段名}} 标出要 AI 填的位置，块用 {{#if …}}/{{/if}} 或 {{#each …}}/{{/each}}。请先在 Word 里标注再上传。");
 
         if (errors.Count > 0)
-            throw new RpcException(-32602, string.Join("；", errors));
+            throw new RpcException(RpcErrorCodes.InvalidParams, string.Join("；", errors));
 
         var fields = new List<object>();
         foreach (var name in varOrder)
