@@ -1,6 +1,3 @@
-using System;
-using System.Collections.Generic;
-using System.Linq;
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Wordprocessing;
@@ -40,7 +37,7 @@ namespace Dorroza.NorraTo.OverlayFill
             // empty mapped value is ignored, so the manifest id is used as it is.
             if (remap.TryGetValue(id, out string? old) && !string.IsNullOrEmpty(old)) id = old;
             foreach (OpenXmlElement root in DocRoots.AllRoots(doc.MainDocumentPart
-                     ?? throw new RpcException(-32602, "文档缺少主体部件", null)))
+                     ?? throw new RpcException(RpcErrorCodes.InvalidParams, "文档缺少主体部件", null)))
             {
                 // Comment bodies are skipped, so a paragraph id that occurs only inside a comment
                 // is treated as not found.
@@ -100,7 +97,7 @@ namespace Dorroza.NorraTo.OverlayFill
             int lastIndex = rows.IndexOf(last);
             // The rows are this table's direct children only. RowIn already throws for a row of a
             // nested table, so this check is a second guard.
-            if (firstIndex < 0 || lastIndex < 0) throw new RpcException(-32602, $"循环/条件「行」范围对不上表。begin {FormatDp(range.Begin.WitnessDp())}、end {FormatDp(range.End.WitnessDp())} 必须落在同一张表的行里。", null);
+            if (firstIndex < 0 || lastIndex < 0) throw new RpcException(RpcErrorCodes.InvalidParams, $"循环/条件「行」范围对不上表。begin {FormatDp(range.Begin.WitnessDp())}、end {FormatDp(range.End.WitnessDp())} 必须落在同一张表的行里。", null);
             // Begin and end may be given in either order; for example rows 4 and 2 both give rows
             // 2 through 4.
             int lo = Math.Min(firstIndex, lastIndex);
@@ -121,7 +118,7 @@ namespace Dorroza.NorraTo.OverlayFill
             // Ancestors are walked innermost first, so this picks the innermost table of begin
             // that also contains end.
             Table? table = a.Ancestors<Table>().FirstOrDefault(tables.Contains);
-            if (table == null) throw new RpcException(-32602, $"scope=rows 但 {FormatDp(range.Begin.WitnessDp())} 和 {FormatDp(range.End.WitnessDp())} 不在同一张表里。行循环的 begin/end 必须落在同一张表。", null);
+            if (table == null) throw new RpcException(RpcErrorCodes.InvalidParams, $"scope=rows 但 {FormatDp(range.Begin.WitnessDp())} 和 {FormatDp(range.End.WitnessDp())} 不在同一张表里。行循环的 begin/end 必须落在同一张表。", null);
             return table;
         }
 
@@ -136,13 +133,13 @@ namespace Dorroza.NorraTo.OverlayFill
             // The number of dps is the depth; for example 2 dps selects the table nested inside
             // the outermost one, and no dps selects the outermost.
             int need = refer.Dps is { Count: > 0 } ? refer.Dps.Count : 1;
-            if (tables.Count < need) throw new RpcException(-32602, $"表定位 {FormatDp(refer.WitnessDp())} 套层不够：清单写了 {need} 层表，文档里只有 {tables.Count} 层。", null);
+            if (tables.Count < need) throw new RpcException(RpcErrorCodes.InvalidParams, $"表定位 {FormatDp(refer.WitnessDp())} 套层不够：清单写了 {need} 层表，文档里只有 {tables.Count} 层。", null);
             return tables[need - 1];
         }
 
         public static TableRow RowIn(Paragraph para, Table table) =>
             para.Ancestors<TableRow>().FirstOrDefault(r => ReferenceEquals(r.Parent, table))
-            ?? throw new RpcException(-32602, "段落 " + FormatDp(para.ParagraphId?.Value ?? "") + " 不在这张表自己的行里（可能掉进了嵌套表）。", null);
+            ?? throw new RpcException(RpcErrorCodes.InvalidParams, "段落 " + FormatDp(para.ParagraphId?.Value ?? "") + " 不在这张表自己的行里（可能掉进了嵌套表）。", null);
 
         /// <summary>
         /// 段落的「最顶入口」：在正文流根下的表里就是整张最外层表；否则沿父链上走到正文流的直接子元素。
@@ -196,12 +193,12 @@ namespace Dorroza.NorraTo.OverlayFill
             OpenXmlElement last = cell == null ? TopBlock(end) : ChildUnder(end, cell);
             // Both ends must share one parent; otherwise a slice between them is undefined.
             if (first.Parent == null || !ReferenceEquals(first.Parent, last.Parent))
-                throw new RpcException(-32602, $"scope=blocks 的两端不在同一层：{FormatDp(begin.ParagraphId?.Value ?? "")} 和 {FormatDp(end.ParagraphId?.Value ?? "")}。", null);
+                throw new RpcException(RpcErrorCodes.InvalidParams, $"scope=blocks 的两端不在同一层：{FormatDp(begin.ParagraphId?.Value ?? "")} 和 {FormatDp(end.ParagraphId?.Value ?? "")}。", null);
             // Section properties are left out, so they are never sliced, copied or removed with a
             // block range.
             List<OpenXmlElement> all = first.Parent.ChildElements.Where(e => e is not SectionProperties).ToList();
             int i0 = all.IndexOf(first), i1 = all.IndexOf(last);
-            if (i0 < 0 || i1 < 0) throw new RpcException(-32602, "scope=blocks 的两端不是容器的直接子节点。", null);
+            if (i0 < 0 || i1 < 0) throw new RpcException(RpcErrorCodes.InvalidParams, "scope=blocks 的两端不是容器的直接子节点。", null);
             int a = Math.Min(i0, i1), b = Math.Max(i0, i1);
             return all.GetRange(a, b - a + 1);
         }

@@ -94,7 +94,7 @@ public sealed record OverlayRef
         if (Kind == "table" && Dps is { Count: >0 } dps) return dps[^1];
         // A table ref with no dps falls back to Dp. A missing or empty dp is an error and is
         // never treated as "no location".
-        return string.IsNullOrEmpty(Dp) ? throw new Rpc.RpcException(-32602, "清单里的段/表定位缺 dp。", null) : Dp;
+        return string.IsNullOrEmpty(Dp) ? throw new RpcException(RpcErrorCodes.InvalidParams, "清单里的段/表定位缺 dp。") : Dp;
     }
 }
 
@@ -361,7 +361,7 @@ public static class OverlayModel
     /// Decimals outside the int range or with a fraction yield null rather than an error.
     /// </summary>
     private static int? Int(JsonElement el, string key)
-        => el.TryGetProperty(key, out var v) && v.ValueKind == JsonValueKind.Number && v.TryGetInt32(out var n) ? n : (int?)null;
+        => el.TryGetProperty(key, out var v) && v.ValueKind == JsonValueKind.Number && v.TryGetInt32(out var n) ? n : null;
 
     private static List<string>? Strs(JsonElement el, string key)
     {

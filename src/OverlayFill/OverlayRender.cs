@@ -20,11 +20,11 @@ public static class OverlayRender
         // With no fileId, the manifest must map to exactly one Word file, or the caller is asked
         // to name one.
         string fid = fileId ?? OverlayModel.SoleFileId(book)
-            ?? throw new RpcException(-32602,
+            ?? throw new RpcException(RpcErrorCodes.InvalidParams,
                 "这份清单对应多份 Word，请指定 fileId。正确形态：{templatePath, overlay, data, fileId, out}。");
 
         if (data.ValueKind != JsonValueKind.Object)
-            throw new RpcException(-32602, "缺少 data：overlayRender 需要一个 data 对象。");
+            throw new RpcException(RpcErrorCodes.InvalidParams, "缺少 data：overlayRender 需要一个 data 对象。");
         // Only nodes belonging to this file are applied; clipping runs first, so later lookups see
         // the trimmed document.
         IReadOnlyList<OverlayNode> nodes = OverlayModel.ForFile(book.Nodes, fid);
@@ -64,7 +64,7 @@ public static class OverlayRender
         {
             // 先处理条件与循环，再填本层的字段
             foreach (OverlayNode node in nodes)
-                if (node is OverlayIf iff) ApplyIf(iff, nodes, remap);
+                if (node is OverlayIf condition) ApplyIf(condition, nodes, remap);
                 else if (node is OverlayEach each) ApplyEach(each, remap);
 
             FillFields(
@@ -108,10 +108,10 @@ public static class OverlayRender
         {
             // Inline loops repeat only the first child field; other children are ignored.
             if (loop.Children.OfType<OverlayField>().FirstOrDefault() is not { } field)
-                throw new RpcException(-32602,
+                throw new RpcException(RpcErrorCodes.InvalidParams,
                     $"段内循环「{loop.Name}」没有可重复的字段。下一步：给它加一个子字段，或改成整段/整行循环。");
             OverlayLocation loc = field.Locations.FirstOrDefault()
-                ?? throw new RpcException(-32602, $"段内循环「{loop.Name}」的字段没有出处。");
+                ?? throw new RpcException(RpcErrorCodes.InvalidParams, $"段内循环「{loop.Name}」的字段没有出处。");
             Paragraph para = OverlayLocate.Para(_doc, loc.Dp, remap);
             var span = OverlayText.Span(RunFlatten.Flatten(para), loc.Find, loc.Nth, loc.Dp);
             var pieces = new List<string>(items.Count);

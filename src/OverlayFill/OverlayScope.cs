@@ -55,7 +55,7 @@ public sealed class OverlayScope
         // 循环项本身是标量时，字段就是这一项
         if (_frames[^1].ValueKind is JsonValueKind.String or JsonValueKind.Number or JsonValueKind.True or JsonValueKind.False)
             return _frames[^1];
-        throw new RpcException(-32602,
+        throw new RpcException(RpcErrorCodes.InvalidParams,
             $"缺少字段「{field.Name}」的值：这份 Word 这个位置要填它，但 data 里没给（或给了 null）。" +
             $"请在 data 里补上 \"{field.Name}\"。");
     }
@@ -65,11 +65,11 @@ public sealed class OverlayScope
         // A loop with a value found by id never falls back to its name, even if that value is not
         // an array.
         if (!TryGet(loop.Id, out JsonElement v) && !TryGet(loop.Name, out v))
-            throw new RpcException(-32602,
+            throw new RpcException(RpcErrorCodes.InvalidParams,
                 $"缺少循环数据「{loop.Name}」：清单有这段循环，但 data 里没有 \"{loop.Name}\"。" +
                 $"请在 data 里补一个数组。");
         if (v.ValueKind != JsonValueKind.Array)
-            throw new RpcException(-32602,
+            throw new RpcException(RpcErrorCodes.InvalidParams,
                 $"字段「{loop.Name}」用于循环，但它不是数组。请把 \"{loop.Name}\" 传成数组（每项一个循环体）。");
         // The array is copied, so counts and indexes stay stable while the document is changed.
         return [.. v.EnumerateArray()];

@@ -46,7 +46,7 @@ public static class OverlayText
         {
             // An empty paragraph gets a new run with spaces preserved, so leading or trailing
             // blanks in the value survive.
-            para.AppendChild(new Run(new[] { (OpenXmlElement)new Text(value) { Space = SpaceProcessingModeValues.Preserve } }));
+            para.AppendChild(new Run(new Text(value) { Space = SpaceProcessingModeValues.Preserve }));
             return;
         }
         // Offsets are clamped into the text and end is kept at or after start, so stale offsets
