@@ -1,7 +1,4 @@
-using System.Text.Json;
-using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
-using DocumentFormat.OpenXml.Wordprocessing;
 
 namespace Dorroza.NorraTo.StyleTemplate;
 

@@ -1,13 +1,10 @@
-using System;
-using System.Collections.Generic;
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Wordprocessing;
 using DocumentFormat.OpenXml.Packaging;
-using System.Linq;
 
 namespace Dorroza.NorraTo.StyleTemplate;
 
-/// <summary>v3.3: style templates — extract a Word file's split-out style definitions.</summary>
+/// <summary>Style templates: extract a Word file's split-out style definitions.</summary>
 public static class StyleExtract
 {
     public static Dictionary<string, object> Extract(WordprocessingDocument doc)

@@ -16,7 +16,7 @@ public static class StyleSelectors
     {
         var match = Para.Match(selector.Trim());
         if (!match.Success)
-            throw new RpcException(-32602, "样式模板 selector 必须是段落身份：" + selector);
+            throw new RpcException(RpcErrorCodes.InvalidParams, "样式模板 selector 必须是段落身份：" + selector);
         // Returns only the hex part without the prefix. Matching is case-insensitive after
         // trimming.
         return match.Groups[1].Value;
@@ -39,13 +39,13 @@ public static class StyleSelectors
     {
         var paragraph = RequireParagraph(body, selector);
         return paragraph.Ancestors<Table>().FirstOrDefault()
-            ?? throw new RpcException(-32602, "样式模板 selector 不是表格里的段落：" + selector);
+            ?? throw new RpcException(RpcErrorCodes.InvalidParams, "样式模板 selector 不是表格里的段落：" + selector);
     }
 
     public static List<OpenXmlElement> RequireRange(Body body, string selector, string label = "结构片段")
     {
         if (!TryParseRange(selector, out var begin, out var end))
-            throw new RpcException(-32602, label + " selector 必须是两端段落身份：" + selector);
+            throw new RpcException(RpcErrorCodes.InvalidParams, label + " selector 必须是两端段落身份：" + selector);
         var first = RequireParagraph(body, begin);
         var second = RequireParagraph(body, end);
         var blocks = BodyFlow.Blocks(body).ToList();

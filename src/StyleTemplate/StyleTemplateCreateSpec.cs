@@ -40,19 +40,19 @@ public sealed record StyleTemplateCreateSpec(
         // some produce different messages.
         var hasStyleTemplate = id is not null || path is not null || stylesPath is not null;
         if (!hasStyleTemplate)
-            throw new RpcException(-32602,
+            throw new RpcException(RpcErrorCodes.InvalidParams,
                 "docx.create 必须提供样式模板参数：styleId、styleTemplatePath、styleTemplateStylesPath");
         if (id is null || path is null || stylesPath is null)
-            throw new RpcException(-32602, "模板创建需要同时提供 styleId、styleTemplatePath、styleTemplateStylesPath");
-        if (!File.Exists(path)) throw new RpcException(-32602, $"样式模板文件不存在：{path}");
-        if (!File.Exists(stylesPath)) throw new RpcException(-32602, $"样式模板 styles.json 不存在：{stylesPath}");
+            throw new RpcException(RpcErrorCodes.InvalidParams, "模板创建需要同时提供 styleId、styleTemplatePath、styleTemplateStylesPath");
+        if (!File.Exists(path)) throw new RpcException(RpcErrorCodes.InvalidParams, $"样式模板文件不存在：{path}");
+        if (!File.Exists(stylesPath)) throw new RpcException(RpcErrorCodes.InvalidParams, $"样式模板 styles.json 不存在：{stylesPath}");
         using var stylesJson = JsonDocument.Parse(File.ReadAllText(stylesPath));
         var root = stylesJson.RootElement;
         // Only integer version 2 with an object of slots is accepted.
         if (!root.TryGetProperty("version", out var version) || version.ValueKind != JsonValueKind.Number ||
             version.GetInt32() != 2 || !root.TryGetProperty("slots", out var stylesJsonSlots) ||
             stylesJsonSlots.ValueKind != JsonValueKind.Object)
-            throw new RpcException(-32602, "样式模板 styles.json 不是当前 version=2 格式");
+            throw new RpcException(RpcErrorCodes.InvalidParams, "样式模板 styles.json 不是当前 version=2 格式");
 
         var slots = new Dictionary<string, string>(StringComparer.Ordinal);
         foreach (var property in stylesJsonSlots.EnumerateObject())
@@ -61,44 +61,44 @@ public sealed record StyleTemplateCreateSpec(
             // content slots.
             if (property.Name is "header" or "footer" or "tableOfContents") continue;
             if (property.Value.ValueKind != JsonValueKind.Object)
-                throw new RpcException(-32602, $"样式模板槽位 {property.Name} 必须是对象");
+                throw new RpcException(RpcErrorCodes.InvalidParams, $"样式模板槽位 {property.Name} 必须是对象");
             // A slot whose selector is null is still stored, so it passes the required-slot check
             // below and only fails in RequireSlot when content uses it.
             slots[property.Name] = Selector(property.Value, $"样式模板槽位 {property.Name}");
         }
         // This checks that the required names are present, not that they are bound.
         if (RequiredSlots.Any(slot => !slots.ContainsKey(slot)))
-            throw new RpcException(-32602, "样式模板 styles.json 缺少当前版本要求的槽位");
+            throw new RpcException(RpcErrorCodes.InvalidParams, "样式模板 styles.json 缺少当前版本要求的槽位");
         if (!root.TryGetProperty("paragraphs", out var paragraphs) || paragraphs.ValueKind != JsonValueKind.Array)
-            throw new RpcException(-32602, "样式模板 styles.json 缺少 paragraphs 数组");
+            throw new RpcException(RpcErrorCodes.InvalidParams, "样式模板 styles.json 缺少 paragraphs 数组");
         foreach (var paragraph in paragraphs.EnumerateArray())
         {
             var paragraphId = String(paragraph, "id");
             if (string.IsNullOrWhiteSpace(paragraphId))
-                throw new RpcException(-32602, "样式模板 paragraphs 项缺少 id");
+                throw new RpcException(RpcErrorCodes.InvalidParams, "样式模板 paragraphs 项缺少 id");
             // Paragraph ids share the dictionary with slots, and paragraphs are read after slots.
             // A paragraph whose id matches a slot name replaces that slot's selector, and a
             // repeated id keeps the last entry.
             slots[paragraphId] = Selector(paragraph, $"段落样式 {paragraphId}");
         }
         if (RequiredParagraphs.Any(slot => !slots.ContainsKey(slot)))
-            throw new RpcException(-32602, "样式模板 styles.json 缺少当前版本要求的段落样式");
+            throw new RpcException(RpcErrorCodes.InvalidParams, "样式模板 styles.json 缺少当前版本要求的段落样式");
         if (!root.TryGetProperty("tables", out var tables) || tables.ValueKind != JsonValueKind.Array)
-            throw new RpcException(-32602, "样式模板 styles.json 缺少 tables 数组");
+            throw new RpcException(RpcErrorCodes.InvalidParams, "样式模板 styles.json 缺少 tables 数组");
         var tableSlots = new Dictionary<string, string>(StringComparer.Ordinal);
         foreach (var table in tables.EnumerateArray())
         {
             var tableId = String(table, "id");
             if (string.IsNullOrWhiteSpace(tableId))
-                throw new RpcException(-32602, "样式模板 tables 项缺少 id");
+                throw new RpcException(RpcErrorCodes.InvalidParams, "样式模板 tables 项缺少 id");
             tableSlots[tableId] = Selector(table, $"表格样式 {tableId}");
         }
         // Because of this check, a spec from Parse always has at least one table entry for
         // RequireTableSlot to fall back to.
         if (tableSlots.Count == 0)
-            throw new RpcException(-32602, "样式模板 styles.json 至少需要一个表格样式");
+            throw new RpcException(RpcErrorCodes.InvalidParams, "样式模板 styles.json 至少需要一个表格样式");
         if (!root.TryGetProperty("blocks", out var blocks) || blocks.ValueKind != JsonValueKind.Array)
-            throw new RpcException(-32602, "样式模板 styles.json 缺少 blocks 数组");
+            throw new RpcException(RpcErrorCodes.InvalidParams, "样式模板 styles.json 缺少 blocks 数组");
         // The blocks array has to be present, but its entries are not read, so Blocks is always
         // empty for a spec built here.
         return new StyleTemplateCreateSpec(id, path, slots, tableSlots, new Dictionary<string, StyleTemplateBlockSpec>(StringComparer.Ordinal));
@@ -144,7 +144,7 @@ public sealed record StyleTemplateCreateSpec(
             // silently falling into the body path.
             if (item.ValueKind == JsonValueKind.Object && item.TryGetProperty("block", out var retiredBlock) &&
                 retiredBlock.ValueKind == JsonValueKind.Object)
-                throw new RpcException(-32602, RetiredStructureBlockMessage);
+                throw new RpcException(RpcErrorCodes.InvalidParams, RetiredStructureBlockMessage);
             if (item.ValueKind == JsonValueKind.Object && item.TryGetProperty("list", out var listNode) &&
                 listNode.ValueKind == JsonValueKind.Object)
             {
@@ -176,7 +176,7 @@ public sealed record StyleTemplateCreateSpec(
         JsonObject block;
         if (item.ValueKind == JsonValueKind.String) block = new JsonObject { ["text"] = item.GetString() ?? "" };
         else if (JsonNode.Parse(item.GetRawText())?.AsObject() is { } parsed) block = parsed;
-        else throw new RpcException(-32602, "content 块必须是字符串或对象");
+        else throw new RpcException(RpcErrorCodes.InvalidParams, "content 块必须是字符串或对象");
 
         // The table's template name is turned into a "like" selector and then removed from the
         // table object, so the block passed on holds the resolved selector rather than the name.
@@ -217,10 +217,10 @@ public sealed record StyleTemplateCreateSpec(
         var slot = !ordered ? "unorderedList" : multilevel ? "multilevelOrderedList" : "orderedList";
         var selector = RequireSlot(slot);
         var body = prototypesFrom.MainDocumentPart?.Document?.Body
-            ?? throw new RpcException(-32602, "样式模板缺少 Word 正文");
+            ?? throw new RpcException(RpcErrorCodes.InvalidParams, "样式模板缺少 Word 正文");
         var prototypes = ResolveListPrototypes(body, selector);
-        if (prototypes.Count == 0) throw new RpcException(-32602, "列表槽位没有绑定列表段落：" + selector);
-        var resolver = new Read.StyleResolver(prototypesFrom);
+        if (prototypes.Count == 0) throw new RpcException(RpcErrorCodes.InvalidParams, "列表槽位没有绑定列表段落：" + selector);
+        var resolver = new StyleResolver(prototypesFrom);
         // Levels come from the resolved numbering, including numbering inherited through the
         // paragraph style. A prototype without numbering counts as level 0.
         var prototypesByLevel = prototypes.GroupBy(paragraph => ParagraphListLevel(resolver, paragraph))
@@ -283,7 +283,7 @@ public sealed record StyleTemplateCreateSpec(
         if (numbering is null)
         {
             if (sourceNumbering is null)
-                throw new RpcException(-32602, "列表样例缺少编号属性：" + selector);
+                throw new RpcException(RpcErrorCodes.InvalidParams, "列表样例缺少编号属性：" + selector);
             // A prototype that gets its numbering only through its style receives a direct copy,
             // so the new num id and level can be set on the clone alone.
             numbering = (NumberingProperties)sourceNumbering.CloneNode(true);
@@ -314,7 +314,7 @@ public sealed record StyleTemplateCreateSpec(
         // first prototype's effective numbering. The abstract level format is left untouched.
         var numId = prototype.ParagraphProperties?.NumberingProperties?.NumberingId?.Val?.Value
             ?? sourceNumbering?.NumberingId?.Val?.Value
-            ?? throw new RpcException(-32602, "列表样例缺少编号属性：" + selector);
+            ?? throw new RpcException(RpcErrorCodes.InvalidParams, "列表样例缺少编号属性：" + selector);
         paragraph.ParagraphProperties ??= new ParagraphProperties();
         // The level reference comes before the num id, matching the element order the schema gives
         // numPr children.
@@ -338,7 +338,7 @@ public sealed record StyleTemplateCreateSpec(
         return clone;
     }
 
-    private static List<Paragraph> ResolveListPrototypes(global::DocumentFormat.OpenXml.Wordprocessing.Body body, string selector) =>
+    private static List<Paragraph> ResolveListPrototypes(Body body, string selector) =>
         StyleSelectors.RequireRange(body, selector, "列表槽位").OfType<Paragraph>().ToList();
 
     /// <summary>
@@ -351,16 +351,16 @@ public sealed record StyleTemplateCreateSpec(
         WordprocessingDocument numberingSource)
     {
         var sourceId = numberingProperties?.NumberingId?.Val?.Value
-            ?? throw new RpcException(-32602,
+            ?? throw new RpcException(RpcErrorCodes.InvalidParams,
                 "列表样例的编号定义不完整，无法让每个列表从 1 重新编号。请用户到样式模板详情页重新绑定列表样例。");
         // The template's num and its abstract definition are copied in first, so the lookup below
         // finds a source to clone inside dest.
         EnsureNumberingInstance(dest, numberingSource, sourceId);
         var destination = dest.MainDocumentPart?.NumberingDefinitionsPart?.Numbering
-            ?? throw new RpcException(-32602,
+            ?? throw new RpcException(RpcErrorCodes.InvalidParams,
                 "列表样例的编号定义不完整，无法让每个列表从 1 重新编号。请用户到样式模板详情页重新绑定列表样例。");
         var source = destination.Elements<NumberingInstance>().FirstOrDefault(n => n.NumberID?.Value == sourceId)
-            ?? throw new RpcException(-32602,
+            ?? throw new RpcException(RpcErrorCodes.InvalidParams,
                 "列表样例的编号定义不完整，无法让每个列表从 1 重新编号。请用户到样式模板详情页重新绑定列表样例。");
         // The new num id is one above the highest present. Ids 1 and 4 give 5. Every ordered list
         // gets its own id, even when several lists share one template sample.
@@ -381,7 +381,7 @@ public sealed record StyleTemplateCreateSpec(
     {
         var destinationPart = dest.MainDocumentPart?.NumberingDefinitionsPart
             ?? dest.MainDocumentPart?.AddNewPart<NumberingDefinitionsPart>()
-            ?? throw new RpcException(-32602, "目标文档缺少正文");
+            ?? throw new RpcException(RpcErrorCodes.InvalidParams, "目标文档缺少正文");
         destinationPart.Numbering ??= new Numbering();
         // An existing num with the same id in dest is reused as it is, without comparing it to the
         // template's definition.
@@ -389,11 +389,11 @@ public sealed record StyleTemplateCreateSpec(
             return;
 
         var sourceNumbering = source.MainDocumentPart?.NumberingDefinitionsPart?.Numbering
-            ?? throw new RpcException(-32602,
+            ?? throw new RpcException(RpcErrorCodes.InvalidParams,
                 "列表样例的编号定义不完整，无法让每个列表从 1 重新编号。请用户到样式模板详情页重新绑定列表样例。");
         var instance = sourceNumbering.Elements<NumberingInstance>()
             .FirstOrDefault(item => item.NumberID?.Value == sourceId)
-            ?? throw new RpcException(-32602,
+            ?? throw new RpcException(RpcErrorCodes.InvalidParams,
                 "列表样例的编号定义不完整，无法让每个列表从 1 重新编号。请用户到样式模板详情页重新绑定列表样例。");
         var abstractId = instance.AbstractNumId?.Val?.Value;
         // The abstract definition is copied only when dest lacks that abstract id. When the
@@ -416,7 +416,7 @@ public sealed record StyleTemplateCreateSpec(
         var shape = slot == "unorderedList"
             ? """{"list":{"ordered":false,"items":["事项"]}}"""
             : """{"list":{"ordered":true,"items":["岗位安排"]}}""";
-        return new RpcException(-32602,
+        return new RpcException(RpcErrorCodes.InvalidParams,
             $"这份样式的{kind}样例没有 level:{level} 这一层。\n正确形态：{shape}\n下一步：请用户到样式模板详情页把「{kind}」绑到含该层的样例，或不要写 level:{level}。");
     }
 
@@ -430,7 +430,7 @@ public sealed record StyleTemplateCreateSpec(
             var shape = multilevel
                 ? """{"list":{"ordered":true,"items":[{"text":"子项","level":1}]}}"""
                 : """{"list":{"ordered":true,"items":["岗位安排"]}}""";
-            throw new RpcException(-32602,
+            throw new RpcException(RpcErrorCodes.InvalidParams,
                 $"这段{kind}由样式提供自动编号，列表项却以「{prefix}」开头会双重编号。\n正确形态：{shape}\n下一步：去掉开头序号，只留正文再试。");
         }
     }
@@ -487,7 +487,7 @@ public sealed record StyleTemplateCreateSpec(
     {
         // A blank selector counts as unbound, the same as a missing slot.
         if (Slots.TryGetValue(slot, out var selector) && !string.IsNullOrWhiteSpace(selector)) return selector;
-        throw new RpcException(-32602, "样式模板 " + Id + " 尚未绑定槽位：" + SlotLabel(slot));
+        throw new RpcException(RpcErrorCodes.InvalidParams, "样式模板 " + Id + " 尚未绑定槽位：" + SlotLabel(slot));
     }
 
     /// <summary>
@@ -525,7 +525,7 @@ public sealed record StyleTemplateCreateSpec(
     /// Retired: structure blocks are no longer supported, so a stray block.template fails loudly.
     /// </summary>
     public List<OpenXmlElement> CloneBoundBlock(WordprocessingDocument source, JsonElement item) =>
-        throw new RpcException(-32602, RetiredStructureBlockMessage);
+        throw new RpcException(RpcErrorCodes.InvalidParams, RetiredStructureBlockMessage);
 
     private string RequireTableSlot(string? template)
     {
@@ -534,19 +534,19 @@ public sealed record StyleTemplateCreateSpec(
         // non-blank name fails.
         var key = string.IsNullOrWhiteSpace(template) ? Tables.ContainsKey("default") ? "default" : Tables.Keys.First() : template;
         if (Tables.TryGetValue(key, out var selector) && !string.IsNullOrWhiteSpace(selector)) return selector;
-        throw new RpcException(-32602, "样式模板 " + Id + " 尚未绑定表格样式：" + key);
+        throw new RpcException(RpcErrorCodes.InvalidParams, "样式模板 " + Id + " 尚未绑定表格样式：" + key);
     }
 
     private StyleTemplateBlockSpec RequireBlockSlot(JsonElement block) =>
         throw new RpcException(
-            -32602,
+            RpcErrorCodes.InvalidParams,
             RetiredStructureBlockMessage);
 
     private string RoleFor(string? style)
     {
         if (string.IsNullOrWhiteSpace(style)) return "body";
         return RoleForOrNull(style)
-            ?? throw new RpcException(-32602, $"未知的语义样式：{style}");
+            ?? throw new RpcException(RpcErrorCodes.InvalidParams, $"未知的语义样式：{style}");
     }
 
     /// <summary>
@@ -574,7 +574,7 @@ public sealed record StyleTemplateCreateSpec(
         JsonElement requestBlock)
     {
         var body = doc.MainDocumentPart?.Document?.Body
-            ?? throw new RpcException(-32602, "样式模板缺少 Word 正文");
+            ?? throw new RpcException(RpcErrorCodes.InvalidParams, "样式模板缺少 Word 正文");
         var source = StyleSelectors.RequireRange(body, spec.Selector, "结构片段");
         var destinationIds = new HashSet<string>(
             doc.MainDocumentPart?.Document?.Descendants<Paragraph>()
@@ -585,13 +585,13 @@ public sealed record StyleTemplateCreateSpec(
         var docPropertyIds = CloneSafety.DocPropertyIds(doc);
         foreach (var clone in clones) CloneSafety.Prepare(clone, docPropertyIds);
         foreach (var paragraph in clones.SelectMany(NodeAndDescendants<Paragraph>))
-            paragraph.ParagraphId = Read.ParaIds.New(destinationIds);
+            paragraph.ParagraphId = ParaIds.New(destinationIds);
         ApplyBlockFields(body, spec, requestBlock, source, clones);
         return clones;
     }
 
     private static void ApplyBlockFields(
-        global::DocumentFormat.OpenXml.Wordprocessing.Body body,
+        Body body,
         StyleTemplateBlockSpec spec,
         JsonElement requestBlock,
         IReadOnlyList<OpenXmlElement> source,
@@ -603,18 +603,18 @@ public sealed record StyleTemplateCreateSpec(
         {
             var field = spec.Fields.FirstOrDefault(f => string.Equals(f.Id, property.Name, StringComparison.Ordinal));
             if (field is null)
-                throw new RpcException(-32602, $"结构片段 {spec.Id} 未定义字段：{property.Name}");
+                throw new RpcException(RpcErrorCodes.InvalidParams, $"结构片段 {spec.Id} 未定义字段：{property.Name}");
             if (string.IsNullOrWhiteSpace(field.Selector))
-                throw new RpcException(-32602, $"结构片段 {spec.Id} 字段尚未绑定：{property.Name}");
+                throw new RpcException(RpcErrorCodes.InvalidParams, $"结构片段 {spec.Id} 字段尚未绑定：{property.Name}");
             var paragraph = ParagraphInClones(body, source, clones, field.Selector);
             if (paragraph is null)
-                throw new RpcException(-32602, $"结构片段 {spec.Id} 字段只能绑定该片段范围内的段落：{property.Name}");
+                throw new RpcException(RpcErrorCodes.InvalidParams, $"结构片段 {spec.Id} 字段只能绑定该片段范围内的段落：{property.Name}");
             ReplaceParagraphText(paragraph, ValueText(property.Value));
         }
     }
 
     private static Paragraph? ParagraphInClones(
-        global::DocumentFormat.OpenXml.Wordprocessing.Body body,
+        Body body,
         IReadOnlyList<OpenXmlElement> source,
         IReadOnlyList<OpenXmlElement> clones,
         string selector)
@@ -634,7 +634,7 @@ public sealed record StyleTemplateCreateSpec(
         return null;
     }
 
-    private static Paragraph ResolveParagraph(global::DocumentFormat.OpenXml.Wordprocessing.Body body, string selector) =>
+    private static Paragraph ResolveParagraph(Body body, string selector) =>
         StyleSelectors.RequireParagraph(body, selector);
 
     private static string ValueText(JsonElement value) => value.ValueKind switch
@@ -643,7 +643,7 @@ public sealed record StyleTemplateCreateSpec(
         JsonValueKind.Number => value.GetRawText(),
         JsonValueKind.True or JsonValueKind.False => value.GetRawText(),
         JsonValueKind.Null => "",
-        _ => throw new RpcException(-32602, "结构片段字段值只支持字符串、数字、布尔或 null"),
+        _ => throw new RpcException(RpcErrorCodes.InvalidParams, "结构片段字段值只支持字符串、数字、布尔或 null"),
     };
 
     /// <summary>
@@ -680,7 +680,7 @@ public sealed record StyleTemplateCreateSpec(
         value.ValueKind is JsonValueKind.True or JsonValueKind.False
             ? value.GetBoolean()
             : element.TryGetProperty(name, out _)
-                ? throw new RpcException(-32602, "样式模板目录属性 " + name + " 必须是布尔值")
+                ? throw new RpcException(RpcErrorCodes.InvalidParams, "样式模板目录属性 " + name + " 必须是布尔值")
                 : false;
 
     // A missing or null selector reads as unbound; any other non-string value fails.
@@ -688,6 +688,6 @@ public sealed record StyleTemplateCreateSpec(
     {
         if (!element.TryGetProperty("selector", out var selector) || selector.ValueKind == JsonValueKind.Null) return null;
         if (selector.ValueKind == JsonValueKind.String) return selector.GetString();
-        throw new RpcException(-32602, label + " 的 selector 必须是字符串或 null");
+        throw new RpcException(RpcErrorCodes.InvalidParams, label + " 的 selector 必须是字符串或 null");
     }
 }
