@@ -43,7 +43,7 @@ public static class DocId
 
         var part = doc.CustomFilePropertiesPart ?? doc.AddCustomFilePropertiesPart();
         var properties =
-            part.Properties ??= new DocumentFormat.OpenXml.CustomProperties.Properties();
+            part.Properties ??= new Properties();
         // A property of this name with an empty value is replaced, so Read finds the new one.
         foreach (var empty in properties.Elements<CustomDocumentProperty>()
                      .Where(p => string.Equals(p.Name?.Value, PropName, StringComparison.Ordinal)).ToList())

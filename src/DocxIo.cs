@@ -1,5 +1,4 @@
 using DocumentFormat.OpenXml.Packaging;
-using SharpCompress.Archives;
 using SharpCompress.Archives.Zip;
 
 namespace Dorroza.NorraTo;
@@ -48,7 +47,7 @@ public static class DocxIo
         try
         {
             return new WritableDocx(
-                WordprocessingDocument.Open(ms, true, new DocumentFormat.OpenXml.Packaging.OpenSettings { AutoSave = false }),
+                WordprocessingDocument.Open(ms, true, new OpenSettings { AutoSave = false }),
                 ms, path);
         }
         catch (Exception ex) when (IsUnsupportedCompression(ex))
@@ -59,7 +58,7 @@ public static class DocxIo
             ms2.Write(normalized, 0, normalized.Length);
             ms2.Position = 0;
             return new WritableDocx(
-                WordprocessingDocument.Open(ms2, true, new DocumentFormat.OpenXml.Packaging.OpenSettings { AutoSave = false }),
+                WordprocessingDocument.Open(ms2, true, new OpenSettings { AutoSave = false }),
                 ms2, path);
         }
     }
@@ -80,7 +79,7 @@ public static class DocxIo
         {
             // Every read failure, such as a missing file or denied access, is reported as RPC
             // error -32602.
-            throw new Dorroza.NorraTo.Rpc.RpcException(-32602, $"读取文件失败：{ex.Message}");
+            throw new Rpc.RpcException(Rpc.RpcErrorCodes.InvalidParams, $"读取文件失败：{ex.Message}");
         }
     }
 
@@ -143,8 +142,8 @@ public static class DocxIo
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
             {
-                throw new Dorroza.NorraTo.Rpc.RpcException(
-                    -32602, $"保存失败：目标文件可能被 Word 或其它程序占用，多次重试仍无法写入。请关闭正在打开该文档的程序后重试。（{ex.Message}）");
+                throw new Rpc.RpcException(
+                    Rpc.RpcErrorCodes.InvalidParams, $"保存失败：目标文件可能被 Word 或其它程序占用，多次重试仍无法写入。请关闭正在打开该文档的程序后重试。（{ex.Message}）");
             }
         }
     }

@@ -2,7 +2,7 @@ using System.Text.Json.Serialization;
 
 namespace Dorroza.NorraTo.Model;
 
-/// <summary>文档树遍历中的一个节点。path 是相对路径，如 body/p[1]、body/p[2]/r[1]、body/tbl[1]/tr[1]/td[1]/p[1]。</summary>
+/// <summary>文档树遍历中的一个节点。path 是节点路径，如 /body/p[1]、/body/p[2]/r[1]、/body/tbl[1]/tr[1]/tc[1]/p[1]。</summary>
 public sealed class DocNode
 {
     [JsonPropertyName("type")] public string Type { get; set; } = "";

@@ -1,7 +1,6 @@
 using System.Text.RegularExpressions;
 using UglyToad.PdfPig.Content;
 using UglyToad.PdfPig.Core;
-using UglyToad.PdfPig.Graphics;
 
 namespace Dorroza.NorraTo.Pdf;
 
@@ -153,7 +152,7 @@ public static class PdfTables
             return x;
         }
 
-        void Union(int a, int b2) => parent[Find(a)] = Find(b2);
+        void Union(int a, int b) => parent[Find(a)] = Find(b);
 
         for (var i = 0; i < hLines.Count; i++)
         for (var j = 0; j < vLines.Count; j++)
