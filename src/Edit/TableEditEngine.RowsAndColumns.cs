@@ -1,6 +1,5 @@
 using System.Text.Json;
 using Dorroza.NorraTo.Read;
-using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Wordprocessing;
 
 namespace Dorroza.NorraTo.Edit;
